@@ -1,0 +1,50 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
+using CALSARIX;
+using CALSARIX.Transactions;
+
+namespace BRINONOR {
+    /// <summary>
+    /// Interaction logic for ProgressPage.xaml
+    /// </summary>
+    public partial class ProgressPage : Page {
+        #region Constructors
+
+        public ProgressPage() {
+            InitializeComponent();
+
+            TransactionManager transactionManager =
+                    CALSARIXObjects.Get().LocalDevice.TransactionManager;
+
+            TransactionCollection transactions =
+                    transactionManager.GetTransactions();
+
+            Transactions = new ObservableCollection<Transaction>();
+            foreach (Transaction transaction in transactions) {
+                if (transaction is PutClientTransaction) {
+                    Transactions.Add(transaction);
+                }
+            }
+            this.listTasks.ItemsSource = Transactions;
+        }
+        #endregion
+
+        #region Public Proerties
+
+        public ObservableCollection<Transaction> Transactions { get; private set; }
+
+        #endregion
+
+        #region Private Events
+
+        private void buttonCancelAll_Click(object sender, RoutedEventArgs e) {
+            foreach (Transaction transaction in Transactions) {
+                transaction.Cancel();
+            }
+        }
+
+        #endregion
+
+    }
+}

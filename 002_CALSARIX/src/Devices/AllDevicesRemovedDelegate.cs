@@ -1,0 +1,3 @@
+namespace CALSARIX.Devices {
+	public delegate void AllDevicesRemovedDelegate();
+}

@@ -1,0 +1,10 @@
+namespace CALSARIX.Devices {
+	
+	/**
+	 * An enumeration type with the basic types of a device.
+	 */
+	public enum DeviceType {
+		PC, Tablet, Smartphone
+	}
+
+}

@@ -1,0 +1,3 @@
+namespace CALSARIX.Devices.Discovery.MicroUPnP {
+		internal delegate void SSDPSearchDelegate(string location, bool updated);
+}

@@ -1,0 +1,3 @@
+namespace CALSARIX.Devices.Discovery {
+	public delegate void ScanFinishedDelegate();
+}

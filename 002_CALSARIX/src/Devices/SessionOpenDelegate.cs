@@ -1,0 +1,5 @@
+using CALSARIX.Security;
+
+namespace CALSARIX.Devices {
+	public delegate RequestAnswer SessionOpenDelegate(Device device);
+}

@@ -1,0 +1,7 @@
+using System.Text;
+
+namespace CALSARIX {
+	public interface IStreamDataValidator {
+		bool IsValid(StringBuilder buf);
+	}
+}

@@ -1,0 +1,3 @@
+namespace CALSARIX {
+	public delegate void LengthLimitReachedDelegate(LengthLimitStream stream);
+}

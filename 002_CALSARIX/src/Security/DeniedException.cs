@@ -1,0 +1,10 @@
+using System;
+namespace CALSARIX.Security
+{
+    public class DeniedException : Exception
+    {
+        public DeniedException(String msg) : base(msg)
+        {
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using CALSARIX.Webdav;
+using log4net;
+using System.Threading;
+
+namespace CALSARIX.Webdav
+{
+    public class HTTPClientRetransmit : HTTPClient
+    {
+        private int retransmitCount = 5;
+        private int retransmitDelay = 1000; // ms
+
+        public HTTPClientRetransmit(string uri)
+            : base(uri)
+        {
+        }
+
+        public HTTPClientRetransmit(Uri uri)
+            : base(uri)
+        {
+        }
+
+        protected override HTTPResponse SendMethod(HTTPMethod method, Stream contentIn, long contentInLength, HTTPProgressDelegate listener)
+        {
+            for (int i = 0; i < retransmitCount; i++)
+            {
+                try
+                {
+                    return base.SendMethod(method, contentIn, contentInLength, listener);
+                }
+                catch (IOException e)
+                {
+                    if (i == retransmitCount - 1)
+                    {
+                        throw e;
+                    }
+
+                    Thread.Sleep(retransmitDelay);
+                }
+            }
+
+            throw new IOException("Failed");
+        }
+
+        protected override HTTPResponse SendMethod(HTTPMethod method, Stream contentIn, String contentType, long contentLength, HTTPProgressDelegate listener)
+        {
+            for (int i = 0; i < retransmitCount; i++)
+            {
+                try
+                {
+                    return base.SendMethod(method, contentIn, contentType, contentLength, listener);
+                }
+                catch (IOException e)
+                {
+                    if (i == retransmitCount - 1)
+                    {
+                        throw e;
+                    }
+
+                    Thread.Sleep(retransmitDelay);
+                }
+            }
+
+            throw new IOException("Failed");
+        }
+
+        public override HTTPResponse POST(HTTPProgressDelegate listener)
+        {
+            for (int i = 0; i < retransmitCount; i++)
+            {
+                try
+                {
+                    return base.POST(listener);
+                }
+                catch (IOException e)
+                {
+                    if (i == retransmitCount - 1)
+                    {
+                        throw e;
+                    }
+
+                    Thread.Sleep(retransmitDelay);
+                }
+            }
+
+            throw new IOException("Failed");
+        }
+
+        protected override HTTPResponse SendReceive(string raw)
+        {
+            for (int i = 0; i < retransmitCount; i++)
+            {
+                try
+                {
+                    return base.SendReceive(raw);
+                }
+                catch (IOException e)
+                {
+                    if (i == retransmitCount - 1)
+                    {
+                        throw e;
+                    }
+
+                    Thread.Sleep(retransmitDelay);
+                }
+            }
+
+            throw new IOException("Failed");
+        }
+    }
+}
