@@ -33,13 +33,13 @@ namespace BRINONOR
 			// Uploads are refused unless they name a valid object kind, because that kind becomes
 			// the subfolder the file is stored in.
 			if (uploadRequest.Metadata == null)
-				return HTTPStatus.BadRequest;
+				return HTTPStatus.BAD_REQUEST;
 			if (!uploadRequest.Metadata.ContainsKey("ObjectKind"))
-				return HTTPStatus.BadRequest;
+				return HTTPStatus.BAD_REQUEST;
 			string objectKind = uploadRequest.Metadata["ObjectKind"];
 			if (!BackupList.IsValidObjectKind(objectKind))
-				return HTTPStatus.BadRequest;
-			return HTTPStatus.Created;
+				return HTTPStatus.BAD_REQUEST;
+			return HTTPStatus.CREATED;
 		}
 
 		public override void FileReceived(UploadRequest uploadRequest)
@@ -65,7 +65,7 @@ namespace BRINONOR
 		{
 			if (!request.Parms.ContainsKey("Op"))
 			{
-				response.Write(HTTPStatus.BadRequest);
+				response.Write(HTTPStatus.BAD_REQUEST);
 				return;
 			}
 			string op = request.Parms["Op"];
@@ -79,10 +79,10 @@ namespace BRINONOR
 			else if (op.Equals("RemoveBackup"))
 			{
 				backupService.RemoveBackup(request.RemoteAddress);
-				response.Write(HTTPStatus.Accepted);
+				response.Write(HTTPStatus.ACCEPTED);
 			}
 			else
-				response.Write(HTTPStatus.BadRequest);
+				response.Write(HTTPStatus.BAD_REQUEST);
 		}
 
 		public override string GetLocalFileForRequest(UploadRequest uploadRequest)

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using CALSARIX.Devices;
 using CALSARIX.Transactions;
 using CALSARIX.Webdav;
-using Ini;
 using log4net;
 
 

@@ -2,18 +2,17 @@ using System;
 
 using CALSARIX;
 using CALSARIX.Devices;
-using CALSARIX.Coding;
 using CALSARIX.Devices.Discovery;
 using CALSARIX.Devices.Services;
 using System.IO;
 using System.Windows.Threading;
 using System.Windows;
-using CALSARIX.Uris;
 using CALSARIX.Security;
 using log4net;
 
 using BRINONOR.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using BRINONOR.Share;
 using BRINONOR.Controls.Incoming;
 
@@ -151,6 +150,7 @@ namespace BRINONOR
                 Application.GetResourceStream(new Uri("pack://application:,,,/BRINONOR;component/BRINONORLogo 32x32.ico")).Stream;
             taskbarIcon.Icon = new System.Drawing.Icon(iconStream);
             taskbarIcon.Visibility = System.Windows.Visibility.Visible;
+            taskbarIcon.ForceCreate(false);
             IncomingObjectProgressBaloonControl control = 
                 new IncomingObjectProgressBaloonControl(transaction);
             taskbarIcon.ShowCustomBalloon(control,
@@ -178,6 +178,7 @@ namespace BRINONOR
                 Application.GetResourceStream(new Uri("pack://application:,,,/BRINONOR;component/BRINONORLogo 32x32.ico")).Stream;
             taskbarIcon.Icon = new System.Drawing.Icon(iconStream);
             taskbarIcon.Visibility = System.Windows.Visibility.Visible;
+            taskbarIcon.ForceCreate(false);
             IncomingObjectsReceivedControl control =
                 new IncomingObjectsReceivedControl(transactionBatch);
             taskbarIcon.ShowCustomBalloon(control,
@@ -190,12 +191,12 @@ namespace BRINONOR
 
         private RequestAnswer LocalDevice_ServiceOpen(Device device, DeviceService requestedService)
         {
-             return RequestAnswer.ACCEPT;
+             return RequestAnswer.Allow;
         }
 
         private RequestAnswer LocalDevice_SessionOpen(Device device)
         {
-            return RequestAnswer.ACCEPT;
+            return RequestAnswer.Allow;
         }
 
         private RequestAnswer LocalDevice_Pairing(Device device)
@@ -214,6 +215,7 @@ namespace BRINONOR
                     Application.GetResourceStream(new Uri("pack://application:,,,/BRINONOR;component/BRINONORLogo 32x32.ico")).Stream;
                 taskbarIcon.Icon = new System.Drawing.Icon(iconStream);
                 taskbarIcon.Visibility = System.Windows.Visibility.Visible;
+                taskbarIcon.ForceCreate(false);
                 PairingBaloonControl control =
                     new PairingBaloonControl(device);
                 taskbarIcon.ShowCustomBalloon(control,
@@ -234,12 +236,12 @@ namespace BRINONOR
                 NotificationHelper.Get().SetUserNotified(device, 
                     delegate() { pairingWindow.Close(); });
             }
-            return RequestAnswer.PENDING;
+            return RequestAnswer.Wait;
         }
 
         private AccessResponse inboxDeviceService_AccessRequest(Device device, AccessRequest accessRequest)
         {
-            return new AccessResponse(RequestAnswer.ACCEPT);
+            return new AccessResponse(RequestAnswer.Allow);
         }
 
         internal static CALSARIXObjects Get()

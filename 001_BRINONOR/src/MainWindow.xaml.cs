@@ -11,7 +11,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using I18N = global::BRINONOR.I18N.BMEXI18N;
+using BRINONOR.I18N;
 using System.Collections.Generic;
 using CALSARIX;
 using System.Diagnostics;
@@ -20,7 +20,8 @@ using BRINONOR.Content;
 using BRINONOR.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using System.Drawing;
 
 namespace BRINONOR
@@ -90,6 +91,11 @@ namespace BRINONOR
             // to frameContent, labelTitle and buttonBack.
             InitializeComponent();
             Navigate(new StartPage());
+            // Held messages are delivered only once the start page is in place.
+            if (IsAutoStart())
+            {
+                IPCNotify.Get().DeliverPendingMessages();
+            }
             // Clamps the window to the primary screen and keeps 30 px of height free. For example,
             // on a 768 px tall screen a designed height of 800 becomes 738.
             Height = Math.Min(SystemParameters.PrimaryScreenHeight - 30, Height);
@@ -176,7 +182,7 @@ namespace BRINONOR
             // no and cancels the close.
             if (BackupList.Get().HasBackupsInProgress())
             {
-                bool? result = MessageWindow.ShowQuestion(this, I18N.backups_in_progress, I18N.has_backups_in_progress);
+                bool? result = MessageWindow.ShowQuestion(this, BMEXI18N.backups_in_progress, BMEXI18N.has_backups_in_progress);
                 if (result == null || result == false)
                 {
                     e.Cancel = true;
@@ -204,13 +210,13 @@ namespace BRINONOR
 
         void MainWindow_DownloadFailed()
         {
-            MessageWindow.Show(this, I18N.update_download_failed, I18N.update);
+            MessageWindow.Show(this, BMEXI18N.update, BMEXI18N.update_download_failed);
         }
 
         void MainWindow_DownloadSucceeded()
         {
             // Only an explicit yes launches the downloaded installer.
-            bool? result = MessageWindow.ShowQuestion(this, I18N.new_version_downloaded, I18N.update);
+            bool? result = MessageWindow.ShowQuestion(this, BMEXI18N.update, BMEXI18N.new_version_downloaded);
             if (result == true)
             {
                 ProcessStartInfo info = new ProcessStartInfo();
@@ -232,7 +238,7 @@ namespace BRINONOR
 
         void MainWindow_UpdateAvailable()
         {
-            bool? result = MessageWindow.ShowQuestion(this, I18N.new_version_available, I18N.update);
+            bool? result = MessageWindow.ShowQuestion(this, BMEXI18N.update, BMEXI18N.new_version_available);
             if (result == true)
             {
                 // The result of the download comes back through the DownloadSucceeded or
@@ -373,7 +379,9 @@ namespace BRINONOR
             // The icon is read from a resource embedded in the BRINONOR assembly.
             System.IO.Stream iconStream = Application.GetResourceStream(new Uri("pack://application:,,,/BRINONOR;component/BRINONORLogo 32x32.ico")).Stream;
             taskbarIcon.Icon = new Icon(iconStream);
-            taskbarIcon.ToolTipText = I18N.brinonor_click_here_to_open;
+            taskbarIcon.ToolTipText = BMEXI18N.brinonor_click_here_to_open;
+            // An icon made in code shows only once created; false keeps Efficiency Mode off.
+            taskbarIcon.ForceCreate(false);
             // Tray clicks only make the window visible again; they do not change WindowState.
             taskbarIcon.TrayLeftMouseDown += (sender, args) =>
             {

@@ -33,7 +33,7 @@ namespace BRINONOR
         internal RequestAnswer GetAnswer(object obj)
         {
             if (!answers.ContainsKey(obj))
-                return RequestAnswer.YES;
+                return RequestAnswer.Allow;
             var answer = answers[obj];
             return answer;
         }

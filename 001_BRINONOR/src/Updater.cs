@@ -17,6 +17,10 @@ namespace BRINONOR
         private const int DOWNLOAD_ATTEMPTS = 5;
 
         private const String UPDATE_URL = "http://updates.example/update/update.xml";
+        /// <summary>
+        /// Address of update.xml; UPDATE_URL unless set otherwise (a test sets a local server).
+        /// </summary>
+        internal static String UpdateUrl = UPDATE_URL;
 private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
         private const String UPDATE_XML = "update.xml";
         private String updateXml = Settings.APP_PATH + "\\" + UPDATE_XML;
@@ -92,7 +96,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
         {
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UPDATE_URL);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UpdateUrl);
                 req.Method = "HEAD";
                 req.Headers.Add(HttpRequestHeader.Pragma, "no-cache");
                 HttpWebResponse res = (HttpWebResponse)req.GetResponse();        
@@ -112,7 +116,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
 
         private String DownloadUpdateXml()
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UPDATE_URL);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UpdateUrl);
             req.Method = "GET";
             req.Headers.Add(HttpRequestHeader.Pragma, "no-cache");
             HttpWebResponse res = (HttpWebResponse)req.GetResponse();
@@ -196,10 +200,11 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
             String updateFile = GetUpdateFile(update.Url);
             if (File.Exists(updateFile))
             {
-                String hash = Utils.ComputeHash(updateFile);
+                String hash = CALSARIX.Utils.ComputeHash(updateFile);
                 if (hash.Equals(update.Hash))
                 {
                     sendUpdate = false;
+                    UpdateFile = updateFile;
                     SendMessage(DownloadSucceeded);
                 }
             }
@@ -219,7 +224,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
                 try
                 {
                     updateFile = DownloadUpdate(update.Url);
-                    String hash = Utils.ComputeHash(updateFile);
+                    String hash = CALSARIX.Utils.ComputeHash(updateFile);
                     if (hash.Equals(update.Hash))
                     {
                         success = true;
@@ -268,7 +273,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
             Stream stOutput = null;
             try
             {
-                stOutput = new FileStream(tempFile, FileMode.OpenOrCreate, FileAccess.Write);
+                stOutput = new FileStream(tempFile, FileMode.Create, FileAccess.Write);
 
                 byte[] buffer = new byte[16384];
                 while (true)

@@ -245,7 +245,8 @@ namespace BRINONOR
         {
             List<String> args = new List<String>();
             int start = 0;
-            char currChar = '\0';
+            // A space state at the start lets an unquoted first argument count.
+            char currChar = ' ';
 
             for (int i = 0; i < cmd.Length; i++)
             {
@@ -266,23 +267,21 @@ namespace BRINONOR
                 {
                     if (currChar != '"')
                     {
-                        if (currChar != '\0')
+                        // The blank that ends an argument also starts the next one.
+                        String arg = cmd.Substring(start, i - start).Trim();
+                        if (currChar != '\0' && arg.Length > 0)
                         {
-                            args.Add(cmd.Substring(start, i - start).Trim());
-                            currChar = '\0';
+                            args.Add(arg);
                         }
-                        else
-                        {
-                            start = i;
-                            currChar = cmd[i];
-                        }
+                        start = i;
+                        currChar = cmd[i];
                     }
                 }
             }
 
-            if (currChar != '\0')
+            if (currChar != '\0' && cmd.Substring(start).Trim().Length > 0)
             {
-                args.Add(cmd.Substring(start));
+                args.Add(cmd.Substring(start).Trim());
             }
 
             return args.ToArray();

@@ -54,15 +54,16 @@ namespace BRINONOR.Content
 
         /// <summary>
         /// The events are subscribed before Load so that any event Load raises reaches the
-        /// handlers. Setting Mode to ListMode here builds the initial four-column grid, because
-        /// Device is still null and the page is not grouped.
+        /// handlers. The page opens in the mode kept for this source (list mode at first); list
+        /// mode builds the initial four-column grid here, because Device is still null and the
+        /// page is not grouped.
         /// </summary>
         internal FileContentPage(IContentSource contentSource, CALSARIX.Devices.Device device)
         {
             InitializeComponent();
 
             this.contentSource = contentSource;
-            this.Mode = PageMode.ListMode;
+            SetPageMode(Settings.Get().GetModeSetting(GetPageModeSettingName(), PageMode.ListMode), false);
 
             contentSource.ContentLoading += new ContentLoadingDelegate(contentSource_ContentLoading);
             contentSource.ContentLoaded += new ContentLoadedDelegate(contentSource_ContentLoaded);
@@ -143,11 +144,12 @@ namespace BRINONOR.Content
         /// <summary>
         /// Builds a key from the content name, the source's full type name with dots replaced by
         /// underscores, and "Mode". For example, name "Photos" with type BRINONOR.Content.PhotoSource
-        /// gives "PhotosBRINONOR_Content_PhotoSourceMode".
+        /// gives "PhotosBRINONOR_Content_PhotoSourceMode". Settings saves the key as an XML element
+        /// name, so characters such as spaces are encoded.
         /// </summary>
         private string GetPageModeSettingName()
         {
-            return contentSource.ContentName + contentSource.GetType().ToString().Replace('.', '_') + "Mode";
+            return System.Xml.XmlConvert.EncodeLocalName(contentSource.ContentName + contentSource.GetType().ToString().Replace('.', '_') + "Mode");
         }
 
         /// <summary>
@@ -331,11 +333,17 @@ namespace BRINONOR.Content
 
         /// <summary>
         /// Thumbnail mode clears View so that ItemTemplate takes effect. It chooses the
-        /// remove-allowed thumbnail template when the source permits removal.
+        /// remove-allowed thumbnail template when the source permits removal. With save, the mode
+        /// is kept in Settings for the next page of this source.
         /// </summary>
         private void SetPageMode(PageMode mode, bool save)
         {
             this.mode = mode;
+
+            if (save)
+            {
+                Settings.Get().SetModeSetting(GetPageModeSettingName(), mode);
+            }
 
             switch (mode)
             {

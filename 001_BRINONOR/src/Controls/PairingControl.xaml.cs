@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using BRINONOR.I18N;
-using BRINONOR.Utility;
 
 namespace BRINONOR.Controls
 {
@@ -78,7 +77,7 @@ namespace BRINONOR.Controls
             // The code is stored for the device before the YES answer is given. Close only
             // dismisses the prompt and sends no further answer.
             CALSARIXObjects.Get().LocalDevice.SetDevicePairPassword(device, password);
-            NotificationHelper.Get().SetAnswer(device, CALSARIX.Security.RequestAnswer.YES);
+            NotificationHelper.Get().SetAnswer(device, CALSARIX.Security.RequestAnswer.Allow);
         }
 
         private void buttonClose_Click(object sender, RoutedEventArgs e)
@@ -88,7 +87,7 @@ namespace BRINONOR.Controls
 
         private void buttonDeny_Click(object sender, RoutedEventArgs e)
         {
-            NotificationHelper.Get().SetAnswer(device, CALSARIX.Security.RequestAnswer.NO);
+            NotificationHelper.Get().SetAnswer(device, CALSARIX.Security.RequestAnswer.Deny);
             NotificationHelper.Get().CloseUserNotify(device);
         }
     }

@@ -115,23 +115,23 @@ namespace BRINONOR.Controls
         {
             switch (transaction.State)
             {
-                case TransactionState.CANCELLED:
+                case TransactionState.Cancelled:
                     ShowMessage(BMEXI18N.cancelled);
                     break;
 
-                case TransactionState.ERROR:
+                case TransactionState.Error:
                     ShowMessage(BMEXI18N.error+": "+transaction.Exception.Message);
                     break;
 
-                case TransactionState.FINISHED:
+                case TransactionState.Finished:
                     ShowMessage(BMEXI18N.finished);
                     break;
 
-                case TransactionState.NEW:
+                case TransactionState.NotStarted:
                     ShowMessage(BMEXI18N.waiting);
                     break;
 
-                case TransactionState.INITIALIZED: {
+                case TransactionState.Started: {
                     progress.Visibility = Visibility.Visible;
                     labelMessage.Visibility = Visibility.Collapsed;
                     button.Visibility = Visibility.Visible;

@@ -13,10 +13,6 @@ using System.IO;
 
 namespace BRINONOR.Share
 {
-	#region ListMode
-	public enum PageMode { ListMode,ThumbMode };
-	#endregion
-
 	#region ShareContentPage
 	
 	public partial class ShareContentPage : Page

@@ -3,7 +3,6 @@
  * sharing object from ContentSharingFactory, attaches it to a new ShareContentPage and navigates
  * the main window there.
  */
-using CALSARIX.Media.ContentProvider;
 using System.Windows;
 using System.Windows.Controls;
 

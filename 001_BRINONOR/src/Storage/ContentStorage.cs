@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CALSARIX.Devices;
 using BRINONOR.Share;
-using BRINONOR.Services;
 using BRINONOR.Content;
 using CALSARIX.Transactions;
 using CALSARIX.FileSystem;

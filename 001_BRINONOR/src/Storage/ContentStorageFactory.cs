@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BRINONOR.Services;
 using BRINONOR.I18N;
 using BRINONOR.Content;
 using BRINONOR.Controls;

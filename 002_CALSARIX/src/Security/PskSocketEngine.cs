@@ -288,7 +288,7 @@ namespace CALSARIX.Security
 
     internal class TlsSocketProvider
     {
-        internal const CipherSuite ENCRYPT_CIPHER_SUITE = CipherSuite.TLS_PSK_WITH_AES_256_CBC_SHA;
-        internal const CipherSuite MAC_CIPHER_SUITE = CipherSuite.TLS_PSK_WITH_NULL_SHA256;
+        internal const int ENCRYPT_CIPHER_SUITE = CipherSuite.TLS_PSK_WITH_AES_256_CBC_SHA;
+        internal const int MAC_CIPHER_SUITE = CipherSuite.TLS_PSK_WITH_NULL_SHA256;
     }
 }

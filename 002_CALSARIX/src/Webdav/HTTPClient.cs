@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using CALSARIX.Devices.Discovery;
 using System.Net.Sockets;
-using CIFS;
 using log4net;
 
 namespace CALSARIX.Webdav

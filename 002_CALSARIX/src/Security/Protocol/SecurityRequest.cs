@@ -4,6 +4,8 @@ namespace CALSARIX.Security.Protocol
 {
     public class SecurityRequest
     {
+        public const string SEQ_CRLF = "\r\n";
+
         public SecurityRequest(SecurityRequestType type, string data)
         {
             this.Type = type;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security;
 using log4net;
-using CALSARIX.Utils;
 
 namespace CALSARIX.Webdav.Content
 {
@@ -217,9 +216,9 @@ namespace CALSARIX.Webdav.Content
                 // Directory.GetCreationTime dont throw any exception when directory, would not be accessible
                 File.GetCreationTime(file);
                 
-                propstat.AddProp("creationdate", File.GetCreationTime(file).ToString("r"));
+                propstat.AddProp("creationdate", File.GetCreationTimeUtc(file).ToString("r"));
                 propstat.AddProp("displayname", Path.GetFileName(file));
-                propstat.AddProp("getlastmodified", File.GetLastWriteTime(file).ToString("r"));
+                propstat.AddProp("getlastmodified", File.GetLastWriteTimeUtc(file).ToString("r"));
                 propstat.AddProp("getcontenttype", MimeTypes.GetFileMime(file));
                 if (Directory.Exists(file))
                 {

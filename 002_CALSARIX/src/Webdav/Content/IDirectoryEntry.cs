@@ -4,10 +4,6 @@ using System.IO;
 
 namespace CALSARIX.Webdav.Content
 {
-    public delegate bool AcceptFileDelegate(string file);
-    public delegate void FilePropstatDelegate(string file, Propstat propstat);
-  
-  
     /// <summary>
     /// Abstraction for access to entries of a directory
     /// </summary>

@@ -77,7 +77,7 @@ namespace CALSARIX.Webdav.Content
                 return HTTPStatus.FORBIDDEN;
             }
 
-            if (CALSARIX.Webdav.Content.Utils.GetFreeSpace(localFile) < uploadRequest.ContentLength)
+            if (CALSARIX.Utils.GetFreeSpace(localFile) < uploadRequest.ContentLength)
             {
                 return HTTPStatus.INSUFFIENT_STORAGE;
             }

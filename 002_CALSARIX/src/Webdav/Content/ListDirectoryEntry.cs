@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using log4net;
-using CALSARIX.Utils;
 
 namespace CALSARIX.Webdav.Content
 {
