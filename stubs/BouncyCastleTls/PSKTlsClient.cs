@@ -1,6 +1,8 @@
 // Outside code: a small working replacement of a customised BouncyCastle TLS API,
 // handing the work to Portable.BouncyCastle (Org.BouncyCastle.Crypto.Tls).
 
+using Org.BouncyCastle.Utilities;
+
 namespace Org.BouncyCastle.Crypto.Tls
 {
     /// <summary>A PSK TLS client offering one cipher suite.</summary>
@@ -47,9 +49,10 @@ namespace Org.BouncyCastle.Crypto.Tls
                 return identity.GetPSKIdentity();
             }
 
+            // BouncyCastle wipes the key it is given: hand it a copy
             public byte[] GetPsk()
             {
-                return identity.GetPSK();
+                return Arrays.Clone(identity.GetPSK());
             }
         }
     }

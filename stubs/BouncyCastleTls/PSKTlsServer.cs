@@ -1,6 +1,8 @@
 // Outside code: a small working replacement of a customised BouncyCastle TLS API,
 // handing the work to Portable.BouncyCastle (Org.BouncyCastle.Crypto.Tls).
 
+using Org.BouncyCastle.Utilities;
+
 namespace Org.BouncyCastle.Crypto.Tls
 {
     /// <summary>A PSK TLS server accepting one cipher suite; the client's identity
@@ -38,10 +40,11 @@ namespace Org.BouncyCastle.Crypto.Tls
                 return null;
             }
 
+            // BouncyCastle wipes the key it is given: hand it a copy
             public byte[] GetPsk(byte[] clientIdentity)
             {
                 identity.NotifyIdentityHint(clientIdentity);
-                return identity.GetPSK();
+                return Arrays.Clone(identity.GetPSK());
             }
         }
     }
