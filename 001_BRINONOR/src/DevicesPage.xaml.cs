@@ -156,9 +156,11 @@ namespace BRINONOR
             }
 
             PutClientTransactionBatch batch = new PutClientTransactionBatch(LocalDevice, CurrentDevice.Get());
+            CALSARIX.TwowayMap<string, string> remoteNames = new CALSARIX.TwowayMap<string, string>();
             foreach (string file in filesToSend)
             {
-                new PutClientTransaction(batch, file);
+                remoteNames.Add(file, SendPage.CreateRemoteName(remoteNames, file));
+                new PutClientTransaction(batch, file, remoteNames.GetForward(file));
             }
             LocalDevice.TransactionManager.AddOutgoingTransactionBatch(batch);
             batch.Start();

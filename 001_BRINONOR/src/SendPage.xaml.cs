@@ -49,7 +49,7 @@ namespace BRINONOR
 
                 foreach (string file in dialog.FileNames)
                 {
-                    new PutClientTransaction(batch, file);
+                    new PutClientTransaction(batch, file, remoteNames.GetForward(file));
                 }
                 CALSARIXObjects.Get().LocalDevice.TransactionManager.AddOutgoingTransactionBatch(batch);
                 batch.Start();
@@ -89,7 +89,7 @@ namespace BRINONOR
 
             foreach (FilePresentation file in listViewFilesToSend.Items)
             {
-                new PutClientTransaction(batch, file.RelativeUri);
+                new PutClientTransaction(batch, file.RelativeUri, remoteNames.GetForward(file.RelativeUri));
             }
             CALSARIXObjects.Get().LocalDevice.TransactionManager.AddOutgoingTransactionBatch(batch);
             batch.Start();
@@ -104,7 +104,7 @@ namespace BRINONOR
             /// <param name="remoteNames"></param>
             /// <param name="file"></param>
             /// <returns></returns>
-        private static string CreateRemoteName(TwowayMap<string, string> remoteNames, string file)
+        internal static string CreateRemoteName(TwowayMap<string, string> remoteNames, string file)
         {
             string remoteName = Path.GetFileName(file);
             int i = 1;

@@ -1,9 +1,10 @@
 /*
  * Holds the app's configuration as a process-wide singleton: Init builds it once, and Get returns
  * null until then. Construction fills in defaults, lets Load overwrite them from config.xml in the
- * user's application-data folder, then makes sure the three data directories exist. Named page
- * modes live in a loose string dictionary kept under a Settings element. Save writes the XML first
- * and then syncs the start-at-login value in the current user's Run registry key.
+ * user's application-data folder, then makes sure the three data directories exist and saves a
+ * newly made device id. Named page modes live in a loose string dictionary kept under a Settings
+ * element. Save writes the XML first and then syncs the start-at-login value in the current user's
+ * Run registry key.
  */
 using System;
 using System.Collections.Generic;
@@ -24,8 +25,8 @@ namespace BRINONOR
 		/// Folder that holds config.xml; Save creates it if it is absent, and the default backups
 		/// folder sits beneath it.
 		/// </summary>
-		public static readonly String APP_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\BRINONOR";
-		private static readonly String CONFIG_XML_PATH = APP_PATH + "\\" + CONFIG_XML;
+		public static String APP_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\BRINONOR";
+		private static String CONFIG_XML_PATH { get { return APP_PATH + "\\" + CONFIG_XML; } }
 		public const String AUTOSTART = "-autostart";
 		public const String SEND = "-send";
 		
@@ -62,10 +63,13 @@ namespace BRINONOR
 		private Settings()
 		{
 			InitDefault();
+			String newId = DeviceId;
 			Load();
 			Utils.CreateDirectory(BackupsDirectory);
 			Utils.CreateDirectory(InboxDirectory);
 			Utils.CreateDirectory(MobileStorageDirectory);
+			if (DeviceId == newId)
+				Save();
 		}
 
 		/// <summary>
@@ -99,8 +103,7 @@ namespace BRINONOR
 		private void InitDefault()
 		{
 			DeviceName = Dns.GetHostName();
-			// Replaced by the saved id when Load succeeds, so a new GUID sticks only once Save
-			// writes it.
+			// Replaced by the saved id when Load succeeds; a new GUID is saved by the constructor.
 			DeviceId = Guid.NewGuid().ToString();
 			BackupsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
 			                  + "\\BRINONOR\\Backups";

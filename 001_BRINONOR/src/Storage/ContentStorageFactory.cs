@@ -108,7 +108,10 @@ namespace BRINONOR.Storage {
 				}
 			} catch (Exception) {
 				foreach (string delete in moved) {
-					Directory.Delete(delete);
+					string copy = newDir + "\\" + Path.GetFileName(delete);
+					if (Directory.Exists(copy)) {
+						Directory.Delete(copy, true);
+					}
 				}
 				return false;
 			}

@@ -22,7 +22,7 @@ namespace BRINONOR.Storage {
 		}
 
 		public override bool AcceptFileItem(FileItem fileItem) {
-			return MimeTypes.IsImageMime(fileItem.MimeType);
+			return MimeTypes.IsVideoMime(fileItem.MimeType);
 		}
 
 		private static VideoStorage instance = new VideoStorage();

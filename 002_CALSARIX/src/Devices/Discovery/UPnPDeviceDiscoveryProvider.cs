@@ -43,9 +43,9 @@ namespace CALSARIX.Devices.Discovery {
 
         private ThreadPoolExecutor deviceAddExecutor;
 
-        private SSDPMultiinterfaceServer ssdpServer;
+        internal SSDPMultiinterfaceServer ssdpServer;
 
-        private DescriptionServer descriptionServer;
+        internal DescriptionServer descriptionServer;
 
         private SSDPMultiinterfaceSearch ssdpSearch;
 
@@ -53,7 +53,7 @@ namespace CALSARIX.Devices.Discovery {
 
         private Dictionary<string, Device> deviceLocations = new Dictionary<string, Device>();
 
-        private UPnPDeviceDiscoveryProvider() {
+        internal UPnPDeviceDiscoveryProvider() {
         }
 
         public override void Start(LocalDevice localDevice) {
@@ -191,7 +191,7 @@ namespace CALSARIX.Devices.Discovery {
             if (descriptionServer.IsDeviceUrl(location))
                 return;
 
-            if (deviceLocations.ContainsKey(location) && !updated) {
+            if (deviceLocations.ContainsKey(location) && !updated && deviceLocations[location].Online) {
                 FireDeviceAlive(deviceLocations[location]);
                 return;
             }

@@ -60,7 +60,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP {
 			}
 		}
 
-		private void server_NotifyServiceType(bool alive, bool updated, string location, string domain, string serviceType) {
+		internal void server_NotifyServiceType(bool alive, bool updated, string location, string domain, string serviceType) {
 			if (NotifyServiceType != null) {
 				NotifyServiceType(alive, updated, location, domain, serviceType);
 			}

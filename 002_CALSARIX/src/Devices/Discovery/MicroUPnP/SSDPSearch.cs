@@ -75,13 +75,12 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                 {
                     searchSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     searchSocket.ReceiveTimeout = responseTimeout;
+                    searchSocket.Bind(new IPEndPoint(address, 0));
 
                     searchSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
                         new MulticastOption(SSDPServer.SSDP_MULTICAST_ADDRESS));
                     searchSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
                     searchSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, false);
-
-                    searchSocket.Bind(new IPEndPoint(address, 0));
 
                     bootConfigIdMap = new BootConfigIdMap();
 
@@ -163,7 +162,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             byte[] buffer = new byte[512];
             for (int i = 0; i < msearchReceiveRetries; i++)
             {
-                if (searchSocket.Poll(responseTimeout * 10, SelectMode.SelectRead) == true)
+                if (searchSocket.Poll(responseTimeout * 1000, SelectMode.SelectRead) == true)
                 {
                     try
                     {
@@ -271,7 +270,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
         /*
          * http://upnp.org/specs/arch/UPnP-arch-DeviceArchitecture-v1.0.pdf, section 1.3.2
          */
-        private byte[] FormatMSearch(string st)
+        internal byte[] FormatMSearch(string st)
         {
             StringBuilder builder = new StringBuilder();
 

@@ -104,7 +104,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
         private int notifyByebyeRetries = 3;
         private TimeSpan requestLifetime = new TimeSpan(0, 0, 0, 0, 1500);
 
-        private BootConfigIdMap bootConfigIdMap;
+        private BootConfigIdMap bootConfigIdMap = new BootConfigIdMap();
         private Socket socket;
         private Socket notifySocket;
         private Socket msearchResponseSocket;
@@ -392,6 +392,13 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
 
         private void SendNotify(string nt, string nts, string usn, string location, int bootId, int configId)
         {
+            byte[] data = FormatNotify(nt, nts, usn, location, bootId, configId);
+            notifySocket.SendTo(data, SSDP_MULTICAST_SOCKETADDRESS);
+            Thread.Sleep(10);
+        }
+
+        internal byte[] FormatNotify(string nt, string nts, string usn, string location, int bootId, int configId)
+        {
             StringBuilder builder = new StringBuilder();
             builder.Append(HTTPMethod.NOTIFY).Append(" * HTTP/1.1").Append("\r\n");
             builder.Append("HOST: ").Append(HOST_PORT).Append("\r\n");
@@ -406,9 +413,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
 
             builder.Append("\r\n");
 
-            byte[] data = Encoding.ASCII.GetBytes(builder.ToString());
-            notifySocket.SendTo(data, SSDP_MULTICAST_SOCKETADDRESS);
-            Thread.Sleep(10);
+            return Encoding.ASCII.GetBytes(builder.ToString());
         }
 
         public static string GetSTForAll()
@@ -432,7 +437,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             return "urn:" + domain + ":service:" + serviceType;
         }
 
-        private void ProcessPacket(byte[] packet, IPEndPoint socketAddress)
+        internal void ProcessPacket(byte[] packet, IPEndPoint socketAddress)
         {
             string path;
             HTTPMethod method;
@@ -669,7 +674,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             }
         }
 
-        private byte[] FormatMSeachResponse(UPnPDevice device, string st)
+        internal byte[] FormatMSeachResponse(UPnPDevice device, string st)
         {
             StringBuilder builder = new StringBuilder();
             string loc = GetDeviceLocation(device);
