@@ -51,7 +51,7 @@ namespace CALSARIX.Devices
         private DeviceInfo deviceInfo;
 
         // Time interval to check if device has no new activity.
-        private TimeSpan deviceLastAliveInterval = TimeSpan.FromMinutes(2);
+        internal TimeSpan deviceLastAliveInterval = TimeSpan.FromMinutes(2);
 
         // Inner alive test thread.
         private DelayThread<Device> deviceAliveCheckThread;

@@ -520,7 +520,14 @@ namespace CALSARIX.Security
             logger.Debug("CloseSession: " + session.Peer.Name + " sessionId: " + session.Id);
             SessionPacketPayload payload = new SessionPacketPayload(SecurityRequestType.SessionClose, session);
             SecurityRequest request = new SecurityRequest(SecurityRequestType.SessionClose, payload);
-            SendRequest(request, session.SocketAddress, false);
+            try
+            {
+                SendRequest(request, session.SocketAddress, false);
+            }
+            finally
+            {
+                outgoingSessionManager.SessionClose(session);
+            }
         }
 
         public void LostSession(Session session)

@@ -256,7 +256,7 @@ public class HTTPServer {
 			response.Write (e.Status, "text/plain", "An error is occurred");
 		} finally {
 			if (HTTPConnectionMonitor != null) {
-				HTTPConnectionMonitor.Finished (socketAddress);
+				HTTPConnectionMonitor.Finished ((IPEndPoint)clientSocket.RemoteEndPoint);
 			}
 		}
 		return keepAlive;

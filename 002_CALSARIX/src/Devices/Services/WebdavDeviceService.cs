@@ -56,6 +56,7 @@ namespace CALSARIX.Devices.Services
         {
             this.webdavServer.DebugTag = this.GetServiceId();
             this.webdavServer.SocketFilter = this.LocalDevice.LocalPeer.GetServerServiceSocketFilter(this.GetServiceId(), this.IsEncryptTraffic());
+            this.webdavServer.HTTPConnectionMonitor = this.LocalDevice.LocalPeer.GetHTTPConnectionMonitor();
             this.webdavServer.Endpoint = this.GetEndpoint();
             this.webdavServer.Start();
         }

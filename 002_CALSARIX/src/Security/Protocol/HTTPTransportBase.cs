@@ -361,6 +361,12 @@ namespace CALSARIX.Security.Protocol
                 }
 
                 IPEndPoint socketHost = new IPEndPoint(socketAddress.Address, clientPort);
+                if (transportCallback.AcceptSessionOpen(peer, socketHost) != RequestAnswer.Allow)
+                {
+                    log.Warn("SessionOpen: session open denied by client code " + socketAddress);
+                    return new SecurityResponse(SecurityResponseResult.Denied);
+                }
+
                 Session session = transportCallback.SessionOpen(peer, socketHost);
                 if (session == null)
                 {

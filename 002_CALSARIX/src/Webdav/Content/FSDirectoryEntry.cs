@@ -142,7 +142,7 @@ namespace CALSARIX.Webdav.Content
             if (BaseDirectories.Length == 0) return null;
             int numberSuffix = NumberSuffixFromPath(path);
             var matchingBaseDirectories = new List<string>();
-            string commonSubPath = FileContentHandler.UriPathToFSPath(path);
+            string commonSubPath = FileContentHandler.UriPathToFSPath(numberSuffix != -1 ? PathWithoutNumberSuffix(path) : path);
             if (commonSubPath.StartsWith("\\"))
             {
                 commonSubPath = commonSubPath.Substring(1);
@@ -244,7 +244,8 @@ namespace CALSARIX.Webdav.Content
             var removePropstats = new List<Propstat>();
             foreach (var propstat in propstats)
             {
-                if (propstat.Href.Equals("/")) continue;
+                // the roots, baseUri + "/"
+                if (propstat.Href.EndsWith("/")) continue;
                 foreach (var duplicatePropstat in propstats)
                 {
                     if (propstat == duplicatePropstat) continue;
@@ -273,7 +274,7 @@ namespace CALSARIX.Webdav.Content
             foreach (var duplicate in propstatDuplicateIndex.Keys)
             {
                 var index = propstatDuplicateIndex[duplicate];
-                duplicate.Href = index + "." + duplicate.Href;
+                duplicate.Href = duplicate.Href.Insert(duplicate.Href.LastIndexOf('/') + 1, index + ".");
             }
             foreach (var propstat in removePropstats)
             {

@@ -202,6 +202,7 @@ namespace CALSARIX.Webdav.Content
                 return;
             }
             response.WriteStart();
+            response.WritePropstat(FileContentHandler.PropstatForDirectory(baseUri, "root", DateTime.UtcNow, DateTime.UtcNow));
             if (generating)
             {
                 lock (propstatsLock)

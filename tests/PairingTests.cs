@@ -1,0 +1,87 @@
+using System.IO;
+using CALSARIX.Devices;
+using CALSARIX.Devices.Services;
+using CALSARIX.Security;
+using CALSARIX.Transactions;
+using CALSARIX.Webdav;
+using Xunit;
+
+namespace Tests
+{
+    public class PairingTests
+    {
+        private static bool FileHolds(TwoDevices two, string side, string peerId)
+        {
+            return File.ReadAllText(Path.Combine(two.Dir, side, "peers.xml")).Contains(peerId);
+        }
+
+        [Fact]
+        public void DeviceStartsPairing_WrongPinFailsThenPinPairs()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                PairTransaction wrong = two.Pair(two.Phone, wrongPin: true);
+                Assert.Equal(TransactionState.Error, wrong.State);
+                Assert.IsType<InvalidPasswordException>(wrong.Exception);
+                Assert.False(two.PcOnPhone.Paired);
+                Assert.False(two.PhoneOnPc.Paired);
+
+                Assert.Equal(TransactionState.Finished, two.Pair(two.Phone).State);
+                Assert.True(two.PcOnPhone.Paired);
+                Assert.True(two.PhoneOnPc.Paired);
+                Assert.True(FileHolds(two, TwoDevices.PC_ID, TwoDevices.PHONE_ID));
+                Assert.True(FileHolds(two, TwoDevices.PHONE_ID, TwoDevices.PC_ID));
+            }
+        }
+
+        [Fact]
+        public void PcStartsPairing()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                Assert.Equal(TransactionState.Finished, two.Pair(two.Pc).State);
+                Assert.True(two.PhoneOnPc.Paired);
+                Assert.True(two.PcOnPhone.Paired);
+            }
+        }
+
+        [Fact]
+        public void SessionServiceRestartAndUnpair()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                two.Pair(two.Pc);
+                two.Phone.AddLocalService(new BrowseDeviceService());
+                int sessionOpens = 0;
+                two.Phone.SessionOpen += device => { sessionOpens++; return RequestAnswer.Allow; };
+
+                Service service = two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, BrowseDeviceService.SERVICE_ID);
+                Assert.Equal(1, sessionOpens);
+                // The service's server takes only requests that carry the service token.
+                using (HTTPClient client = new HTTPClient(RemoteServices.GetServiceUri(service)))
+                using (HTTPResponse response = client.GET())
+                    Assert.Equal(HTTPStatus.FORBIDDEN, response.Status);
+                using (HTTPClient client = new RemoteServices(two.Pc, two.PhoneOnPc).CreateHTTPClient(service, false))
+                using (HTTPResponse response = client.GET())
+                    Assert.NotEqual(HTTPStatus.FORBIDDEN, response.Status);
+
+                two.Pc.CloseService(service);
+                Assert.Null(two.Pc.LocalPeer.FindSession(TwoDevices.PHONE_ID).GetService(BrowseDeviceService.SERVICE_ID));
+                two.Pc.CloseSession(two.PhoneOnPc);
+                Assert.Null(two.Pc.LocalPeer.FindSession(TwoDevices.PHONE_ID));
+
+                // A new LocalDevice from the same files is still paired.
+                two.Restart(two.Pc);
+                Assert.True(two.PhoneOnPc.Paired);
+                Assert.NotNull(two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, BrowseDeviceService.SERVICE_ID));
+                Assert.Equal(2, sessionOpens);
+
+                two.Pc.RemovePairing(two.PhoneOnPc);
+                Assert.False(two.PhoneOnPc.Paired);
+                Assert.False(two.PcOnPhone.Paired);
+                Assert.False(FileHolds(two, TwoDevices.PC_ID, TwoDevices.PHONE_ID));
+                Assert.False(FileHolds(two, TwoDevices.PHONE_ID, TwoDevices.PC_ID));
+            }
+        }
+    }
+}
