@@ -21,6 +21,15 @@ namespace BRINONOR
         /// Address of update.xml; UPDATE_URL unless set otherwise (a test sets a local server).
         /// </summary>
         internal static String UpdateUrl = UPDATE_URL;
+        /// <summary>
+        /// Wait after a failed download attempt (a test shortens it).
+        /// </summary>
+        internal static TimeSpan RetryWait = new TimeSpan(0, 0, 30);
+        /// <summary>
+        /// Dispatcher of the UI, set at start; the events are raised through it. Without one
+        /// (in tests) they are raised on the updater's thread.
+        /// </summary>
+        internal static Dispatcher Dispatcher { get; set; }
 private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
         private const String UPDATE_XML = "update.xml";
         private String updateXml = Settings.APP_PATH + "\\" + UPDATE_XML;
@@ -235,7 +244,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
                 catch (Exception)
                 {
                 }
-                Thread.Sleep(new TimeSpan(0, 0, 30));
+                Thread.Sleep(RetryWait);
             }
 
             if (success)
@@ -307,7 +316,10 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
             MethodInfo method = typeof(Updater).GetMethod("_SendMessage", BindingFlags.Public | BindingFlags.Static);
             DelegateSendMessage delegateSendMessage = (DelegateSendMessage)Delegate.CreateDelegate(typeof(DelegateSendMessage), method);
 
-            MainWindow.Get().Dispatcher.Invoke(delegateSendMessage, new object[] { this, msg });
+            if (Dispatcher != null)
+                Dispatcher.Invoke(delegateSendMessage, new object[] { this, msg });
+            else
+                delegateSendMessage(this, msg);
         }
 
         public static void _SendMessage(Updater updater, Object o)
