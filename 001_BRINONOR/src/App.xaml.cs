@@ -45,6 +45,7 @@ namespace BRINONOR
 
             // Listens from the start, so messages sent while the splash runs are held.
             IPCNotify.Get();
+            Updater.Dispatcher = Dispatcher;
             base.OnStartup(e);
         }
 
@@ -63,6 +64,7 @@ namespace BRINONOR
             logger.Info("Init");
 
             ContentSharingFactory.Load();
+            BackupList.Dispatcher = dispatcher;
             CALSARIXObjects.Get().Start(dispatcher);
             BackupList.Get().Load();
             ContentStorageFactory.Get().Load();

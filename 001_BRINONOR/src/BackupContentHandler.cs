@@ -25,7 +25,7 @@ namespace BRINONOR
 		internal BackupContentHandler(BackupDeviceService backupService)
 		{
 			this.backupService = backupService;
-			AddDirectory("restore", new BackupDirectoryEntry(CALSARIXObjects.Get().LocalDevice));
+			AddDirectory("restore", new BackupDirectoryEntry(backupService));
 		}
 
 		public override HTTPStatus AcceptFile(UploadRequest uploadRequest)
@@ -87,8 +87,8 @@ namespace BRINONOR
 
 		public override string GetLocalFileForRequest(UploadRequest uploadRequest)
 		{
-			// Strips the /backup prefix but keeps the slash after it, so /backup/a.jpg gives
-			// /a.jpg.
+			// FileName has no leading slash, so cutting the length of /backup from backup/a.jpg
+			// gives a.jpg.
 			string filename = uploadRequest.FileName.Substring("/backup".Length);
 			Backup backup = backupService.GetBackup(uploadRequest);
 			if (backup == null)
@@ -157,7 +157,7 @@ namespace BRINONOR
 		{
 			try
 			{
-				string basePath = Path.GetFullPath(directory).TrimEnd('\\', '/') + "\\";
+				string basePath = Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 				string fullPath = Path.GetFullPath(file);
 				return fullPath.StartsWith(basePath, System.StringComparison.OrdinalIgnoreCase);
 			}

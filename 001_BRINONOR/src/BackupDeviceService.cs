@@ -24,6 +24,14 @@ namespace BRINONOR
         /// </summary>
         private Dictionary<Service, Backup> backups = new Dictionary<Service, Backup>();
 
+        /// <summary>
+        /// The LocalDevice the service was started on; the restore entry reads it.
+        /// </summary>
+        internal new LocalDevice LocalDevice
+        {
+            get { return base.LocalDevice; }
+        }
+
         public override string GetServiceId()
         {
             return SERVICE_ID;

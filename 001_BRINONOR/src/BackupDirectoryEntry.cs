@@ -11,29 +11,29 @@ namespace BRINONOR
 	{
 		private static readonly ILog logger = LogManager.GetLogger("BackupDirectoryEntry");
 		public const string METADATA_SUFFIX = ".metadata";
-		private LocalDevice localDevice;
+		private BackupDeviceService backupService;
 		/// <summary>
 		/// Set through BaseUri and passed to PropstatsForDirectory when a folder is listed.
 		/// </summary>
 		private string baseUri;
 
-		internal BackupDirectoryEntry(LocalDevice localDevice)
+		internal BackupDirectoryEntry(BackupDeviceService backupService)
 		{
-			this.localDevice = localDevice;
+			this.backupService = backupService;
 		}
 
 		public void ListEntries(HTTPServerRequest request, string path, WebdavServerResponse response)
 		{
 			// A connection without a Backup service, or a service with no known device, gets 404
 			// instead of any listing.
-			Service service = localDevice.LocalPeer.GetServiceForConnection(request.RemoteAddress, "Backup");
+			Service service = backupService.LocalDevice.LocalPeer.GetServiceForConnection(request.RemoteAddress, "Backup");
 			if (service == null)
 			{
 				logger.Warn("ListEntries: no service for address " + request.RemoteAddress);
 				response.NotFound();
 				return;
 			}
-			Device device = localDevice.GetDeviceForService(service);
+			Device device = backupService.LocalDevice.GetDeviceForService(service);
 			if (device == null)
 			{
 				logger.Warn("ListEntries: no device for address " + request.RemoteAddress);
@@ -149,7 +149,7 @@ namespace BRINONOR
 				// The trailing separator stops a sibling with a longer name from matching:
 				// C:\b\10\x is not inside C:\b\1. Any path that GetFullPath rejects counts as
 				// outside.
-				string basePath = System.IO.Path.GetFullPath(directory).TrimEnd('\\', '/') + "\\";
+				string basePath = System.IO.Path.GetFullPath(directory).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
 				string fullPath = System.IO.Path.GetFullPath(file);
 				return fullPath.StartsWith(basePath, System.StringComparison.OrdinalIgnoreCase);
 			}
@@ -176,13 +176,13 @@ namespace BRINONOR
 
 		private Backup GetBackupForRequest(HTTPServerRequest request, string path, bool fileRequest)
 		{
-			Service service = localDevice.LocalPeer.GetServiceForConnection(request.RemoteAddress, "Backup");
+			Service service = backupService.LocalDevice.LocalPeer.GetServiceForConnection(request.RemoteAddress, "Backup");
 			if (service == null)
 			{
 				logger.Warn("GetBackupForRequest: no service for address " + request.RemoteAddress);
 				return null;
 			}
-			Device device = localDevice.GetDeviceForService(service);
+			Device device = backupService.LocalDevice.GetDeviceForService(service);
 			if (device == null)
 			{
 				logger.Warn("GetBackupForRequest: no device for address " + request.RemoteAddress);

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Runtime.CompilerServices;
+using System.Windows.Threading;
 using CALSARIX.Devices;
 using CALSARIX.Transactions;
 using CALSARIX.Webdav;
@@ -61,6 +63,13 @@ namespace BRINONOR
 
 
         /// <summary>
+        /// Dispatcher of the main window, set at start; the lists change through it. Without one
+        /// (in tests) they change on the calling thread.
+        /// </summary>
+        internal static Dispatcher Dispatcher { get; set; }
+
+
+        /// <summary>
         /// Static class contructor.
         /// </summary>
         static BackupList()
@@ -78,7 +87,7 @@ namespace BRINONOR
         /// </summary>
         private BackupList()
         {
-            MainWindow.Get().Dispatcher.Invoke((Action)(() => 
+            Invoke((Action)(() => 
             {
                 backups = new ObservableCollection<Backup>();
                 backupsInProgress = new ObservableCollection<Backup>();
@@ -145,7 +154,7 @@ namespace BRINONOR
 
                     string[] objectKinds = 
                         ReadBackupsObjectKinds(backupDir);
-                    MainWindow.Get().Dispatcher.Invoke((Action)(() =>
+                    Invoke((Action)(() =>
                     {
                         var backup = Backup.NewFinishedBackup(device, backupId, backupDir);
                         backup.ObjectKinds = objectKinds;
@@ -221,7 +230,7 @@ namespace BRINONOR
             string backupDir = GetDeviceBackupsDirectory(device) + "\\" + backupId;
 
             Backup backup = Backup.NewUnfinishedBackup(device, backupId, backupDir, reservedSize);
-            MainWindow.Get().Dispatcher.BeginInvoke((Action)
+            BeginInvoke((Action)
                 (() => { lock (backupsInProgress) backupsInProgress.Add(backup); }));
 
             return backup;
@@ -246,7 +255,7 @@ namespace BRINONOR
                 UploadRequest.EncodeMetadata(metadata));
 
             backup.Finish();
-            MainWindow.Get().Dispatcher.BeginInvoke((Action)(() =>
+            BeginInvoke((Action)(() =>
             {
                 lock (backupsInProgress) backupsInProgress.Remove(backup);
                 lock (backups) backups.Add(backup);
@@ -273,7 +282,7 @@ namespace BRINONOR
         /// <param name="backup">Backup instance.</param>
         internal void RemoveBackup(Backup backup)
         {
-            MainWindow.Get().Dispatcher.BeginInvoke((Action)(() =>
+            BeginInvoke((Action)(() =>
             {
                 if (backup.Finished)
                 {
@@ -301,7 +310,7 @@ namespace BRINONOR
         /// </summary>
         internal void RemoveBackupsInProgress()
         {
-            MainWindow.Get().Dispatcher.Invoke((Action)(() => 
+            Invoke((Action)(() => 
             { 
                 lock (backupsInProgress)
                 {
@@ -477,6 +486,44 @@ namespace BRINONOR
         {
             long free = CALSARIX.Utils.GetFreeSpace(Settings.Get().BackupsDirectory);
             return backupSize < free;
+        }
+
+
+        /// <summary>
+        /// Runs the action through the Dispatcher and waits for it.
+        /// </summary>
+        private static void Invoke(Action action)
+        {
+            if (Dispatcher != null)
+                DispatcherInvoke(action, false);
+            else
+                action();
+        }
+
+
+        /// <summary>
+        /// Queues the action on the Dispatcher.
+        /// </summary>
+        private static void BeginInvoke(Action action)
+        {
+            if (Dispatcher != null)
+                DispatcherInvoke(action, true);
+            else
+                action();
+        }
+
+
+        /// <summary>
+        /// Kept apart so that the Dispatcher's methods are compiled only when there is one (Mono's
+        /// WindowsBase lacks Invoke(Action)).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void DispatcherInvoke(Action action, bool queue)
+        {
+            if (queue)
+                Dispatcher.BeginInvoke(action);
+            else
+                Dispatcher.Invoke(action);
         }
 
 
