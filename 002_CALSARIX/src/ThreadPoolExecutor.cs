@@ -173,7 +173,8 @@ namespace CALSARIX
                         }
                         catch (ThreadInterruptedException e)
                         {
-                            break;
+                            // a cancelled action's interrupt may still be pending here: only Stop ends the thread
+                            if (shutdown) break;
                         }
                         catch (ThreadAbortException e)
                         {

@@ -378,7 +378,7 @@ namespace CALSARIX.Devices
                         logger.Debug("SendFile: exception is occurred", e);
                         client.CloseConnection();
                     }
-                    catch (IOException e)
+                    catch (Exception e) when (e is IOException || IsCancelled())
                     {
                         logger.Debug("SendFile: exception is occurred", e);
                         client.CloseConnection();

@@ -1016,6 +1016,11 @@ namespace CALSARIX.Security
 
             public void Finished(IPEndPoint remoteAddress)
             {
+                // with TLS the socket filter keeps the connection until it closes
+                if (!localPeer.DisableTls)
+                {
+                    return;
+                }
                 localPeer.RemoveServiceConnection(remoteAddress);
             }
         }

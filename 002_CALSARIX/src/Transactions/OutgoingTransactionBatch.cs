@@ -110,7 +110,8 @@ namespace CALSARIX.Transactions
 				FireTransactionBatchError(e);
 				Error(e);
 			}
-			FireTransactionBatchFinished();
+			if (State != TransactionState.Cancelled)
+				FireTransactionBatchFinished();
 		}
 	}
 }

@@ -50,7 +50,7 @@ namespace CALSARIX.Transactions
                 
                 Message = MESSAGE_CONNECTING;
 
-                if (!IsInBatch())
+                if (IsInBatch())
                 {
                     remoteServices = ((PutClientTransactionBatch)TransactionBatch).RemoteServices;
                     AccessRequest request = new AccessRequest();

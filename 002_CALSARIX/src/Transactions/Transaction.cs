@@ -447,7 +447,8 @@ namespace CALSARIX.Transactions
         protected void FireCancelled()
         {
             if (this.state != TransactionState.CancelRequested &&
-                this.state != TransactionState.Started)
+                this.state != TransactionState.Started &&
+                this.state != TransactionState.NotStarted)
             {
                 return;
             }

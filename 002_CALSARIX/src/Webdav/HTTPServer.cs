@@ -501,12 +501,13 @@ public class HTTPServer {
 
 		public HTTPStatus? Write(HTTPServerRequest request, UploadRequest uploadRequest) {
 			WriteOp wop = new WriteOp () { request = request, uploadRequest = uploadRequest };
-			lock (writeOps) {
-				writeOps.Add (wop);
-			}
-			CancelCurrentWriteOp ();
-			StartWriteOp ();
+			// held from the start, so that the write thread's Pulse can't come before the Wait
 			lock(wop) {
+				lock (writeOps) {
+					writeOps.Add (wop);
+				}
+				CancelCurrentWriteOp ();
+				StartWriteOp ();
 				Monitor.Wait(wop);
 			}
 			return wop.status;

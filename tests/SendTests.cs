@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using CALSARIX.Devices.Services;
+using CALSARIX.Security;
+using CALSARIX.Transactions;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Pc sends files to the paired Phone's inbox, as SendPage does; the Phone's InboxDeviceService
+    /// is set up as CALSARIXObjects.InitServices sets it up.
+    /// </summary>
+    public class SendTests
+    {
+        private class Inbox
+        {
+            public readonly InboxDeviceService Service = new InboxDeviceService();
+            public readonly BlockingCollection<GetServerTransactionBatch> Received = new BlockingCollection<GetServerTransactionBatch>();
+            public readonly ConcurrentQueue<GetServerTransaction> Started = new ConcurrentQueue<GetServerTransaction>();
+            public readonly ConcurrentQueue<GetServerTransactionBatch> BatchesStarted = new ConcurrentQueue<GetServerTransactionBatch>();
+
+            public Inbox(TwoDevices two)
+            {
+                Service.InboxDir = Path.Combine(two.Dir, "inbox");
+                Service.AccessRequest += (device, request) => new AccessResponse(RequestAnswer.Allow);
+                Service.IncomingTransactionBatchStarted += batch =>
+                {
+                    BatchesStarted.Enqueue(batch);
+                    batch.TransactionBatchFinished += () => Received.Add(batch);
+                };
+                Service.IncomingTransactionStarted += t => Started.Enqueue(t);
+                two.Phone.AddLocalService(Service);
+            }
+
+            public string this[string name] { get { return Path.Combine(Service.InboxDir, name); } }
+        }
+
+        private static string MakeFile(string dir, string name, int size)
+        {
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, name);
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            File.WriteAllBytes(file, data);
+            return file;
+        }
+
+        /// <summary>A batch as SendPage.buttonSend_Click builds it, each file under its unique remote name.</summary>
+        private static PutClientTransactionBatch Send(TwoDevices two, string[] files, string[] remoteNames)
+        {
+            PutClientTransactionBatch batch = new PutClientTransactionBatch(two.Pc, two.PhoneOnPc);
+            for (int i = 0; i < files.Length; i++)
+                new PutClientTransaction(batch, files[i], remoteNames[i]);
+            two.Pc.TransactionManager.AddOutgoingTransactionBatch(batch);
+            return batch;
+        }
+
+        private static void WaitEnd(ManualResetEvent ended, OutgoingTransactionBatch batch)
+        {
+            Assert.True(ended.WaitOne(15000), "batch did not end: " + batch.State + " "
+                + string.Join(", ", batch.Transactions.Select(t => t.State + " " + t.Message + " " + t.Exception)));
+        }
+
+        // Sends two files with the same name from different folders and a third one; checks both sides.
+        private static void SendsAndReceives(TwoDevices two, Inbox inbox)
+        {
+            string[] files =
+            {
+                MakeFile(Path.Combine(two.Dir, "a"), "photo.jpg", 100000),
+                MakeFile(Path.Combine(two.Dir, "b"), "photo.jpg", 70001),
+                MakeFile(Path.Combine(two.Dir, "a"), "notes", 5),
+            };
+            // The names SendPage.CreateRemoteName gives them.
+            string[] names = { "photo.jpg", "photo-1.jpg", "notes" };
+            PutClientTransactionBatch batch = Send(two, files, names);
+            var progress = new ConcurrentDictionary<Transaction, long>();
+            batch.TransactionProgress += (t, value, total) => progress[t] = total;
+            ManualResetEvent ended = new ManualResetEvent(false);
+            batch.TransactionBatchFinished += () => ended.Set();
+            batch.TransactionBatchError += e => ended.Set();
+            batch.Start();
+            WaitEnd(ended, batch);
+
+            Assert.Equal(TransactionState.Finished, batch.State);
+            foreach (PutClientTransaction t in batch.Transactions)
+            {
+                Assert.Equal(TransactionState.Finished, t.State);
+                Assert.Equal(new FileInfo(t.File).Length, progress[t]);
+            }
+            for (int i = 0; i < files.Length; i++)
+                Assert.Equal(File.ReadAllBytes(files[i]), File.ReadAllBytes(inbox[names[i]]));
+
+            // The Phone's batch ends (the "files received" balloon) and lists what arrived, as
+            // ReceivedFilesContentSource shows it.
+            GetServerTransactionBatch received;
+            Assert.True(inbox.Received.TryTake(out received, 5000), "no TransactionBatchFinished");
+            Assert.Equal(names.Select(n => Path.GetFullPath(inbox[n])).OrderBy(n => n),
+                received.ReceivedFiles.Select(Path.GetFullPath).OrderBy(n => n));
+            Assert.Equal(TwoDevices.PC_ID, received.Device.Id);
+            Assert.All(received.Transactions, t => Assert.Equal(TransactionState.Finished, t.State));
+            Assert.Contains(received, inbox.BatchesStarted);
+            Assert.Equal(names.OrderBy(n => n), inbox.Started.Where(t => t.TransactionBatch == received)
+                .Select(t => t.FileName).OrderBy(n => n));
+        }
+
+        private static PutClientTransactionBatch CancelsMidway(TwoDevices two, Inbox inbox, string round, Action<PutClientTransactionBatch> cancel)
+        {
+            string big = MakeFile(Path.Combine(two.Dir, "c"), "big" + round, 8 << 20);
+            string small = MakeFile(Path.Combine(two.Dir, "c"), "small" + round, 1000);
+            PutClientTransactionBatch batch = Send(two, new[] { big, small }, new[] { "big" + round, "small" + round });
+            ManualResetEvent sending = new ManualResetEvent(false), ended = new ManualResetEvent(false);
+            batch.TransactionProgress += (t, value, total) =>
+            {
+                sending.Set();
+                // A slow link: the thread is busy, not waiting, as in a socket write.
+                Stopwatch sw = Stopwatch.StartNew();
+                while (sw.ElapsedMilliseconds < 2) { }
+            };
+            batch.TransactionBatchCancelled += () => ended.Set();
+            batch.TransactionBatchFinished += () => ended.Set();
+            batch.TransactionBatchError += e => ended.Set();
+            batch.Start();
+            Assert.True(sending.WaitOne(10000), "no progress");
+            cancel(batch);
+            WaitEnd(ended, batch);
+            Assert.True(SpinWait.SpinUntil(() => batch.Transactions.All(t => t.State == TransactionState.Cancelled), 5000),
+                string.Join(", ", batch.Transactions.Select(t => t.State)));
+            Assert.False(File.Exists(inbox["small" + round]));
+            return batch;
+        }
+
+        // Sends a plain HTTP request to the Phone's inbox server; true if an HTTP response comes back.
+        private static bool PlainHttpAnswered(TwoDevices two)
+        {
+            Service service = two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, InboxDeviceService.SERVICE_ID);
+            using (TcpClient tcp = new TcpClient("127.0.0.1", int.Parse(service.PlaintextData)))
+            {
+                tcp.ReceiveTimeout = 2000;
+                byte[] request = Encoding.ASCII.GetBytes("GET /inbox HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                tcp.GetStream().Write(request, 0, request.Length);
+                byte[] answer = new byte[5];
+                int read = 0;
+                try { read = tcp.GetStream().Read(answer, 0, answer.Length); } catch (IOException) { }
+                return Encoding.ASCII.GetString(answer, 0, read) == "HTTP/";
+            }
+        }
+
+        [Fact]
+        public void SendsFilesIntoInbox_CancelledBatchStops()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                two.Pair(two.Pc);
+                Inbox inbox = new Inbox(two);
+                SendsAndReceives(two, inbox);
+
+                // Cancelled while the first file is on its way, as CopyFilesWindow cancels a batch and as
+                // ProgressPage's "Cancel all" cancels each transaction: the rest is not sent.
+                Assert.Equal(TransactionState.Cancelled, CancelsMidway(two, inbox, "1", batch => batch.Cancel()).State);
+                CancelsMidway(two, inbox, "2", batch => { foreach (Transaction t in batch.Transactions) t.Cancel(); });
+
+                // The Pc's transaction thread still takes the next batch.
+                SendsAndReceives(two, inbox);
+                // Without TLS the inbox server answers plain HTTP (the contrast for SendsThroughPskTls).
+                Assert.True(PlainHttpAnswered(two));
+            }
+        }
+
+        [Fact]
+        public void SendsThroughPskTls()
+        {
+            using (TwoDevices two = new TwoDevices(tls: true))
+            {
+                two.Pair(two.Pc);
+                Inbox inbox = new Inbox(two);
+                SendsAndReceives(two, inbox);
+
+                // The inbox server speaks PSK-TLS only: a plain HTTP request gets no HTTP answer.
+                Assert.False(PlainHttpAnswered(two));
+            }
+        }
+    }
+}
