@@ -9,6 +9,9 @@ using CALSARIX.Devices.Discovery;
 using CALSARIX.Security;
 using CALSARIX.Transactions;
 
+// the tests share the program's singletons (Settings, lists) and ports: one at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>

@@ -548,10 +548,11 @@ namespace BRINONOR
         }
 
         /// <summary>
-        /// Rebuilds the entry through AddPropstat.
+        /// Rebuilds the entry under the same name: RemovePropstat, then AddPropstat.
         /// </summary>
         private void ReplacePropstat(string filePath)
         {
+            RemovePropstat(filePath);
             AddPropstat(filePath);
         }
 
@@ -572,12 +573,12 @@ namespace BRINONOR
         }
 
         /// <summary>
-        /// Looks up the folder by the lowercased parent-folder name; returns null when no folder
+        /// Looks up the folder by the URI form of the lowercased parent-folder name; returns null when no folder
         /// entry matches.
         /// </summary>
         private SubDirectory GetSubDirectoryForPath(string filePath)
         {
-            string dirName = Directory.GetParent(filePath).Name.ToLower();
+            string dirName = FileContentHandler.FSPathToUriPath(Directory.GetParent(filePath).Name.ToLower());
             if (subdirectories.ContainsKey(dirName))
                 return subdirectories[dirName];
             return null;

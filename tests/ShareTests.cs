@@ -1,0 +1,235 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using BRINONOR;
+using BRINONOR.Share;
+using CALSARIX.Devices.Services;
+using CALSARIX.FileSystem;
+using CALSARIX.Transactions;
+using CALSARIX.Webdav.Content;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// B (the Pc) shares through the program's ContentSharing classes and serves thumbnails as
+    /// CALSARIXObjects.InitServices does; A (the Phone) browses B over /browse/kind with FileSystemAsync.
+    /// </summary>
+    public class ShareTests
+    {
+        private static readonly DateTime Date = new DateTime(2021, 3, 14, 15, 9, 26, DateTimeKind.Utc);
+
+        [DllImport("libc")]
+        private static extern int link(string file, string newName);
+
+        [Fact]
+        public void BSharesAListsDownloadsAndGetsThumbnail()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                string root = Path.Combine(two.Dir, "share");
+                string a = Photo(Path.Combine(root, "Photos"), "a.jpg", 400, 300, 1);
+                string b = Photo(Path.Combine(root, "Photos"), "b.jpg", 30, 60, 2);
+                string report = Write(Path.Combine(root, "Documents"), "report.pdf", "%PDF report", 3);
+                Write(Path.Combine(root, "Documents"), "song.mp3", "not a document", 4);
+                string readme1 = Write(Path.Combine(root, "Work"), "readme.txt", "work readme", 5);
+                string plan = Write(Path.Combine(root, "Work"), "plan.txt", "the plan", 6);
+                string deep = Write(Path.Combine(root, "Work", "Sub"), "deep.txt", "deep down", 7);
+                string readme2 = Write(Path.Combine(root, "Home"), "readme.txt", "home readme, longer", 8);
+                ThumbnailManager thumbnails = Share(two, root);
+                FileSystemAsync fs = new FileSystemAsync(two.Phone, two.PcOnPhone);
+
+                // photos: one folder per parent folder, then its files
+                FileItem photos = Assert.Single(Ls(fs, "/browse/photos"));
+                Assert.True(photos.IsDirectory);
+                Assert.Equal("Photos", photos.DisplayName);
+                FileItem[] photoItems = Ls(fs, photos.RelativeUri);
+                AssertItems(photoItems, a, b);
+
+                // documents: a share holding one document (song.mp3 is not one)
+                AssertItems(Ls(fs, "/browse/documents"), report);
+
+                // files: two folders merged, the same name in both told apart by a number
+                FileItem[] files = Ls(fs, "/browse/files");
+                Assert.Equal(new[] { "Sub", "plan.txt", "readme.txt", "readme.txt" }, files.Select(i => i.DisplayName).OrderBy(n => n, StringComparer.Ordinal));
+                AssertItems(files.Where(i => !i.IsDirectory).ToArray(), plan, readme1, readme2);
+                string[] readmes = files.Where(i => i.DisplayName == "readme.txt")
+                    .Select(i => File.ReadAllText(Get(fs, i, Path.Combine(two.Dir, "got-" + i.Size))))
+                    .OrderBy(t => t).ToArray();
+                Assert.Equal(new[] { "home readme, longer", "work readme" }, readmes);
+
+                // downloads: a file, the photos folder and a subfolder of a shared folder
+                string got = Get(fs, photoItems.First(i => i.DisplayName == "a.jpg"), Path.Combine(two.Dir, "a.jpg"));
+                Assert.Equal(File.ReadAllBytes(a), File.ReadAllBytes(got));
+                Run(fs.GetFolder(photos, Path.Combine(two.Dir, "gotPhotos")));
+                Assert.Equal(File.ReadAllBytes(a), File.ReadAllBytes(Path.Combine(two.Dir, "gotPhotos", "a.jpg")));
+                Assert.Equal(File.ReadAllBytes(b), File.ReadAllBytes(Path.Combine(two.Dir, "gotPhotos", "b.jpg")));
+                Run(fs.GetFolder(files.Single(i => i.IsDirectory), Path.Combine(two.Dir, "gotSub")));
+                Assert.Equal(File.ReadAllBytes(deep), File.ReadAllBytes(Path.Combine(two.Dir, "gotSub", "deep.txt")));
+
+                // thumbnail, asked for as RemoteThumbnaiManager.DoFetchRemoteThumbnail does: 202 until made.
+                // Mono's libgdiplus saves to the path with its '\' as a plain character, where managed
+                // Mono reads '\' as '/'; once made, a link from the one to the other stands in for Windows.
+                if (Path.DirectorySeparatorChar == '/')
+                    thumbnails.ThumbnailGenerated += file => link(thumbnails.GetThumbnail(file), thumbnails.GetThumbnail(file).Replace('\\', '/'));
+                string uri = "/browse/thumbnails" + photoItems.First(i => i.DisplayName == "a.jpg").RelativeUri.Substring("browse".Length + 1);
+                string local = Path.Combine(two.Dir, "thumb.jpg");
+                string fetched = null;
+                for (int i = 0; i < 50 && fetched == null; i++, Thread.Sleep(200))
+                    fetched = fs.FileSystem.GetFile(uri, local, null);
+                Assert.NotNull(fetched);
+                using (Image image = Image.FromFile(local))
+                {
+                    Assert.Equal(ImageFormat.Jpeg, image.RawFormat);
+                    Assert.Equal(new Size(200, 150), image.Size);
+                }
+            }
+        }
+
+        [Fact]
+        public void ChangeInSharedFolderShowsInNextListing()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                string root = Path.Combine(two.Dir, "share");
+                string a = Photo(Path.Combine(root, "Photos"), "a.jpg", 40, 30, 1);
+                string b = Photo(Path.Combine(root, "Photos"), "b.jpg", 40, 30, 2);
+                string report = Write(Path.Combine(root, "Documents"), "report.pdf", "%PDF report", 3);
+                string old = Write(Path.Combine(root, "Documents"), "old.txt", "old", 4);
+                string plan = Write(Path.Combine(root, "Work"), "plan.txt", "the plan", 5);
+                Directory.CreateDirectory(Path.Combine(root, "Home"));
+                Share(two, root);
+                FileSystemAsync fs = new FileSystemAsync(two.Phone, two.PcOnPhone);
+                string photos = Assert.Single(Ls(fs, "/browse/photos")).RelativeUri;
+                string bUri = Ls(fs, photos).Single(i => i.DisplayName == "b.jpg").RelativeUri;
+                AssertItems(Ls(fs, "/browse/documents"), report, old);
+                AssertItems(Ls(fs, "/browse/files"), plan);
+
+                File.Delete(a);
+                string c = Photo(Path.Combine(root, "Photos"), "c.jpg", 50, 50, 6);
+                File.Delete(old);
+                string notes = Write(Path.Combine(root, "Documents"), "notes.txt", "new notes", 7);
+                File.Delete(plan);
+                string added = Write(Path.Combine(root, "Home"), "added.txt", "added", 8);
+
+                AssertItems(LsUntil(fs, photos, b, c), b, c);
+                AssertItems(LsUntil(fs, "/browse/documents", notes, report), notes, report);
+                AssertItems(Ls(fs, "/browse/files"), added);
+
+                // a photo rewritten in place keeps its URI
+                File.WriteAllBytes(b, File.ReadAllBytes(Photo(two.Dir, "bigger.jpg", 90, 70, 9)));
+                FileItem[] changed = LsUntil(fs, photos, b, c);
+                AssertItems(changed, b, c);
+                Assert.Equal(bUri, changed.Single(i => i.DisplayName == "b.jpg").RelativeUri);
+            }
+        }
+
+        // The share set-up of CALSARIXObjects.InitServices. SetupBrowseDeviceService holds a WPF error
+        // box that Mono cannot compile, so the call it makes, AddDirectoriesToBrowseDeviceService, is used.
+        // ThumbnaiStorage holds WPF images, so a ThumbnailManager made as it is stands in for it.
+        private static ThumbnailManager Share(TwoDevices two, string root)
+        {
+            BrowseDeviceService browse = new BrowseDeviceService();
+            Share(browse, ShareContentType.Photo, Path.Combine(root, "Photos"));
+            Share(browse, ShareContentType.Document, Path.Combine(root, "Documents"));
+            Share(browse, ShareContentType.File, Path.Combine(root, "Work"), Path.Combine(root, "Home"));
+            ThumbnailManager thumbnails = new ThumbnailManager(new VideoThumbnailAccessor(Path.Combine(root, "thumbnails")));
+            browse.AddContentHandler(Paths.THUMBNAILS_PATH, new ThumbnailContentHandler(browse.FileContentHandler, thumbnails));
+            two.Pc.AddLocalService(browse);
+            two.Pair(two.Phone);
+            return thumbnails;
+        }
+
+        private static void Share(BrowseDeviceService browse, ShareContentType type, params string[] directories)
+        {
+            ContentSharing sharing = ContentSharingFactory.Get(type);
+            sharing.Elements.Clear();
+            sharing.AddDirectories(directories);
+            sharing.AddDirectoriesToBrowseDeviceService(browse);
+        }
+
+        // Names, sizes and dates of the listed files are those of the given files.
+        private static void AssertItems(FileItem[] items, params string[] files)
+        {
+            Assert.Equal(Describe(files), Describe(items));
+        }
+
+        private static string[] Describe(string[] files)
+        {
+            return files.Select(f => Path.GetFileName(f) + " " + new FileInfo(f).Length + " " + File.GetLastWriteTimeUtc(f)).OrderBy(s => s).ToArray();
+        }
+
+        private static string[] Describe(FileItem[] items)
+        {
+            return items.Select(i => i.DisplayName + " " + i.Size + " " + DateTime.FromFileTimeUtc(i.LastModified)).OrderBy(s => s).ToArray();
+        }
+
+        private static FileItem[] Ls(FileSystemAsync fs, string dir)
+        {
+            return (FileItem[])Run(fs.Ls(dir));
+        }
+
+        // Lists until the files listed are the given ones: the folder watchers report late.
+        private static FileItem[] LsUntil(FileSystemAsync fs, string dir, params string[] files)
+        {
+            FileItem[] items = null;
+            for (int i = 0; i < 50; i++, Thread.Sleep(200))
+            {
+                items = Ls(fs, dir).Where(item => !item.IsDirectory).ToArray();
+                if (Describe(items).SequenceEqual(Describe(files)))
+                    break;
+            }
+            return items;
+        }
+
+        private static string Get(FileSystemAsync fs, FileItem item, string outFile)
+        {
+            return (string)Run(fs.GetFile(item, outFile));
+        }
+
+        private static object Run(OutgoingTransaction transaction)
+        {
+            ManualResetEvent ended = new ManualResetEvent(false);
+            object result = null;
+            transaction.TransactionFinished += (t, r) => { result = r; ended.Set(); };
+            transaction.TransactionError += (t, e) => ended.Set();
+            transaction.Start();
+            Assert.True(ended.WaitOne(15000), "transaction did not end");
+            Assert.True(transaction.State == TransactionState.Finished, "transaction failed: " + transaction.Exception);
+            return result;
+        }
+
+        // New files are made aside and moved in whole, so that no watcher opens them half made.
+        private static string Write(string dir, string name, string text, int days)
+        {
+            string temp = Path.GetTempFileName();
+            File.WriteAllText(temp, text);
+            return MoveIn(temp, dir, name, days);
+        }
+
+        private static string MoveIn(string temp, string dir, string name, int days)
+        {
+            File.SetLastWriteTimeUtc(temp, Date.AddDays(-days));
+            Directory.CreateDirectory(dir);
+            File.Move(temp, Path.Combine(dir, name));
+            return Path.Combine(dir, name);
+        }
+
+        private static string Photo(string dir, string name, int width, int height, int days)
+        {
+            string temp = Path.GetTempFileName();
+            using (Bitmap bitmap = new Bitmap(width, height))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            using (FileStream stream = File.Create(temp))
+            {
+                graphics.Clear(Color.FromArgb(days * 20, 90, 200));
+                bitmap.Save(stream, ImageFormat.Jpeg);
+            }
+            return MoveIn(temp, dir, name, days);
+        }
+    }
+}
