@@ -14,8 +14,8 @@ using Xunit;
 // Discovery after a NOTIFY is received, on 127.0.0.1 only (no interface is found in the test namespace, so nothing is multicast).
 public class DiscoveryTests
 {
-    private const string Domain = "dramedex-com";
-    private const string PeerService = "PeerService:1";
+    private const string Domain = UPnPDeviceDiscoveryProvider.DOMAIN_NAME;
+    private const string PeerService = UPnPDeviceDiscoveryProvider.SERVICE_TYPE;
 
     private class PeerStorage : IPeerKeyStorage
     {
@@ -124,9 +124,9 @@ public class DiscoveryTests
         foreach (string nts in new[] { SSDPServer.SSDP_ALIVE, SSDPServer.SSDP_ALIVE, SSDPServer.SSDP_BYEBYE })
             server.ProcessPacket(server.FormatNotify(st, nts, "uuid:dev-id::" + st, "http://127.0.0.1:5000/dev-id", 3, 1), null);
         Assert.Equal(new[] {
-            "True True http://127.0.0.1:5000/dev-id dramedex-com PeerService:1",
-            "True False http://127.0.0.1:5000/dev-id dramedex-com PeerService:1",
-            "False True http://127.0.0.1:5000/dev-id dramedex-com PeerService:1" }, notifies);
+            "True True http://127.0.0.1:5000/dev-id " + Domain + " " + PeerService,
+            "True False http://127.0.0.1:5000/dev-id " + Domain + " " + PeerService,
+            "False True http://127.0.0.1:5000/dev-id " + Domain + " " + PeerService }, notifies);
 
         // M-SEARCH, as SSDPSearch writes it and SSDPServer parses it.
         string path;

@@ -19,9 +19,9 @@ namespace CALSARIX.Devices.Discovery {
 
         private const string SERVICE_IDS = "ServiceIds";
 
-        private const string DOMAIN_NAME = "dramedex-com";
+        internal const string DOMAIN_NAME = "dramedex-com";
 
-        private const string SERVICE_TYPE = "PeerService:1";
+        internal const string SERVICE_TYPE = "PeerService:1";
 
         private const string SERVICE_ID = "PeerService";
 
