@@ -273,6 +273,7 @@ namespace CALSARIX.Devices.Discovery {
                     newDevice.ServiceIds = serviceIds;
                     newDevice.SocketAddress = deviceAddress;
                     deviceLocations[location] = newDevice;
+                    devicesToAdd.Remove(location); // before the event, so a NOTIFY that follows it is not dropped
                     FireDeviceAdded(newDevice);
                 } catch (Exception e) {
                     logger.Warn("AddDevice: exception is occured", e);
