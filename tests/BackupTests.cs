@@ -99,7 +99,6 @@ namespace Tests
             Assert.False(list.HasBackupsInProgress());
             Assert.Equal(new[] { BackupList.DOCUMENTS, BackupList.PHOTOS }, backup.ObjectKinds.OrderBy(k => k));
             Assert.Equal(size, backup.Size);
-            Assert.Equal(size, backup.ReservedSize);
 
             // A's listing of /backup/restore shows it; a file comes back with the same bytes.
             WebdavFileSystem fs = remote.OpenDeviceFileSystem(service);
@@ -131,7 +130,6 @@ namespace Tests
             Backup backup = Assert.Single(list.GetBackupsInProgressForDevice(two.PhoneOnPc));
             Assert.True(list.HasBackupsInProgress());
             Assert.False(backup.Finished);
-            Assert.Equal(100, backup.Progress);
             Assert.Empty(list.GetBackupsForDevice(two.PhoneOnPc));
             Assert.Empty(remote.OpenDeviceFileSystem(service).Ls("/backup/restore"));
 

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using CALSARIX.Devices;
 using CALSARIX.Webdav;
@@ -10,26 +9,18 @@ namespace BRINONOR
     /// A backup of a device in its own folder. It is unfinished while the "unfinished" marker
     /// file lies in that folder; Finish removes the marker.
     /// </summary>
-    public class Backup : INotifyPropertyChanged
+    public class Backup
     {
         private const string UNFINISHED = "unfinished";
 
-        /// <summary>
-        /// Bytes received so far, against ReservedSize.
-        /// </summary>
-        private long received;
-
-        private Backup(Device device, string id, string directory, long reservedSize, bool finished)
+        private Backup(Device device, string id, string directory, bool finished)
         {
             Device = device;
             Id = id;
             Directory = directory;
-            ReservedSize = reservedSize;
             Finished = finished;
             ObjectKinds = new string[0];
         }
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public string Id { get; private set; }
 
@@ -43,31 +34,18 @@ namespace BRINONOR
 
         public long Size { get; set; }
 
-        /// <summary>
-        /// Size announced for the backup when it started.
-        /// </summary>
-        public long ReservedSize { get; private set; }
-
         public bool Finished { get; private set; }
-
-        /// <summary>
-        /// Received part of ReservedSize in percent.
-        /// </summary>
-        public int Progress
-        {
-            get { return ReservedSize > 0 ? (int)(Math.Min(received, ReservedSize) * 100 / ReservedSize) : 0; }
-        }
 
         public bool HasObjectKind(string objectKind)
         {
             return Array.IndexOf(ObjectKinds, objectKind) >= 0;
         }
 
+        /// <summary>
+        /// Called as a file's bytes arrive; nothing shows a backup's progress, so nothing is kept.
+        /// </summary>
         public void FileUploadProgress(UploadRequest uploadRequest, long delta, long count)
         {
-            received += delta;
-            if (PropertyChanged != null)
-                PropertyChanged(this, new PropertyChangedEventArgs("Progress"));
         }
 
         /// <summary>
@@ -86,7 +64,7 @@ namespace BRINONOR
 
         public static Backup NewFinishedBackup(Device device, string id, string directory)
         {
-            return new Backup(device, id, directory, 0, true);
+            return new Backup(device, id, directory, true);
         }
 
         /// <summary>
@@ -96,7 +74,7 @@ namespace BRINONOR
         {
             System.IO.Directory.CreateDirectory(directory);
             File.WriteAllText(Path.Combine(directory, UNFINISHED), "");
-            return new Backup(device, id, directory, reservedSize, false);
+            return new Backup(device, id, directory, false);
         }
     }
 }
