@@ -15,10 +15,6 @@ namespace CALSARIX.Devices.Services
         public const string ENDPOINT = "browse";
         private FileContentHandler fileContentHandler;
 
-        public BrowseDeviceService()
-        {
-        }
-
         /// <summary>
         /// Root content handler holding the shared directories.
         /// </summary>
