@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.Security;
 using CALSARIX.Transactions;
@@ -26,9 +27,10 @@ namespace Tests
             public readonly ConcurrentQueue<GetServerTransaction> Started = new ConcurrentQueue<GetServerTransaction>();
             public readonly ConcurrentQueue<GetServerTransactionBatch> BatchesStarted = new ConcurrentQueue<GetServerTransactionBatch>();
 
-            public Inbox(TwoDevices two)
+            public Inbox(TwoDevices two, LocalDevice side = null)
             {
-                Service.InboxDir = Path.Combine(two.Dir, "inbox");
+                side = side ?? two.Phone;
+                Service.InboxDir = Path.Combine(two.Dir, side.DeviceInfo.DeviceId, "inbox");
                 Service.AccessRequest += (device, request) => new AccessResponse(RequestAnswer.Allow);
                 Service.IncomingTransactionBatchStarted += batch =>
                 {
@@ -36,7 +38,7 @@ namespace Tests
                     batch.TransactionBatchFinished += () => Received.Add(batch);
                 };
                 Service.IncomingTransactionStarted += t => Started.Enqueue(t);
-                two.Phone.AddLocalService(Service);
+                side.AddLocalService(Service);
             }
 
             public string this[string name] { get { return Path.Combine(Service.InboxDir, name); } }
@@ -53,13 +55,25 @@ namespace Tests
         }
 
         /// <summary>A batch as SendPage.buttonSend_Click builds it, each file under its unique remote name.</summary>
-        private static PutClientTransactionBatch Send(TwoDevices two, string[] files, string[] remoteNames)
+        private static PutClientTransactionBatch Send(TwoDevices two, string[] files, string[] remoteNames, LocalDevice from = null)
         {
-            PutClientTransactionBatch batch = new PutClientTransactionBatch(two.Pc, two.PhoneOnPc);
+            from = from ?? two.Pc;
+            PutClientTransactionBatch batch = new PutClientTransactionBatch(from, two.Other(from));
             for (int i = 0; i < files.Length; i++)
                 new PutClientTransaction(batch, files[i], remoteNames[i]);
-            two.Pc.TransactionManager.AddOutgoingTransactionBatch(batch);
+            from.TransactionManager.AddOutgoingTransactionBatch(batch);
             return batch;
+        }
+
+        private static void SendOne(TwoDevices two, LocalDevice from, string file, string remoteName)
+        {
+            PutClientTransactionBatch batch = Send(two, new[] { file }, new[] { remoteName }, from);
+            ManualResetEvent ended = new ManualResetEvent(false);
+            batch.TransactionBatchFinished += () => ended.Set();
+            batch.TransactionBatchError += e => ended.Set();
+            batch.Start();
+            WaitEnd(ended, batch);
+            Assert.Equal(TransactionState.Finished, batch.State);
         }
 
         private static void WaitEnd(ManualResetEvent ended, OutgoingTransactionBatch batch)
@@ -168,6 +182,20 @@ namespace Tests
 
                 // The Pc's transaction thread still takes the next batch.
                 SendsAndReceives(two, inbox);
+
+                // A shorter file under a name the inbox already holds replaces it whole.
+                string shorter = MakeFile(Path.Combine(two.Dir, "d"), "notes", 3);
+                SendOne(two, two.Pc, shorter, "notes");
+                Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(inbox["notes"]));
+
+                // The Phone sends to the Pc: the Pc's lists (ProgressPage's) hold each kind apart.
+                Inbox pcInbox = new Inbox(two, two.Pc);
+                SendOne(two, two.Phone, shorter, "notes");
+                Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(pcInbox["notes"]));
+                TransactionManager manager = two.Pc.TransactionManager;
+                Assert.Equal(new[] { "notes" }, manager.GetIncomingTransactions().Cast<GetServerTransaction>().Select(t => t.FileName));
+                Assert.All(manager.GetOutgoingTransactions(), t => Assert.IsAssignableFrom<OutgoingTransaction>(t));
+                Assert.Equal(manager.GetTransactions().Count - 1, manager.GetOutgoingTransactions().Count);
                 // Without TLS the inbox server answers plain HTTP (the contrast for SendsThroughPskTls).
                 Assert.True(PlainHttpAnswered(two));
             }

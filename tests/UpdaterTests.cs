@@ -63,6 +63,13 @@ namespace Tests
                 updater.StartDownload();
                 Assert.True(failed.WaitOne(15000));
                 Assert.False(File.Exists(tempFile));
+
+                // The running version (1.0.0), written with four parts, is not offered.
+                xml = xml.Replace("99.0.0.0", "1.0.0.0");
+                Thread.Sleep(500);
+                updater.StartCheck();
+                Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(dir, "update.xml")) == xml, 15000));
+                Assert.False(available.WaitOne(2000));
             }
             finally
             {

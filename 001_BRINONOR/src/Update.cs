@@ -23,11 +23,17 @@ namespace BRINONOR
         public String Hash { get; private set; }
 
         /// <summary>
-        /// True when this update is newer than productVersion; a "+..." suffix there is ignored.
+        /// True when this update is newer than productVersion; a "+..." suffix there is ignored,
+        /// and a missing part counts as 0 (1.0.0 is 1.0.0.0).
         /// </summary>
         public bool IsUpdateNeeded(String productVersion)
         {
-            return Version.CompareTo(new Version(productVersion.Split('+')[0])) > 0;
+            return Full(Version).CompareTo(Full(new Version(productVersion.Split('+')[0]))) > 0;
+        }
+
+        private static Version Full(Version version)
+        {
+            return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
         }
     }
 

@@ -23,7 +23,7 @@ namespace CALSARIX.Transactions
         private bool AcceptTransaction(Transaction transaction)
         {
             if (deviceId != null && !transaction.HasDevice(deviceId)) return false;
-            if (transactionType != null && transactionType.IsInstanceOfType(transaction)) return false;
+            if (transactionType != null && !transactionType.IsInstanceOfType(transaction)) return false;
             return true;
         }
 

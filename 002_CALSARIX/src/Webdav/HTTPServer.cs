@@ -565,6 +565,8 @@ public class HTTPServer {
 				}
 				fileSt.Seek (range.Start, SeekOrigin.Begin);
 			}
+			// what lies after the write's start is from an older file or an older attempt
+			fileSt.SetLength (fileOffset);
 			this.position = fileOffset;
 			logger.Debug ("HandlePUT: " + writeOp.uploadRequest);
 			var buffer = new byte[RECEIVE_BUFFER_SIZE];
