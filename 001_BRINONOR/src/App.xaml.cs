@@ -67,7 +67,8 @@ namespace BRINONOR
             BackupList.Dispatcher = dispatcher;
             CALSARIXObjects.Get().Start(dispatcher);
             BackupList.Get().Load();
-            ContentStorageFactory.Get().Load();
+            // the elements' images belong to the UI thread
+            dispatcher.Invoke(new Action(() => ContentStorageFactory.Get().Load()));
             RemoteThumbnaiManager.Get().Start();
             ThumbnaiStorage.Get().Start();
         }

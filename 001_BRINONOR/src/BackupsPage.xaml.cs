@@ -102,6 +102,8 @@ namespace BRINONOR
 				// The clicked ItemButton carries the row's Backup in Item.
 				var button = e.Source as Controls.ItemButton;
 				BRINONOR.BackupList.Get().RemoveBackup(button.Item as Backup);
+				// a page for one device shows a copy of the main list
+				BackupList.Remove(button.Item as Backup);
 				UpdateLabelNoBackups();
 			}
 		}

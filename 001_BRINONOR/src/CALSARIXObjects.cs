@@ -80,6 +80,7 @@ namespace BRINONOR
             LocalDevice.EventsDispatcher = dispatcher;
 
             LocalDevice.Pairing += new PairingDelegate(LocalDevice_Pairing);
+            deviceList.DevicePairedChanged += new DevicePairedChangedDelegate(DeviceList_DevicePairedChanged);
             LocalDevice.SessionOpen += new SessionOpenDelegate(LocalDevice_SessionOpen);
             LocalDevice.ServiceOpen += new ServiceOpenDelegate(LocalDevice_ServiceOpen);
 
@@ -199,6 +200,12 @@ namespace BRINONOR
             return RequestAnswer.Allow;
         }
 
+        // a pairing that changed (made or removed) is asked anew next time
+        private void DeviceList_DevicePairedChanged(Device device)
+        {
+            NotificationHelper.Get().RemoveAnswer(device);
+        }
+
         private RequestAnswer LocalDevice_Pairing(Device device)
         {
             if (NotificationHelper.Get().IsUserNotified(device) ||
@@ -207,7 +214,7 @@ namespace BRINONOR
                 return NotificationHelper.Get().GetAnswer(device);
             }
 
-            if (MainWindow.Get().WindowState != WindowState.Normal)
+            if (MainWindow.Get().WindowState != WindowState.Normal || !MainWindow.Get().IsVisible)
             {
                 TaskbarIcon taskbarIcon = new TaskbarIcon();
                 taskbarIcon.PopupActivation = PopupActivationMode.All;

@@ -2,7 +2,7 @@
  * Lists the local device's devices, online or not, and follows the device list's events while
  * shown; a device scan runs for as long as the page is shown. The device the user picks becomes
  * the CurrentDevice, and the buttons lead to its tasks: send (the files handed in, or SendPage),
- * browse, stored content, backups and pairing.
+ * browse, stored content, backups, pairing and its removal.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using BRINONOR.Controls;
 using BRINONOR.DeviceTasks;
+using BRINONOR.I18N;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Discovery;
 using CALSARIX.Transactions;
@@ -190,6 +191,15 @@ namespace BRINONOR
         private void buttonPair_Click(object sender, RoutedEventArgs e)
         {
             new PairingInitiatorWindow(CurrentDevice.Get()).ShowDialog();
+        }
+
+        private void buttonRemovePairing_Click(object sender, RoutedEventArgs e)
+        {
+            bool? yes = MessageWindow.ShowQuestion(MainWindow.Get(), BMEXI18N.Remove_pairing, BMEXI18N.are_you_sure_to_remove_pairing);
+            if (yes.GetValueOrDefault())
+            {
+                LocalDevice.RemovePairing(CurrentDevice.Get());
+            }
         }
     }
 }

@@ -38,6 +38,11 @@ namespace BRINONOR
             return answer;
         }
 
+        internal void RemoveAnswer(object obj)
+        {
+            answers.Remove(obj);
+        }
+
         internal bool HasAnswer(object obj)
         {
             return answers.ContainsKey(obj);
