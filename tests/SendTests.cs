@@ -65,9 +65,9 @@ namespace Tests
             return batch;
         }
 
-        private static void SendOne(TwoDevices two, LocalDevice from, string file, string remoteName)
+        /// <summary>Starts the batch and waits until it has finished.</summary>
+        private static void Finishes(PutClientTransactionBatch batch)
         {
-            PutClientTransactionBatch batch = Send(two, new[] { file }, new[] { remoteName }, from);
             ManualResetEvent ended = new ManualResetEvent(false);
             batch.TransactionBatchFinished += () => ended.Set();
             batch.TransactionBatchError += e => ended.Set();
@@ -96,13 +96,7 @@ namespace Tests
             PutClientTransactionBatch batch = Send(two, files, names);
             var progress = new ConcurrentDictionary<Transaction, long>();
             batch.TransactionProgress += (t, value, total) => progress[t] = total;
-            ManualResetEvent ended = new ManualResetEvent(false);
-            batch.TransactionBatchFinished += () => ended.Set();
-            batch.TransactionBatchError += e => ended.Set();
-            batch.Start();
-            WaitEnd(ended, batch);
-
-            Assert.Equal(TransactionState.Finished, batch.State);
+            Finishes(batch);
             foreach (PutClientTransaction t in batch.Transactions)
             {
                 Assert.Equal(TransactionState.Finished, t.State);
@@ -185,12 +179,12 @@ namespace Tests
 
                 // A shorter file under a name the inbox already holds replaces it whole.
                 string shorter = MakeFile(Path.Combine(two.Dir, "d"), "notes", 3);
-                SendOne(two, two.Pc, shorter, "notes");
+                Finishes(Send(two, new[] { shorter }, new[] { "notes" }));
                 Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(inbox["notes"]));
 
                 // The Phone sends to the Pc: the Pc's lists (ProgressPage's) hold each kind apart.
                 Inbox pcInbox = new Inbox(two, two.Pc);
-                SendOne(two, two.Phone, shorter, "notes");
+                Finishes(Send(two, new[] { shorter }, new[] { "notes" }, two.Phone));
                 Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(pcInbox["notes"]));
                 TransactionManager manager = two.Pc.TransactionManager;
                 Assert.Equal(new[] { "notes" }, manager.GetIncomingTransactions().Cast<GetServerTransaction>().Select(t => t.FileName));

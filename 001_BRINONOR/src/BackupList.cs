@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 using CALSARIX.Devices;
 using CALSARIX.Transactions;
@@ -494,8 +493,9 @@ namespace BRINONOR
         /// </summary>
         private static void Invoke(Action action)
         {
+            // as a Delegate: Mono's WindowsBase has no Invoke(Action)
             if (Dispatcher != null)
-                DispatcherInvoke(action, false);
+                Dispatcher.Invoke((Delegate)action);
             else
                 action();
         }
@@ -507,23 +507,9 @@ namespace BRINONOR
         private static void BeginInvoke(Action action)
         {
             if (Dispatcher != null)
-                DispatcherInvoke(action, true);
-            else
-                action();
-        }
-
-
-        /// <summary>
-        /// Kept apart so that the Dispatcher's methods are compiled only when there is one (Mono's
-        /// WindowsBase lacks Invoke(Action)).
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void DispatcherInvoke(Action action, bool queue)
-        {
-            if (queue)
                 Dispatcher.BeginInvoke(action);
             else
-                Dispatcher.Invoke(action);
+                action();
         }
 
 
