@@ -170,9 +170,9 @@ namespace Tests
                 SendsAndReceives(two, inbox);
 
                 // Cancelled while the first file is on its way, as CopyFilesWindow cancels a batch and as
-                // ProgressPage's "Cancel all" cancels each transaction: the rest is not sent.
+                // ProgressPage's "Cancel all" cancels each transaction, the last first: the rest is not sent.
                 Assert.Equal(TransactionState.Cancelled, CancelsMidway(two, inbox, "1", batch => batch.Cancel()).State);
-                CancelsMidway(two, inbox, "2", batch => { foreach (Transaction t in batch.Transactions) t.Cancel(); });
+                CancelsMidway(two, inbox, "2", batch => { foreach (Transaction t in Enumerable.Reverse(batch.Transactions)) t.Cancel(); });
 
                 // The Pc's transaction thread still takes the next batch.
                 SendsAndReceives(two, inbox);

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CALSARIX;
@@ -39,7 +40,8 @@ namespace BRINONOR {
         #region Private Events
 
         private void buttonCancelAll_Click(object sender, RoutedEventArgs e) {
-            foreach (Transaction transaction in Transactions) {
+            // the last first, as TransactionBatch.Cancel does, so that no waiting one starts meanwhile
+            foreach (Transaction transaction in Transactions.Reverse()) {
                 transaction.Cancel();
             }
         }

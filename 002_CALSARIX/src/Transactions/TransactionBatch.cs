@@ -128,7 +128,8 @@ namespace CALSARIX.Transactions
 
                 case TransactionState.Started:
                     this.FireTransactionBatchCancelRequested();
-                    foreach (Transaction transaction in this.Transactions)
+                    // the last first: a waiting transaction is cancelled before the running one ends and the next starts
+                    foreach (Transaction transaction in this.Transactions.Reverse())
                     {
                         transaction.Cancel();
                     }
