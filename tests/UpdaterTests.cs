@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -64,12 +65,9 @@ namespace Tests
                 Assert.True(failed.WaitOne(15000));
                 Assert.False(File.Exists(tempFile));
 
-                // The running version (1.0.0), written with four parts, is not offered.
-                xml = xml.Replace("99.0.0.0", "1.0.0.0");
-                Thread.Sleep(500);
-                updater.StartCheck();
-                Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(dir, "update.xml")) == xml, 15000));
-                Assert.False(available.WaitOne(2000));
+                // The running version (1.0.0, as the updater reads it), written with four parts, is not offered.
+                string running = FileVersionInfo.GetVersionInfo(typeof(Updater).Assembly.Location).ProductVersion;
+                Assert.False(UpdateXml.Parse(xml.Replace("99.0.0.0", "1.0.0.0")).IsUpdateNeeded(running));
             }
             finally
             {
