@@ -142,12 +142,21 @@ namespace BRINONOR
 			}
 		}
 
+		/// <summary>
+		/// Runs the action on a separate thread once the window is loaded, and closes the window
+		/// through its dispatcher when the action returns.
+		/// </summary>
 		public static void ShowProgress(Window owner,string title,string msg,Action action)
 		{
 			try
 			{
 				MessageWindow window=new MessageWindow();
 				window.SetupProgress(owner,title,msg);
+				window.Loaded+=(sender,e)=>new System.Threading.Thread(()=>
+				{
+					action();
+					window.Dispatcher.Invoke(new Action(window.Close));
+				}).Start();
 				window.ShowDialog();
 			}
 			catch (Exception)

@@ -4,8 +4,8 @@
  * cache path as in progress and queues the job with no delay. The thread takes jobs from the delay
  * queue, requests each thumbnail through the item's file system, and on failure queues the job
  * again after ten seconds. Success clears the in-progress mark and raises RemoteThumbnailFetched,
- * on EventsDispatcher when one is set. Start must run before queued jobs are handled, and Get
- * hands out the one shared instance.
+ * on EventsDispatcher when one is set; giving up on a job, or an exception, clears the mark too.
+ * Start must run before queued jobs are handled, and Get hands out the one shared instance.
  */
 using System;
 using System.Collections.Generic;
@@ -91,7 +91,11 @@ namespace BRINONOR
                     }
                     catch (Exception e)
                     {
-                        // nevermind
+                        // nevermind, but a later request may try the item again
+                        lock (itemsInProgress)
+                        {
+                            itemsInProgress.Remove(GetRemoteThumbnailPath(item.device, item.fileItem.RelativeUri));
+                        }
                     }
                 }
             });
@@ -190,6 +194,10 @@ namespace BRINONOR
             else
             {
                 logger.Warn("DoFetchRemoteThumbnail: reached max refetch attempts count for " + fetchItem.fileItem);
+                lock (itemsInProgress)
+                {
+                    itemsInProgress.Remove(localPath);
+                }
             }
         }
 

@@ -196,6 +196,7 @@ namespace BRINONOR.Content
 		}
 
 		public void Close() {
+			RemoteThumbnaiManager.Get().RemoteThumbnailFetched -= new RemoteThumbnailFetchedDelegate(RemoteContentSource_RemoteThumbnailFetched);
 			if(this.lsTransaction != null) {
 				this.lsTransaction.Cancel();
 			}
@@ -391,6 +392,7 @@ namespace BRINONOR.Content
 				}
 			}
 			catch(Exception) {}
+			this.getFileTransaction = null;
 		}
 	}
 }

@@ -211,8 +211,9 @@ namespace BRINONOR.Content
 
         /// <summary>
         /// Setting a device filters the list to items whose DevicePresentation.Device equals it
-        /// under ==. Setting null removes the filter. Either way the columns are rebuilt, because
-        /// the device column is shown only when no device is chosen.
+        /// under ==. Setting null removes the filter. The grouping of the view is set to match
+        /// groupedByDevice, so a newly bound collection follows the page. Either way the columns
+        /// are rebuilt, because the device column is shown only when no device is chosen.
         /// </summary>
         public CALSARIX.Devices.Device Device
         {
@@ -236,6 +237,13 @@ namespace BRINONOR.Content
                 else
                 {
                     view.Filter = null;
+                }
+
+                view.GroupDescriptions.Clear();
+
+                if (groupedByDevice)
+                {
+                    view.GroupDescriptions.Add(new PropertyGroupDescription("Device"));
                 }
 
                 UpdateColumns();
@@ -400,6 +408,7 @@ namespace BRINONOR.Content
             {
                 category = contentElement;
                 this.listView.ItemsSource = contentSource.GetCategoryContent(contentElement);
+                this.Device = device;
                 Utils.ScrollToHome(listView);
             }
             else
@@ -521,6 +530,7 @@ namespace BRINONOR.Content
             {
                 category = null;
                 this.listView.ItemsSource = this.contentSource.Categories;
+                this.Device = device;
                 Utils.ScrollToHome(listView);
                 return false;
             }

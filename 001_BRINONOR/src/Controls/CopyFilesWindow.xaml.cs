@@ -40,7 +40,7 @@ namespace BRINONOR.Controls {
 			this.progress.Value = Utils.ProgressLongToInt(done, total);
 			this.progress.Maximum = Utils.ProgressLongToInt(total, total);
 
-			double percent = 100L * done/total;
+			double percent = total == 0 ? 100 : 100.0 * done/total;
 			labelPercent.Content = "" + Math.Round(percent) + "%";
 			labelSize.Content = SizeUtils.AddSpaces(SizeUtils.PrintSize(done, total), 19);
 			labelSpeed.Content = Utils.PrintSpeed(Transaction.Speed, 2);

@@ -37,7 +37,7 @@ namespace BRINONOR.Controls
 
 		/// <summary>
 		/// The modification time is stored as a file time taken from the UTC write time, and
-		/// LastModifiedString turns it back into local time.
+		/// LastModifiedString turns it back into local time. A directory gets size 0.
 		/// </summary>
 		public FilePresentation(String file)
 			: base(System.IO.Directory.Exists(file),
@@ -45,7 +45,7 @@ namespace BRINONOR.Controls
 				   file,
 				   MimeTypes.GetFileMime(file),
 					new System.IO.FileInfo(file).LastWriteTimeUtc.ToFileTime(),
-				   new System.IO.FileInfo(file).Length)
+				   System.IO.Directory.Exists(file) ? 0 : new System.IO.FileInfo(file).Length)
 		{
 		}
 

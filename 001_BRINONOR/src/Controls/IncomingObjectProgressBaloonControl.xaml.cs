@@ -48,7 +48,7 @@ namespace BRINONOR.Controls
             progress.Maximum = total;
             progress.Value = done;
 
-            double d = (100 * done) / total;
+            double d = total == 0 ? 100 : 100.0 * done / total;
             labelPercent.Content = "" + Math.Round(d) + "%";
             labelSize.Content = SizeUtils.AddSpaces(SizeUtils.PrintSize(done, total), 19);
             labelSpeed.Content = Utils.PrintSpeed(transaction.Speed, 2);

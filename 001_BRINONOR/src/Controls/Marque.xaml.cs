@@ -1,9 +1,9 @@
 /*
  * Slides a label back and forth inside a canvas when its text is wider than the control, and
- * leaves it still when it fits. Changes to the Text dependency property and resizes both lead to
- * SetupAnimation. That method reads the current rendered widths of the label and canvas, so its
- * result depends on layout having run. OnPropertyChanged copies inherited font size changes onto
- * the label.
+ * leaves it still when it fits. Changes to the Text dependency property and resizes of the
+ * control or of its label all lead to SetupAnimation. That method reads the current rendered
+ * widths of the label and canvas, so its result depends on layout having run. OnPropertyChanged
+ * copies inherited font size changes onto the label.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -19,6 +19,7 @@ namespace BRINONOR.Controls
         public Marque()
         {
             InitializeComponent();
+            tbmarquee.SizeChanged += UserControl_SizeChanged;
         }
 
         /// <summary>
@@ -119,7 +120,8 @@ namespace BRINONOR.Controls
         }
 
         /// <summary>
-        /// A resize changes the canvas width, so the fit test and the scroll range are recomputed.
+        /// A resize changes the canvas width, or the label width once layout has measured new text,
+        /// so the fit test and the scroll range are recomputed.
         /// </summary>
         private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
         {

@@ -42,7 +42,7 @@ namespace BRINONOR.Controls
             // style, weight, stretch, size and brush, then compared with ActualWidth.
             if (e.Property.Name.Equals("Content"))
             {
-                FormattedText formattedText = new FormattedText(this.Content.ToString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(this.FontFamily, this.FontStyle,
+                FormattedText formattedText = new FormattedText(this.Content ?? "", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(this.FontFamily, this.FontStyle,
                     this.FontWeight,
                     this.FontStretch, this.FontFamily), this.FontSize, this.Foreground);
 
@@ -89,6 +89,8 @@ namespace BRINONOR.Controls
 
             rollingTimer.Stop();
             rollingTimer = null;
+            xShift = 0;
+            this.RenderTransform = Transform.Identity;
         }
 
         /// <summary>
@@ -98,7 +100,7 @@ namespace BRINONOR.Controls
         /// </summary>
         private void rollingTimer_Tick(object sender, EventArgs e)
         {
-            this.RenderTransform = new TranslateTransform(xShift, 0);
+            this.RenderTransform = new TranslateTransform(-xShift, 0);
 
             if (textWidth - xShift <= this.ActualWidth)
             {
