@@ -1,15 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BRINONOR;
 using BRINONOR.Share;
+using CALSARIX;
+using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.FileSystem;
+using CALSARIX.Security;
 using CALSARIX.Transactions;
+using CALSARIX.Webdav;
 using CALSARIX.Webdav.Content;
 using Xunit;
 
@@ -51,7 +58,8 @@ namespace Tests
                 AssertItems(photoItems, a, b);
 
                 // documents: a share holding one document (song.mp3 is not one)
-                AssertItems(Ls(fs, "/browse/documents"), report);
+                FileItem document = Assert.Single(Ls(fs, "/browse/documents"));
+                AssertItems(new[] { document }, report);
 
                 // files: two folders merged, the same name in both told apart by a number
                 FileItem[] files = Ls(fs, "/browse/files");
@@ -70,6 +78,26 @@ namespace Tests
                 Assert.Equal(File.ReadAllBytes(b), File.ReadAllBytes(Path.Combine(two.Dir, "gotPhotos", "b.jpg")));
                 Run(fs.GetFolder(files.Single(i => i.IsDirectory), Path.Combine(two.Dir, "gotSub")));
                 Assert.Equal(File.ReadAllBytes(deep), File.ReadAllBytes(Path.Combine(two.Dir, "gotSub", "deep.txt")));
+
+                // a kept connection lists (chunked) and then serves a range of a document as a 206 of that range
+                RemoteServices remote = new RemoteServices(two.Phone, two.PcOnPhone);
+                Service service = remote.OpenService(BrowseDeviceService.SERVICE_ID);
+                using (HTTPClient client = remote.CreateHTTPClient(service, true))
+                {
+                    client.Uri = new Uri(RemoteServices.GetServiceUri(service, "/browse/documents"));
+                    using (HTTPResponse listing = client.SendMethod(HTTPMethod.PROPFIND))
+                    {
+                        Assert.Equal("chunked", listing.GetHeader("transfer-encoding"));
+                        Assert.Contains("report.pdf", listing.ReadContent());
+                    }
+                    client.Uri = new Uri(RemoteServices.GetServiceUri(service, document.RelativeUri));
+                    client.Range = new Range(2, 5);
+                    using (HTTPResponse part = client.GET())
+                    {
+                        Assert.Equal(HTTPStatus.PARTIAL_CONTENT, part.Status);
+                        Assert.Equal(4, part.ContentLength);
+                    }
+                }
 
                 // thumbnail, asked for as RemoteThumbnaiManager.DoFetchRemoteThumbnail does: 202 until made.
                 // Mono's libgdiplus saves to the path with its '\' as a plain character, where managed
@@ -126,6 +154,35 @@ namespace Tests
                 AssertItems(changed, b, c);
                 Assert.Equal(bUri, changed.Single(i => i.DisplayName == "b.jpg").RelativeUri);
             }
+        }
+
+        // Bodies as HTTP/1.1 frames them, as a device sends them: chunked both ways, cut short, a header twice.
+        [Fact]
+        public void BodiesAreFramedAsHTTP11()
+        {
+            MemoryStream written = new MemoryStream();
+            HTTPServerResponse response = new HTTPServerResponse(written);
+            response.BeginWriteChunked();
+            response.WriteChunked(new string('a', 600));
+            response.WriteChunked("bc");
+            response.WriteLastChunk();
+            string text = Encoding.ASCII.GetString(written.ToArray()), body = "258\r\n" + new string('a', 600) + "\r\n2\r\nbc\r\n0\r\n\r\n";
+            Assert.EndsWith("\r\n\r\n" + body, text);
+            HTTPResponse read = new HTTPResponse(null, text.Substring(0, text.Length - body.Length), new MemoryStream(Encoding.ASCII.GetBytes(body)), false);
+            Assert.Equal(new string('a', 600) + "bc", read.ReadContent());
+            Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "transfer-encoding", "chunked" } };
+            HTTPServerRequest request = new HTTPServerRequest(new Uri("http://127.0.0.1/"), HTTPMethod.POST, headers, null, null, new MemoryStream(Encoding.ASCII.GetBytes(body)));
+            Assert.Equal(new string('a', 600) + "bc", new StreamSplitter(request.Stream, Encoding.ASCII).ReadAll());
+
+            string file = Path.GetTempFileName();
+            foreach (string head in new[] { "HTTP/1.1 200 OK\r\nset-cookie: a=1\r\nset-cookie: b=2\r\ncontent-length: 10", "HTTP/1.1 200 OK\r\ntransfer-encoding: chunked" })
+            {
+                HTTPResponse cut = new HTTPResponse(null, head, new MemoryStream(Encoding.ASCII.GetBytes("a\r\nabcd")), false);
+                Task<Exception> write = Task.Run(() => Record.Exception(() => cut.WriteToFile(file, null)));
+                Assert.True(write.Wait(5000), "reading a cut body does not end");
+                Assert.IsType<IOException>(write.Result);
+            }
+            File.Delete(file);
         }
 
         // The share set-up of CALSARIXObjects.InitServices. SetupBrowseDeviceService holds a WPF error

@@ -82,6 +82,7 @@ namespace CALSARIX
         {
             WriteChunkHeader(count);
             stream.Write(buf.GetBuffer(), offset, count);
+            stream.Write(HTTPServer.ENCODING.GetBytes("\r\n"), 0, 2);
         }
 
         private void WriteChunks()
@@ -144,16 +145,21 @@ namespace CALSARIX
             {
                 if (currentChunk == null || currentChunk.RemainingSize == 0)
                 {
+                    if (currentChunk != null)
+                    {
+                        // the line break that ends the chunk data
+                        new StreamSplitter(stream, System.Text.Encoding.ASCII).SkilUntil("\r\n");
+                    }
                     ReadChunkHeader();
                 }
                 if (currentChunk.IsLast) break;
                 
                 int nrBytes = Math.Min(remaining, currentChunk.RemainingSize);
                 int read = stream.Read(buffer, offset + total, nrBytes);
-                if (read < 0)
+                if (read <= 0)
                 {
                     logger.Warn("Read: underlaying stream read is failed");
-                    return read;
+                    return total;
                 }
                 currentChunk.RemainingSize -= read;
                 total += read;

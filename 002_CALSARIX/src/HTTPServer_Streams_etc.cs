@@ -114,9 +114,9 @@ namespace CALSARIX
                     }
                 }
 
-                if (Headers.ContainsKey("transfer-coding"))
+                if (Headers.ContainsKey("transfer-encoding"))
                 {
-                    TransferCoding = Headers["transfer-coding"];
+                    TransferCoding = Headers["transfer-encoding"];
                 }
 
                 if (Headers.ContainsKey("last-modified"))
@@ -257,7 +257,7 @@ namespace CALSARIX
                         {
                             headerValue = t[i].Substring(colonPos + 1).Trim();
                         }
-                        this.headers.Add(headerName, headerValue);
+                        this.headers[headerName] = headerValue;
                     }
                 }
 
@@ -284,7 +284,7 @@ namespace CALSARIX
                                         httpClient.CloseConnection();
                                     }
                                 }
-                            }, clientKeepAlive, false);
+                            }, false, false);
                     }
                     else
                     {
@@ -352,9 +352,9 @@ namespace CALSARIX
                     this.Range = Range.Parse(headers["range"]);
                 }
 
-                if (headers.ContainsKey("transfer-coding"))
+                if (headers.ContainsKey("transfer-encoding"))
                 {
-                    TransferCoding = headers["transfer-coding"];
+                    TransferCoding = headers["transfer-encoding"];
                 }
 
                 if (headers.ContainsKey("last-modified"))
@@ -468,7 +468,7 @@ namespace CALSARIX
                         outStr.SetLength(0);
                     }
 
-                    while ((c = stream.Read(buf, 0, buf.Length)) >= 0)
+                    while ((c = stream.Read(buf, 0, buf.Length)) > 0)
                     {
                         outStr.Write(buf, 0, c);
                         ReceivedCount += c;

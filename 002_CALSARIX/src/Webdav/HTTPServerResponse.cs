@@ -217,12 +217,12 @@ namespace CALSARIX.Webdav
                 }
             }
 
-            Status = HTTPStatus.OK;
+            Status = contentRange != null ? HTTPStatus.PARTIAL_CONTENT : HTTPStatus.OK;
             if (contentType != null)
             {
                 AddHeader("content-type", contentType);
             }
-            AddHeader("content-length", fileInfo.Length + "");
+            AddHeader("content-length", (contentRange != null ? contentRange.Count : fileInfo.Length) + "");
             if (contentRange != null)
             {
                 AddHeader("content-range", contentRange.Format());
@@ -248,7 +248,7 @@ namespace CALSARIX.Webdav
 
         public void BeginWriteChunked()
         {
-            AddHeader("transfer-coding", "chunked");
+            AddHeader("transfer-encoding", "chunked");
             WriteHeaders();
             chunkedOutputStream = new ChunkedStream(outSt, null, false, true);
         }
