@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Discovery;
@@ -78,6 +80,7 @@ public class DiscoveryTests
             Assert.False(Next(online));
             notify(SSDPServer.SSDP_ALIVE);
             Assert.True(Next(online));
+            local.DeviceDiscoveryProvider.StopScan(); // no scan runs
         }
         finally
         {
@@ -145,5 +148,30 @@ public class DiscoveryTests
         Assert.Equal(new[] { "http://127.0.0.1:5000/dev-id", st, "uuid:dev-id::" + st, device.BootId.ToString(), "1" },
             new[] { response.GetHeader("LOCATION"), response.GetHeader("ST"), response.GetHeader("USN"),
                 response.GetHeader("BOOTID.UPNP.ORG"), response.GetHeader("CONFIGID.UPNP.ORG") });
+
+        // An M-SEARCH (here with a negative MX) for all devices and for the device's uuid is answered with a whole response.
+        server.AddDevice(device);
+        using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+        using (Socket searcher = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+        {
+            sender.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            searcher.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            searcher.ReceiveTimeout = 2000;
+            typeof(SSDPServer).GetField("msearchResponseSocket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, sender);
+            byte[] buffer = new byte[1024];
+            foreach (string searched in new[] { SSDPServer.SSDP_ALL, "uuid:dev-id" })
+            {
+                string search = Encoding.ASCII.GetString(new SSDPSearch().FormatMSearch(searched)).Replace("MX: 1", "MX: -2");
+                server.ProcessPacket(Encoding.ASCII.GetBytes(search), (IPEndPoint)searcher.LocalEndPoint);
+                string reply = Encoding.ASCII.GetString(buffer, 0, searcher.Receive(buffer));
+                Assert.Equal(searched, new HTTPResponse(reply).GetHeader("ST"));
+                Assert.EndsWith("\r\n\r\n", reply);
+            }
+        }
+
+        // The device description, with characters that XML escapes, reads back.
+        device.ModelDescription = "Tom & Jerry <1>";
+        device.ManufacturerURL = "http://maker/?a=1&b=2";
+        Assert.Equal("dev-id", UPnPDeviceDescription.Parse(UPnPDeviceDescription.Format(device)).Uuid);
     }
 }

@@ -150,9 +150,11 @@ namespace CALSARIX.Devices.Discovery {
         public override void StopScan() {
             logger.Debug("StopScan");
             lock (thisLock) {
-                ssdpSearch.Stop();
-                ssdpSearch = null;
-                FireScanFinished();
+                if (ssdpSearch != null) {
+                    ssdpSearch.Stop();
+                    ssdpSearch = null;
+                    FireScanFinished();
+                }
             }
         }
 
@@ -191,18 +193,22 @@ namespace CALSARIX.Devices.Discovery {
             if (descriptionServer.IsDeviceUrl(location))
                 return;
 
-            if (deviceLocations.ContainsKey(location) && !updated && deviceLocations[location].Online) {
-                FireDeviceAlive(deviceLocations[location]);
-                return;
+            lock (deviceLocations) {
+                if (deviceLocations.ContainsKey(location) && !updated && deviceLocations[location].Online) {
+                    FireDeviceAlive(deviceLocations[location]);
+                    return;
+                }
             }
 
             logger.Debug("AddDevice: location " + location);
 
-            if (devicesToAdd.Contains(location)) {
-                logger.Debug("AddDevice: device is alredy in queue");
-                return;
+            lock (devicesToAdd) {
+                if (devicesToAdd.Contains(location)) {
+                    logger.Debug("AddDevice: device is alredy in queue");
+                    return;
+                }
+                devicesToAdd.Add(location);
             }
-            devicesToAdd.Add(location);
 
             deviceAddExecutor.Submit(delegate() {
                 try {
@@ -272,13 +278,19 @@ namespace CALSARIX.Devices.Discovery {
                     Device newDevice = localDevice.DeviceList.CreateOrUpdateDevice(deviceInfo);
                     newDevice.ServiceIds = serviceIds;
                     newDevice.SocketAddress = deviceAddress;
-                    deviceLocations[location] = newDevice;
-                    devicesToAdd.Remove(location); // before the event, so a NOTIFY that follows it is not dropped
+                    lock (deviceLocations) {
+                        deviceLocations[location] = newDevice;
+                    }
+                    lock (devicesToAdd) {
+                        devicesToAdd.Remove(location); // before the event, so a NOTIFY that follows it is not dropped
+                    }
                     FireDeviceAdded(newDevice);
                 } catch (Exception e) {
                     logger.Warn("AddDevice: exception is occured", e);
                 } finally {
-                    devicesToAdd.Remove(location);
+                    lock (devicesToAdd) {
+                        devicesToAdd.Remove(location);
+                    }
                 }
             });
         }
@@ -289,10 +301,12 @@ namespace CALSARIX.Devices.Discovery {
             if (descriptionServer.IsDeviceUrl(location))
                 return;
             logger.Debug("RemoveDevice: location "+location);
-            if (!deviceLocations.ContainsKey(location))
-                return;
-            Device device = deviceLocations[location];
-            FireDeviceRemoved(device);
+            lock (deviceLocations) {
+                if (!deviceLocations.ContainsKey(location))
+                    return;
+                Device device = deviceLocations[location];
+                FireDeviceRemoved(device);
+            }
         }
 
         private static String AddressToString(uint address) {

@@ -23,6 +23,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP {
 		internal SSDPMultiinterfaceServer() {
 			CreateServers(false);
 			NetworkChange.NetworkAvailabilityChanged += (sender, e) => {CreateServers(true);};
+			NetworkChange.NetworkAddressChanged += (sender, e) => {CreateServers(true);};
 		}
 		
 		private void CreateServers(bool update) {

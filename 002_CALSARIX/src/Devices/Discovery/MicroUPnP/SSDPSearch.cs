@@ -159,7 +159,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             }
 
             // receiving a reply may take up to mx seconds, so loop for a few mx intervals
-            byte[] buffer = new byte[512];
+            byte[] buffer = new byte[65536];
             for (int i = 0; i < msearchReceiveRetries; i++)
             {
                 if (searchSocket.Poll(responseTimeout * 1000, SelectMode.SelectRead) == true)

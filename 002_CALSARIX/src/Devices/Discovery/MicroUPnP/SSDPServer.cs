@@ -248,7 +248,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                     msearchResponseSocket.Bind(new IPEndPoint(Address, 0));
 
 
-                    byte[] buf = new byte[512];
+                    byte[] buf = new byte[65536];
                     int len = 0;
 
                     bootConfigIdMap = new BootConfigIdMap();
@@ -651,9 +651,11 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                     mx = Convert.ToInt32(strMX);
                 }
                 catch (Exception) { }
-                // MX values greater than 5 are treated as 5, as defined by the discovery protocol.
+                // MX values greater than 5 are treated as 5, as defined by the discovery protocol; negative ones as 0.
                 if (mx > 5) {
                     mx = 5;
+                } else if (mx < 0) {
+                    mx = 0;
                 }
             }
             List<CALSARIX.Devices.Discovery.MicroUPnP.UPnPDevice> devices = GetDevicesForST(st);
@@ -689,6 +691,8 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             builder.Append(USN).Append(": ").Append(usn).Append("\r\n");
             builder.Append(BOOTID_UPNP_ORG).Append(": ").Append(device.BootId).Append("\r\n");
             builder.Append(CONFIGID_UPNP_ORG).Append(": ").Append(device.ConfigId).Append("\r\n");
+
+            builder.Append("\r\n");
 
             return Encoding.ASCII.GetBytes(builder.ToString());
         }
@@ -741,6 +745,10 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             if (UPNP_ROOTDEVICE.Equals(st))
             {
                 return GetDevices();
+            }
+            if (st.StartsWith("uuid:"))
+            {
+                return GetDevices().FindAll(device => st.Equals("uuid:" + device.Uuid));
             }
             if (st.StartsWith("urn:"))
             {

@@ -45,9 +45,9 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             PrintTag(_out, FRIENDLYNAME, XMLUtils.Escape(device.FriendlyName));
             PrintTag(_out, MANUFACTURER, XMLUtils.Escape(device.Manufacturer));
             if (device.ManufacturerURL != null)
-                PrintTag(_out, MANUFACTURERURL, device.ManufacturerURL);
+                PrintTag(_out, MANUFACTURERURL, XMLUtils.Escape(device.ManufacturerURL));
             if (device.ModelDescription != null)
-                PrintTag(_out, MODELDESCRIPTION, device.ModelDescription);
+                PrintTag(_out, MODELDESCRIPTION, XMLUtils.Escape(device.ModelDescription));
             PrintTag(_out, MODELNAME, XMLUtils.Escape(device.ModelName));
             PrintTag(_out, UDN, "uuid:" + device.Uuid);
             PrintTag(_out, SERVICELIST);

@@ -56,6 +56,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
         public static void Parse(UPnPService service, String scpdXml)
         {
             XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
             doc.LoadXml(scpdXml);
             XmlElement scpd = doc.DocumentElement;
 
