@@ -89,7 +89,7 @@ namespace BRINONOR
             deviceList.DeviceUpdated -= deviceList_DeviceUpdated;
             deviceList.AllDevicesRemoved -= deviceList_AllDevicesRemoved;
 
-            // StopScan fails when no scan runs.
+            // Only a running scan is stopped.
             DeviceDiscoveryProvider provider = LocalDevice.DeviceDiscoveryProvider;
             if (provider.IsScanning())
             {
