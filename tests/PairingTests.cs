@@ -1,7 +1,9 @@
 using System.IO;
+using System.Net;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.Security;
+using CALSARIX.Security.Protocol;
 using CALSARIX.Transactions;
 using CALSARIX.Webdav;
 using Xunit;
@@ -64,6 +66,11 @@ namespace Tests
                 using (HTTPClient client = new RemoteServices(two.Pc, two.PhoneOnPc).CreateHTTPClient(service, false))
                 using (HTTPResponse response = client.GET())
                     Assert.NotEqual(HTTPStatus.FORBIDDEN, response.Status);
+                // Parse reads back what Format writes for a payload with no service id.
+                Session session = two.Pc.LocalPeer.FindSession(TwoDevices.PHONE_ID);
+                SessionPacketPayload payload = SessionPacketPayload.Parse(new SessionPacketPayload(SecurityRequestType.SessionClose, session).Format());
+                Assert.Equal(session.Token, payload.Token);
+                Assert.Null(payload.ServiceId);
 
                 two.Pc.CloseService(service);
                 Assert.Null(two.Pc.LocalPeer.FindSession(TwoDevices.PHONE_ID).GetService(BrowseDeviceService.SERVICE_ID));
@@ -76,11 +83,30 @@ namespace Tests
                 Assert.NotNull(two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, BrowseDeviceService.SERVICE_ID));
                 Assert.Equal(2, sessionOpens);
 
+                // A session that closes holding a service the Phone does not have closes without error.
+                Session closing = new Session(new byte[16], 99, "token", session.Peer, session.SocketAddress);
+                closing.AddService(new Service(closing, "gone", "token", new byte[16]));
+                two.Phone.LocalPeer.RequestListener.SessionClose(closing);
+
+                // A peer that answers a session open with Pending (still asking its user) makes the caller wait.
+                HTTPServer asking = new HTTPServer(IPAddress.Loopback, 9400, 100);
+                asking.HandleRequest += (request, response) => response.Write(HTTPStatus.OK, "text/plain", "Pending");
+                asking.Start();
+                try { Assert.Throws<ServiceWaitException>(() => two.Pc.LocalPeer.OpenSession(asking.SocketAddress, TwoDevices.PHONE_ID)); }
+                finally { asking.Stop(); }
+
+                // An error answer to a service open reaches the caller as such, not as a wait.
+                two.Pc.CloseService(two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, BrowseDeviceService.SERVICE_ID));
+                two.Phone.ServiceOpen += (device, s) => { throw new IOException(); };
+                Assert.Throws<SecureCommException>(() => two.Pc.FindOrOpenDeviceService(two.PhoneOnPc, BrowseDeviceService.SERVICE_ID));
+
                 two.Pc.RemovePairing(two.PhoneOnPc);
                 Assert.False(two.PhoneOnPc.Paired);
                 Assert.False(two.PcOnPhone.Paired);
                 Assert.False(FileHolds(two, TwoDevices.PC_ID, TwoDevices.PHONE_ID));
                 Assert.False(FileHolds(two, TwoDevices.PHONE_ID, TwoDevices.PC_ID));
+                // Unpairing a peer that is no longer paired does nothing.
+                two.Pc.LocalPeer.RemovePairing(two.PhoneOnPc.SocketAddress, TwoDevices.PHONE_ID);
             }
         }
     }

@@ -182,6 +182,16 @@ namespace Tests
                 Finishes(Send(two, new[] { shorter }, new[] { "notes" }));
                 Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(inbox["notes"]));
 
+                // A file sent by its path alone arrives under its file name.
+                RemoteServices services = new RemoteServices(two.Pc, two.PhoneOnPc);
+                services.OpenInboxService();
+                AccessRequest access = new AccessRequest();
+                access.AddContent("by-path", "application/octet-stream", 10);
+                services.SendAccessRequest(access);
+                services.SendFile(null, MakeFile(Path.Combine(two.Dir, "d"), "by-path", 10), false);
+                services.CloseInboxService();
+                Assert.Equal(10, new FileInfo(inbox["by-path"]).Length);
+
                 // The Phone sends to the Pc: the Pc's lists (ProgressPage's) hold each kind apart.
                 Inbox pcInbox = new Inbox(two, two.Pc);
                 Finishes(Send(two, new[] { shorter }, new[] { "notes" }, two.Phone));

@@ -185,6 +185,17 @@ namespace Tests
             File.Delete(file);
         }
 
+        [Fact]
+        public void NameGivenAnewDropsItsOldPath()
+        {
+            // A share's name map: once a name stands for a new path, removing the old path leaves it.
+            TwowayMap<string, string> names = new TwowayMap<string, string>();
+            names.Add("photos/a.jpg", "/old/a.jpg");
+            names.Add("photos/a.jpg", "/new/a.jpg");
+            names.RemoveBackward("/old/a.jpg");
+            Assert.Equal("/new/a.jpg", names.GetForward("photos/a.jpg"));
+        }
+
         // The share set-up of CALSARIXObjects.InitServices. SetupBrowseDeviceService holds a WPF error
         // box that Mono cannot compile, so the call it makes, AddDirectoriesToBrowseDeviceService, is used.
         // ThumbnaiStorage holds WPF images, so a ThumbnailManager made as it is stands in for it.

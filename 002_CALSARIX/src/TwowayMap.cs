@@ -11,6 +11,8 @@ namespace CALSARIX
 
 		public void Add(K key, V value)
 		{
+			RemoveForward(key);
+			RemoveBackward(value);
 			forward[key] = value;
 			backward[value] = key;
 		}

@@ -129,7 +129,7 @@ namespace CALSARIX {
 		}
 
 		public static string ComputeHash(string fileName) {
-			FileStream stream = new FileStream(fileName, FileMode.Open);
+			FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			HashAlgorithm md5 = SHA256.Create();
 			byte[] hash = md5.ComputeHash(stream);
 			stream.Close();
@@ -198,6 +198,8 @@ namespace CALSARIX {
 					return true;
 				}
 			} catch (IOException) {
+				return false;
+			} catch (UnauthorizedAccessException) {
 				return false;
 			}
 		}

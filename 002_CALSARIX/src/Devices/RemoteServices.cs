@@ -226,7 +226,7 @@ namespace CALSARIX.Devices
         /// <param name="file">the file to send</param>
         public void SendFile(HTTPProgressDelegate progressListener, string file, bool resume)
         {
-            SendFile(progressListener, file, file, resume);
+            SendFile(progressListener, file, Path.GetFileName(file), resume);
         }
 
         /// <summary>

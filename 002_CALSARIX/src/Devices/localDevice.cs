@@ -126,8 +126,8 @@ namespace CALSARIX.Devices
 
                         log.Debug("PowerModeChanged: suspend, stopping local device");
 
-                        // Local is running - will start it after wakeup
-                        this.wasStarted = true;
+                        // Will start it after wakeup only if it is running now
+                        this.wasStarted = this.started;
                         this.Stop();
 
                         break;
@@ -967,6 +967,8 @@ namespace CALSARIX.Devices
             {
                 foreach (Service service in session.GetServices())
                 {
+                    if (!this.localDevice.services.ContainsKey(service.Id))
+                        continue;
                     DeviceService deviceService = this.localDevice.services[service.Id];
                     deviceService.ServiceClose(service);
                 }

@@ -433,8 +433,7 @@ namespace CALSARIX.Security
                     outgoingSessionManager.SessionClose(session);
                 }
 
-                Peer peer = GetPeer(peerName);
-                RemovePeer(peer);
+                RemovePeer(peerName);
             }
         }
 
@@ -471,6 +470,10 @@ namespace CALSARIX.Security
             string payload = PeerDescription.Name + ":" + Port;
             SecurityRequest request = new SecurityRequest(SecurityRequestType.UntrustedSessionOpen, payload);
             SecurityResponse response = SendRequest(request, destAddress, true);
+            if (response == null)
+            {
+                throw new ServiceWaitException("Session wait " + peerName);
+            }
             SessionPacketPayload responsePayload = SessionPacketPayload.Parse(response.Data);
             byte[] key = Utils.HexStringToBytes(responsePayload.PlaintextData);
             Session session= new Session(key, responsePayload.SessionId, responsePayload.Token, peer, destAddress);
@@ -508,6 +511,10 @@ namespace CALSARIX.Security
             string payload = PeerDescription.Name + ":" + Port + "\r\n" + Crypto.Encrypt(peer.Key, peer.SessionOpeningToken);
             SecurityRequest request = new SecurityRequest(SecurityRequestType.SessionOpen, payload);
             SecurityResponse response = SendRequest(request, destAddress, true);
+            if (response == null)
+            {
+                throw new ServiceWaitException("Session wait " + peer.Name);
+            }
             SessionPacketPayload responsePayload = SessionPacketPayload.Decrypt(peer.Key, response.Data);
             byte[] key = Utils.HexStringToBytes(responsePayload.ProtectedData);
             Session session = new Session(key, responsePayload.SessionId, responsePayload.Token, peer, destAddress);
@@ -567,6 +574,7 @@ namespace CALSARIX.Security
                 {
                     throw new SessionLostException("Session is lost");
                 }
+                throw;
             }
             if (response == null)
             {

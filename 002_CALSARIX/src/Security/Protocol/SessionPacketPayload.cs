@@ -252,7 +252,7 @@ namespace CALSARIX.Security.Protocol
 		{
 			// Reads a payload whose hash and token are in the clear, as written by Format;
 			// protected data is not read.
-			string[] vec = data.Split(new String[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.RemoveEmptyEntries);
+			string[] vec = data.Split(new String[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.None);
 			if (vec.Length < 3)
 				throw new SecureCommException("Invalid session packet payload: " + data);
 
@@ -261,6 +261,8 @@ namespace CALSARIX.Security.Protocol
 				int sessionId = Convert.ToInt32(vec[0]);
 
 				string serviceId = vec[1];
+				if (serviceId.Length == 0)
+					serviceId = null;
 
 				int plaintextLength = Convert.ToInt32(vec[2]);
 
