@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using CALSARIX;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.Security;
@@ -173,14 +174,39 @@ namespace Tests
                 // ProgressPage's "Cancel all" cancels each transaction, the last first: the rest is not sent.
                 Assert.Equal(TransactionState.Cancelled, CancelsMidway(two, inbox, "1", batch => batch.Cancel()).State);
                 CancelsMidway(two, inbox, "2", batch => { foreach (Transaction t in Enumerable.Reverse(batch.Transactions)) t.Cancel(); });
+                // The Pc goes offline on the Phone (StopTransactionsWhenDeviceOffline), the list not retained: the
+                // files both batches still await end in error, and so both batches end.
+                two.Phone.TransactionManager.RetainTransactionsInList = false;
+                two.Phone.TransactionManager.StopDeviceTransactions(two.PcOnPhone);
+                two.Phone.TransactionManager.RetainTransactionsInList = true;
+                GetServerTransactionBatch received;
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(inbox.Received.TryTake(out received, 5000), "no TransactionBatchFinished");
+                    Assert.All(received.Transactions, t => Assert.Equal(TransactionState.Error, t.State));
+                }
 
                 // The Pc's transaction thread still takes the next batch.
                 SendsAndReceives(two, inbox);
 
+                // A transaction on its own, outside a batch.
+                string alone = MakeFile(Path.Combine(two.Dir, "e"), "alone", 1000);
+                PutClientTransaction put = new PutClientTransaction(two.Pc, two.PhoneOnPc, alone);
+                ManualResetEvent ended = new ManualResetEvent(false);
+                put.TransactionFinished += (t, r) => ended.Set();
+                put.TransactionError += (t, e) => ended.Set();
+                two.Pc.TransactionManager.AddOutgoingTransaction(put).Start();
+                Assert.True(ended.WaitOne(15000) && put.State == TransactionState.Finished, put.State + " " + put.Exception);
+                Assert.Equal(File.ReadAllBytes(alone), File.ReadAllBytes(inbox["alone"]));
+                Assert.True(inbox.Received.TryTake(out received, 5000), "no TransactionBatchFinished");
+
                 // A shorter file under a name the inbox already holds replaces it whole.
                 string shorter = MakeFile(Path.Combine(two.Dir, "d"), "notes", 3);
-                Finishes(Send(two, new[] { shorter }, new[] { "notes" }));
+                PutClientTransactionBatch again = Send(two, new[] { shorter }, new[] { "notes" });
+                Finishes(again);
                 Assert.Equal(File.ReadAllBytes(shorter), File.ReadAllBytes(inbox["notes"]));
+                // Started again, the finished batch runs again (nothing left to send).
+                Finishes(again);
 
                 // A file sent by its path alone arrives under its file name.
                 RemoteServices services = new RemoteServices(two.Pc, two.PhoneOnPc);
@@ -202,6 +228,51 @@ namespace Tests
                 Assert.Equal(manager.GetTransactions().Count - 1, manager.GetOutgoingTransactions().Count);
                 // Without TLS the inbox server answers plain HTTP (the contrast for SendsThroughPskTls).
                 Assert.True(PlainHttpAnswered(two));
+            }
+        }
+
+        private static bool Waits(ThreadPoolExecutor.ActionItem item)
+        {
+            return System.Threading.Tasks.Task.Run(() => item.Wait()).Wait(5000);
+        }
+
+        // The Pc's transaction thread (a ThreadPoolExecutor of one) as TransactionManager cancels what it runs.
+        [Fact]
+        public void TransactionThreadOutlivesCancels()
+        {
+            ThreadPoolExecutor executor = new ThreadPoolExecutor(1);
+            executor.Start();
+            try
+            {
+                bool slept = false;
+                ManualResetEvent started = new ManualResetEvent(false);
+                // Cancelled while it waits: interrupted, and the thread goes on to the next.
+                ThreadPoolExecutor.ActionItem first = executor.Submit(() => { started.Set(); Thread.Sleep(10000); });
+                Assert.True(started.WaitOne(5000));
+                started.Reset();
+                first.Cancel();
+                // Cancelled while busy, as in a socket write: the one queued behind it is not interrupted.
+                ThreadPoolExecutor.ActionItem busy = executor.Submit(() =>
+                {
+                    started.Set();
+                    Stopwatch sw = Stopwatch.StartNew();
+                    while (sw.ElapsedMilliseconds < 200) { }
+                });
+                ThreadPoolExecutor.ActionItem next = executor.Submit(() => { Thread.Sleep(100); slept = true; });
+                Assert.True(started.WaitOne(5000), "no thread left");
+                busy.Cancel();
+                Assert.True(Waits(next) && slept);
+                // A finished item: Wait returns, Cancel interrupts nothing that runs after it.
+                slept = false;
+                started.Reset();
+                ThreadPoolExecutor.ActionItem last = executor.Submit(() => { started.Set(); Thread.Sleep(100); slept = true; });
+                Assert.True(started.WaitOne(5000) && Waits(next));
+                next.Cancel();
+                Assert.True(Waits(last) && slept);
+            }
+            finally
+            {
+                executor.Stop();
             }
         }
 

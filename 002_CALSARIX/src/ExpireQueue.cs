@@ -55,6 +55,11 @@ namespace CALSARIX
                 }
                 lock (waitLock)
                 {
+                    // an item enqueued since the check above was pulsed before this wait: take it
+                    lock (items)
+                    {
+                        if (items.Count > 0) continue;
+                    }
                     System.Threading.Monitor.Wait(waitLock);
                     continue;
                 }

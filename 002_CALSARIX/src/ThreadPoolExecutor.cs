@@ -21,7 +21,7 @@ namespace CALSARIX
             {
                 if (Cancelled) return;
                 this.Cancelled = true;
-                if (thread == null) return;
+                if (thread == null || !Executing) return;
                 thread.Interrupt();
                 executor.hungDetectorThread.Enqueue(this, TimeSpan.FromMilliseconds(executor.CancelTimeout));
             }
@@ -44,11 +44,14 @@ namespace CALSARIX
 
             private object finishLock = new object();
 
+            private bool finished;
+
             internal void Finish()
             {
                 Executing = false;
                 lock (finishLock)
                 {
+                    finished = true;
                     Monitor.PulseAll(finishLock);
                 }
             }
@@ -57,7 +60,7 @@ namespace CALSARIX
             {
                 lock (finishLock)
                 {
-                    Monitor.Wait(finishLock);
+                    while (!finished) Monitor.Wait(finishLock);
                 }
             }
 
@@ -165,6 +168,8 @@ namespace CALSARIX
                         ActionItem item = null;
                         try
                         {
+                            // a cancel's interrupt still pending from the last action: taken here, not by the next
+                            Thread.Sleep(0);
                             item = queue.Dequeue();
                             item.Executing = true;
                             if (item.Cancelled) continue;

@@ -73,12 +73,20 @@ namespace CALSARIX.Transactions {
 			public void CancelRequested(Transaction transaction) {
 			}
 
+			// a file that ends unreceived ends the batch too if it was the last, as on the sending side;
+			// a cancelled batch is not reported finished
 			public void Cancelled(Transaction transaction) {
 				transactionBatch.remainingFileNames.Remove(this.transaction.FileName);
+				if (transactionBatch.IsAllReceived() && transactionBatch.State != TransactionState.Cancelled) {
+					this.transactionBatch.FireTransactionBatchFinished();
+				}
 			}
 
 			public void Error(Transaction transaction, Exception e) {
 				transactionBatch.remainingFileNames.Remove(this.transaction.FileName);
+				if (transactionBatch.IsAllReceived() && transactionBatch.State != TransactionState.Cancelled) {
+					this.transactionBatch.FireTransactionBatchFinished();
+				}
 			}
 
 			public void Progress(Transaction transaction, long value, long total) {

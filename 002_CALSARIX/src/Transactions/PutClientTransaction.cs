@@ -53,15 +53,16 @@ namespace CALSARIX.Transactions
                 if (IsInBatch())
                 {
                     remoteServices = ((PutClientTransactionBatch)TransactionBatch).RemoteServices;
-                    AccessRequest request = new AccessRequest();
-                    request.AddContent(RemoteName, MimeTypes.GetFileMime(file), (new FileInfo(file)).Length);
-                    remoteServices.SendAccessRequest(request);
                 }
                 else
                 {
                     remoteServices = new RemoteServices(localDevice, device);
                     remoteServices.OpenInboxService();
                 }
+                // on its own the transaction asks access for its file; in a batch the batch has asked already
+                AccessRequest request = new AccessRequest();
+                request.AddContent(RemoteName, MimeTypes.GetFileMime(file), (new FileInfo(file)).Length);
+                remoteServices.SendAccessRequest(request);
                
                 try
                 {

@@ -22,7 +22,9 @@ namespace CALSARIX.Transactions
 		public Dispatcher EventsDispatcher { get; set; }
 
 		public TransactionCollection FindDeviceTransactions(String deviceId, Type transactionType) {
-			return new TransactionCollection(transactions.Values, deviceId, transactionType);
+			lock(transactions) {
+				return new TransactionCollection(transactions.Values, deviceId, transactionType);
+			}
 		}
 
 		public TransactionCollection GetIncomingTransactions() {
@@ -38,9 +40,11 @@ namespace CALSARIX.Transactions
 		}
 
 		public Transaction GetTransactionById(String id) {
-			foreach(Transaction t in transactions.Values) {
-				if(t.Id != null && t.Id.Equals(id))
-					return t;
+			lock(transactions) {
+				foreach(Transaction t in transactions.Values) {
+					if(t.Id != null && t.Id.Equals(id))
+						return t;
+				}
 			}
 
 			return null;
@@ -127,7 +131,7 @@ namespace CALSARIX.Transactions
 
 		public void RemoveOutgoingTransactionBatch(OutgoingTransactionBatch outgoingTransactionBatch) {
 			if (outgoingTransactionBatch.State == TransactionState.Started) {
-				lock (startedOutgoingTransactionBatchTasks) {
+				lock (startedOutgoingTransactionBatchTasksLock) {
 					if (startedOutgoingTransactionBatchTasks.ContainsKey(outgoingTransactionBatch))
 						throw new ArgumentException("Can't remove started outgoing transaction batch. Id " + outgoingTransactionBatch.Id);
 				}
@@ -152,7 +156,8 @@ namespace CALSARIX.Transactions
 			logger.Debug("StopDeviceTransactions: " + device);
 
 			lock(transactions) {
-				foreach(Transaction t in transactions.Values) {
+				// a copy: a transaction ending here leaves the list
+				foreach(Transaction t in new List<Transaction>(transactions.Values)) {
 					if(t.HasDevice(device))
 						t.DeviceRemoved(device);
 				}
@@ -223,7 +228,7 @@ namespace CALSARIX.Transactions
 		}
 
 		internal void CancelOutgoingTransaction(OutgoingTransaction transaction) {
-			lock (startedOutgoingTransactionTasks) {
+			lock (startedOutgoingTransactionTasksLock) {
 				if (!startedOutgoingTransactionTasks.ContainsKey(transaction))
 					return;
 
@@ -246,7 +251,7 @@ namespace CALSARIX.Transactions
 				AddOutgoingTransaction(outT);
 			}
 
-			lock (startedOutgoingTransactionTasksLock) {
+			lock (startedOutgoingTransactionBatchTasksLock) {
 				if (startedOutgoingTransactionBatchTasks.ContainsKey(transactionBatch)) {
 					logger.Debug("StartOutgoingTransactionBatch: transaction batch " + transactionBatch + " is already in started queue");
 					return;
@@ -256,6 +261,10 @@ namespace CALSARIX.Transactions
 					try {
 						transactionBatch.Perform();
 					} finally {
+						lock (startedOutgoingTransactionBatchTasksLock) {
+							startedOutgoingTransactionBatchTasks.Remove(transactionBatch);
+						}
+
 						TransactionBatchExecutionFinished(transactionBatch);
 					}
 				});
@@ -265,7 +274,7 @@ namespace CALSARIX.Transactions
 		}
 
 		internal void CancelOutgoingTransactionBatch(OutgoingTransactionBatch transactionBatch) {
-			lock (startedOutgoingTransactionBatchTasks) {
+			lock (startedOutgoingTransactionBatchTasksLock) {
 				if (!startedOutgoingTransactionBatchTasks.ContainsKey(transactionBatch)) {
 					logger.Debug("CancelOutgoingTransactionBatch: transaction batch " + transactionBatch + " is not in queue");
 					return;
