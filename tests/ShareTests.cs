@@ -140,6 +140,7 @@ namespace Tests
                 File.Delete(a);
                 string c = Photo(Path.Combine(root, "Photos"), "c.jpg", 50, 50, 6);
                 File.Delete(old);
+                Write(Path.Combine(root, "Documents"), "song.mp3", "not a document", 10);
                 string notes = Write(Path.Combine(root, "Documents"), "notes.txt", "new notes", 7);
                 File.Delete(plan);
                 string added = Write(Path.Combine(root, "Home"), "added.txt", "added", 8);
@@ -194,6 +195,62 @@ namespace Tests
             names.Add("photos/a.jpg", "/new/a.jpg");
             names.RemoveBackward("/old/a.jpg");
             Assert.Equal("/new/a.jpg", names.GetForward("photos/a.jpg"));
+        }
+
+        [Fact]
+        public void FilesShareServesNumberedNamesAFolderOfBothAndNothingOutside()
+        {
+            using (TwoDevices two = new TwoDevices())
+            {
+                string root = Path.Combine(two.Dir, "share");
+                Write(Path.Combine(root, "Work"), "2023.log", "year log", 1);
+                Write(Path.Combine(root, "Work"), "12345678901.txt", "big number", 2);
+                Write(Path.Combine(root, "Work", "Sub"), "deep.txt", "deep", 3);
+                string other = Write(Path.Combine(root, "Home", "Sub"), "other.txt", "other", 4);
+                Write(Path.Combine(root, "Documents"), "secret.txt", "not shared here", 5);
+                Directory.CreateDirectory(Path.Combine(root, "Photos"));
+                Share(two, root);
+                FileSystemAsync fs = new FileSystemAsync(two.Phone, two.PcOnPhone);
+
+                // a number before the first dot is the name's own; Sub, in both folders, is listed once
+                FileItem[] files = Ls(fs, "/browse/files");
+                Assert.Equal(new[] { "12345678901.txt", "2023.log", "Sub" }, files.Select(i => i.DisplayName).OrderBy(n => n, StringComparer.Ordinal));
+                foreach (FileItem file in files.Where(i => !i.IsDirectory))
+                    Assert.Equal(File.ReadAllText(Path.Combine(root, "Work", file.DisplayName)), File.ReadAllText(Get(fs, file, Path.Combine(two.Dir, file.DisplayName))));
+
+                // ..\ reads and lists nothing outside the shared folders
+                WebdavFileSystem web = (WebdavFileSystem)fs.FileSystem;
+                Assert.Throws<IOException>(() => web.GetFile("/browse/files/..%5CDocuments%5Csecret.txt", Path.Combine(two.Dir, "out"), null));
+                Assert.Throws<IOException>(() => web.Ls("/browse/files/..%5C"));
+
+                // hrefs written whole, with the server's address
+                FSDirectoryEntry whole = new FSDirectoryEntry(Path.GetDirectoryName(other));
+                ((BrowseDeviceService)two.Pc.GetLocalService(BrowseDeviceService.SERVICE_ID)).AddDirectory("whole", whole);
+                whole.BaseUri = web.BaseUri + "/browse/whole";
+                Assert.Equal("other", File.ReadAllText(Get(fs, Assert.Single(Ls(fs, "/browse/whole")), Path.Combine(two.Dir, "whole.txt"))));
+            }
+        }
+
+        [Fact]
+        public void ListingReadsMarkersBesideCollectionAndEmptyProps()
+        {
+            Propstat[] props = WebdavProperties.Parse("<D:multistatus xmlns:D=\"DAV:\" xmlns:C=\"urn:c\"><D:response><D:href>/c/</D:href>"
+                + "<D:propstat><D:prop><D:resourcetype><D:collection/><C:calendar/></D:resourcetype></D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat>"
+                + "<D:propstat><D:prop/><D:status>HTTP/1.1 404 Not Found</D:status></D:propstat></D:response></D:multistatus>").GetPropstats();
+            Assert.Equal(new[] { "resourcetype" }, props[0].PropNames);
+            Assert.True(WebdavProperties.IsCollection(props[0].GetProp("resourcetype")));
+            Assert.Empty(props[1].PropNames);
+            Assert.Equal(HTTPStatus.NOT_FOUND, props[1].Status);
+        }
+
+        [Fact]
+        public void RootHandlerSetAfterTheEndpointMapsItsPaths()
+        {
+            WebdavServer server = new WebdavServer { Endpoint = "browse" };
+            FileContentHandler handler = new FileContentHandler();
+            server.RootContentHandler = handler;
+            handler.AddDirectory("files", Directory.GetCurrentDirectory(), null);
+            Assert.Equal(Directory.GetCurrentDirectory() + "\\a.txt", handler.MapUriToFile(new Uri("http://127.0.0.1/browse/files/a.txt")));
         }
 
         // The share set-up of CALSARIXObjects.InitServices. SetupBrowseDeviceService holds a WPF error

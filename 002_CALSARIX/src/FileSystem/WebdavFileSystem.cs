@@ -206,7 +206,7 @@ namespace CALSARIX.FileSystem
                     string href = propstat.Href;
                     if (href.StartsWith(baseUri))
                     {
-                        relativeUri = href.Substring(baseUri.Length + 1);
+                        relativeUri = href.Substring(baseUri.Length);
                     }
                     else if (href.StartsWith("/"))
                     {

@@ -265,7 +265,7 @@ namespace CALSARIX.Webdav
 							if (currentElementPrefix != null)
 								davPrefix = currentElementPrefix;
 
-							if (IsTag(currentElement, davPrefix, PROP)) // prop
+							if (IsTag(currentElement, davPrefix, PROP) && !reader.IsEmptyElement) // prop
 							{
 								ParseProps(reader, davPrefix, props);
 							}
@@ -340,15 +340,13 @@ namespace CALSARIX.Webdav
 
 							if (IsTag(currentElement, davPrefix, COLLECTION))
 							{
-								// A collection child inside resourcetype stores the fixed text
-								// <D:collection/>, whatever prefix the server used.
-								// currentPropName is then cleared, so the closing resourcetype tag
-								// stores nothing more.
+								// A collection child inside resourcetype makes its value the fixed text
+								// <D:collection/>, whatever prefix the server used. The closing
+								// resourcetype tag stores it, so other markers beside it, such as a
+								// calendar, stay inside resourcetype.
 								if (currentPropName.Equals(collectionTag) || currentPropName.Equals(RESOURCETYPE))
 								{
-									currentPropName = XMLUtils.RemovePrefix(currentPropName);
-									props[currentPropName] = "<" + DAV_PREFIX + COLLECTION + "/>";
-									currentPropName = null;
+									currentPropValue = "<" + DAV_PREFIX + COLLECTION + "/>";
 								}
 							}
 							else if (currentPropName == null) // property or namespace

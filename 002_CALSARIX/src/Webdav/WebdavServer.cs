@@ -223,7 +223,7 @@ namespace CALSARIX.Webdav
 					rootContentHandler.Stop ();
 				}           		
 				// set webdav content endpoint
-				value.Endpoint = "";
+				value.Endpoint = endpoint != null ? endpoint : "";
 				rootContentHandler = value;
 			}
 		}

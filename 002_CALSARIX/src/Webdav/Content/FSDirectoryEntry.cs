@@ -141,6 +141,11 @@ namespace CALSARIX.Webdav.Content
         {
             if (BaseDirectories.Length == 0) return null;
             int numberSuffix = NumberSuffixFromPath(path);
+            foreach (string baseDirectory in BaseDirectories)
+            {
+                // a file there under the whole name, such as 2023.log, carries no duplicate number
+                if (numberSuffix != -1 && File.Exists(baseDirectory.TrimEnd('\\') + FileContentHandler.UriPathToFSPath(path))) numberSuffix = -1;
+            }
             var matchingBaseDirectories = new List<string>();
             string commonSubPath = FileContentHandler.UriPathToFSPath(numberSuffix != -1 ? PathWithoutNumberSuffix(path) : path);
             if (commonSubPath.StartsWith("\\"))
@@ -152,7 +157,7 @@ namespace CALSARIX.Webdav.Content
                 string dd = baseDirectory;
                 if (!dd.EndsWith("\\")) dd += "\\";
                 string sp = dd + commonSubPath;
-                if (path.Length != 0 && !Directory.Exists(sp) && File.Exists(sp))
+                if (path.Length != 0 && !Directory.Exists(sp) && File.Exists(sp) && IsInsideDirectory(dd, sp))
                 {
                     matchingBaseDirectories.Add(dd);
                 }
@@ -162,7 +167,7 @@ namespace CALSARIX.Webdav.Content
                 string dd = BaseDirectories[0];
                 if (!dd.EndsWith("\\")) dd += "\\";
                 string sp = dd + commonSubPath;
-                if (acceptFileDelegate != null && !acceptFileDelegate(sp))
+                if (!IsInsideDirectory(dd, sp) || (acceptFileDelegate != null && !acceptFileDelegate(sp)))
                 {
                     return null;
                 }
@@ -171,7 +176,7 @@ namespace CALSARIX.Webdav.Content
             }
             if (numberSuffix != -1)
             {
-                if (numberSuffix > matchingBaseDirectories.Count)
+                if (numberSuffix < 1 || numberSuffix > matchingBaseDirectories.Count)
                 {
                     return null;
                 }
@@ -210,7 +215,7 @@ namespace CALSARIX.Webdav.Content
                     commonSubPath = commonSubPath.Substring(1);
                 }
                 var sp = dd + commonSubPath;
-                if (Directory.Exists(sp))
+                if (Directory.Exists(sp) && IsInsideDirectory(dd, sp))
                 {
                     result.Add(sp);
                 }
@@ -237,6 +242,21 @@ namespace CALSARIX.Webdav.Content
             return null;
         }
 
+        // The path must stay under the base directory, so a name such as ..\ that climbs out of it
+        // maps to nothing. Any path that GetFullPath rejects counts as outside.
+        private static bool IsInsideDirectory(string directory, string file)
+        {
+            try
+            {
+                string basePath = Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                return Path.GetFullPath(file).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         private static void AddSuffixesToDuplicates(List<Propstat> propstats)
         {
             var propstatIndex = new Dictionary<string, int>();
@@ -253,7 +273,8 @@ namespace CALSARIX.Webdav.Content
                     {
                         if (propstat.IsCollection)
                         {
-                            removePropstats.Add(duplicatePropstat);
+                            // the first of the same directories stays, the others go
+                            if (!removePropstats.Contains(propstat)) removePropstats.Add(duplicatePropstat);
                             continue;
                         }
                         int index;
@@ -298,6 +319,10 @@ namespace CALSARIX.Webdav.Content
             {
                 return -1;
             }
+            catch (OverflowException)
+            {
+                return -1;
+            }
         }
 
         public static string PathWithoutNumberSuffix(string path)
@@ -318,6 +343,10 @@ namespace CALSARIX.Webdav.Content
                 return path.Substring(0, lastSep + 1) + path.Substring(separatorPos + 1);
             }
             catch (FormatException)
+            {
+                return path;
+            }
+            catch (OverflowException)
             {
                 return path;
             }

@@ -322,6 +322,7 @@ namespace CALSARIX.Webdav.Content
                 subdirs = Directory.EnumerateFileSystemEntries(dir);
             }
              catch (System.Security.SecurityException) {
+                subdirs = new string[0];
             }
             catch (Exception)
             {

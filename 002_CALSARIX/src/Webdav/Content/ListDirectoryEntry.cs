@@ -215,9 +215,13 @@ namespace CALSARIX.Webdav.Content
             }
             else
             {
-                foreach (Propstat propstat in propstats.Values)
+                // a watcher event may start at any time after the flag was read
+                lock (propstatsLock)
                 {
-                    response.WritePropstat(baseUri, propstat);
+                    foreach (Propstat propstat in propstats.Values)
+                    {
+                        response.WritePropstat(baseUri, propstat);
+                    }
                 }
             }
             response.WriteEnd();
@@ -265,8 +269,11 @@ namespace CALSARIX.Webdav.Content
         public string MapPathToFile(string path)
         {
             path = HTTPUtils.EncodeUriPath(path);
-            if (!paths.ContainsForward(path)) return null;
-            return paths.GetForward(path);
+            lock (propstatsLock)
+            {
+                if (!paths.ContainsForward(path)) return null;
+                return paths.GetForward(path);
+            }
         }
       
         private void DirectoryRenamed(string oldDir , string newDir)
@@ -301,7 +308,7 @@ namespace CALSARIX.Webdav.Content
 
         private void AddPropstat (string filePath)
         {
-           
+            if (!AcceptFile(filePath)) return;
             string fileName = Path.GetFileName(filePath);
             string name = fileName;
             int i = 1;
