@@ -1,5 +1,8 @@
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.Security;
@@ -107,6 +110,41 @@ namespace Tests
                 Assert.False(FileHolds(two, TwoDevices.PHONE_ID, TwoDevices.PC_ID));
                 // Unpairing a peer that is no longer paired does nothing.
                 two.Pc.LocalPeer.RemovePairing(two.PhoneOnPc.SocketAddress, TwoDevices.PHONE_ID);
+            }
+        }
+
+        // Form fields as HTTPTransport posts them, on a kept-alive connection: values beyond ASCII, and a client
+        // that ends the body with the CRLF after the closing boundary.
+        [Fact]
+        public void FormPostsOnKeptAliveConnection()
+        {
+            HTTPServer server = new HTTPServer(new IPEndPoint(IPAddress.Loopback, 0));
+            server.HandleRequest += (request, response) => response.Write(HTTPStatus.OK, "text/plain", request.Parms["Data"]);
+            server.Start();
+            try
+            {
+                using (HTTPClient client = new HTTPClient(server.ServerUri))
+                {
+                    client.KeepAlive = true;
+                    client.AddField("Data", "Gr\u00fc\u00dfe");
+                    for (int i = 0; i < 2; i++)
+                        using (HTTPResponse response = client.POST())
+                            Assert.Equal("Gr\u00fc\u00dfe", response.ReadContent());
+                }
+                using (TcpClient tcp = new TcpClient("127.0.0.1", server.Port))
+                {
+                    string body = "--b\r\nContent-Disposition: form-data; name=\"Data\"\r\n\r\nx\r\n--b--\r\n";
+                    string post = "POST / HTTP/1.1\r\nHost: h\r\nContent-Type: multipart/form-data; boundary=b\r\nContent-Length: "
+                        + body.Length + "\r\nConnection: ";
+                    byte[] posts = Encoding.ASCII.GetBytes(post + "keep-alive\r\n\r\n" + body + post + "close\r\n\r\n" + body);
+                    tcp.GetStream().Write(posts, 0, posts.Length);
+                    tcp.ReceiveTimeout = 5000;
+                    Assert.Equal(2, Regex.Matches(new StreamReader(tcp.GetStream()).ReadToEnd(), "HTTP/1.1 200").Count);
+                }
+            }
+            finally
+            {
+                server.Stop();
             }
         }
     }

@@ -1,16 +1,22 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using CALSARIX;
 using CALSARIX.Devices;
 using CALSARIX.Devices.Services;
 using CALSARIX.Security;
 using CALSARIX.Transactions;
+using CALSARIX.Webdav;
 using Xunit;
 
 namespace Tests
@@ -218,6 +224,10 @@ namespace Tests
                 services.CloseInboxService();
                 Assert.Equal(10, new FileInfo(inbox["by-path"]).Length);
 
+                // Restarted as on resume from suspend, the Phone's inbox server takes files again.
+                two.Phone.Restart();
+                Finishes(Send(two, new[] { shorter }, new[] { "notes" }));
+
                 // The Phone sends to the Pc: the Pc's lists (ProgressPage's) hold each kind apart.
                 Inbox pcInbox = new Inbox(two, two.Pc);
                 Finishes(Send(two, new[] { shorter }, new[] { "notes" }, two.Phone));
@@ -274,6 +284,98 @@ namespace Tests
             {
                 executor.Stop();
             }
+        }
+
+        /// <summary>Stores an upload in one file, left open, as the HTTPServer's upload handler.</summary>
+        private class OneFile : IUploadHandler
+        {
+            public string File;
+            public HTTPStatus AcceptFile(UploadRequest r) { return HTTPStatus.CREATED; }
+            public FileStream StoreFile(UploadRequest r) { return new FileStream(File, FileMode.Create); }
+            public void CloseFile(UploadRequest r, FileStream st) { }
+            public long GetUploadedSize(UploadRequest r) { return 0; }
+            public void FileReceived(UploadRequest r) { }
+            public void RequestError(UploadRequest r, Exception e) { }
+            public void RequestProgress(UploadRequest r, long delta, long count) { }
+        }
+
+        /// <summary>Reads a request as an HTTP server does: the head, then the body its Content-length announces.</summary>
+        internal static string ReadRequest(Stream st)
+        {
+            StreamSplitter splitter = new StreamSplitter(st, Encoding.UTF8);
+            string head;
+            splitter.ReadUntil("\r\n\r\n", out head);
+            Match length = Regex.Match(head, "content-length: *(\\d+)", RegexOptions.IgnoreCase);
+            return head + "\r\n\r\n" + (length.Success ? splitter.Read(int.Parse(length.Groups[1].Value)) : "");
+        }
+
+        // The resumable PUT of RemoteServices.SendFile: the resume query and the writes of an upload.
+        [Fact]
+        public void ResumeQueryAndWritesOfAnUpload()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "Resume-" + Guid.NewGuid().ToString("N"));
+            string file = MakeFile(dir, "f", 10);
+            HTTPServer server = new HTTPServer(new IPEndPoint(IPAddress.Loopback, 0)) { UploadHandler = new OneFile { File = file + ".in" } };
+            server.Start();
+            string uri = server.ServerUri + "f";
+            try
+            {
+                // The query, sent while 4 bytes of a file over 2 GiB have come, is told the last byte stored: 3.
+                using (TcpClient tcp = new TcpClient("127.0.0.1", server.Port))
+                {
+                    byte[] put = Encoding.ASCII.GetBytes("PUT /f HTTP/1.1\r\nHost: " + new Uri(uri).Authority + "\r\nContent-Length: 3000000000\r\n\r\n0123");
+                    tcp.GetStream().Write(put, 0, put.Length);
+                    long end = 0;
+                    Assert.True(SpinWait.SpinUntil(() =>
+                    {
+                        using (HTTPClient client = new HTTPClient(uri))
+                        using (HTTPResponse response = client.GetPutResumeableState(file))
+                            return response.Range != null && (end = response.Range.End) != 0;
+                    }, 5000));
+                    Assert.Equal(3, end);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+
+            // The query has no body: a server that waits for the body its Content-length announces answers it.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient tcp = listener.AcceptTcpClient())
+                {
+                    tcp.ReceiveTimeout = 3000;
+                    ReadRequest(tcp.GetStream());
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 308 Resume\r\nRange: bytes=0-3\r\nContent-Length: 0\r\n\r\n");
+                    tcp.GetStream().Write(answer, 0, answer.Length);
+                }
+            });
+            using (HTTPClient client = new HTTPClient("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/f"))
+            using (HTTPResponse response = client.GetPutResumeableState(file))
+                Assert.Equal(3, response.Range.End);
+            listener.Stop();
+
+            // An upload whose write thread has ended with its queue empty takes a later write, as HandlePUT
+            // can hand it one before it drops the finished upload.
+            Type type = typeof(HTTPServer).GetNestedType("Upload", BindingFlags.NonPublic);
+            using (FileStream stored = new FileStream(file + ".direct", FileMode.Create))
+            {
+                object upload = Activator.CreateInstance(type, new OneFile(), stored);
+                IPEndPoint from = new IPEndPoint(IPAddress.Loopback, 1);
+                for (int i = 0; i < 2; i++)
+                {
+                    HTTPServerRequest request = new HTTPServerRequest(new Uri(uri), HTTPMethod.PUT,
+                        new Dictionary<string, string> { { "content-length", "3" } }, null, from, new MemoryStream(new byte[3]));
+                    Task<object> write = Task.Run(() => type.GetMethod("Write").Invoke(upload,
+                        new object[] { request, new UploadRequest(from, request.Uri, HTTPMethod.PUT, "f", null, 3) }));
+                    Assert.True(write.Wait(5000), "write " + i + " is not taken");
+                    Assert.Equal(HTTPStatus.CREATED, (HTTPStatus?)write.Result);
+                }
+            }
+            Directory.Delete(dir, true);
         }
 
         [Fact]

@@ -4,6 +4,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -251,6 +253,36 @@ namespace Tests
             server.RootContentHandler = handler;
             handler.AddDirectory("files", Directory.GetCurrentDirectory(), null);
             Assert.Equal(Directory.GetCurrentDirectory() + "\\a.txt", handler.MapUriToFile(new Uri("http://127.0.0.1/browse/files/a.txt")));
+        }
+
+        // WebdavFileSystem's WebdavClient retransmits: a request whose connection drops goes again whole on a new one.
+        [Fact]
+        public void RetransmittedRequestCarriesItsBody()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<string> server = Task.Run(() =>
+            {
+                using (TcpClient dropped = listener.AcceptTcpClient())
+                    SendTests.ReadRequest(dropped.GetStream());
+                using (TcpClient tcp = listener.AcceptTcpClient())
+                {
+                    string request = SendTests.ReadRequest(tcp.GetStream());
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 207 Multi-Status\r\nContent-Length: 0\r\n\r\n");
+                    tcp.GetStream().Write(answer, 0, answer.Length);
+                    return request;
+                }
+            });
+            try
+            {
+                string uri = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/browse";
+                using (new WebdavClient { Retransmit = true }.REPORT(uri, "<report/>"))
+                    Assert.EndsWith("\r\n\r\n<report/>", server.Result);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         // The share set-up of CALSARIXObjects.InitServices. SetupBrowseDeviceService holds a WPF error

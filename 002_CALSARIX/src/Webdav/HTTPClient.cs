@@ -37,7 +37,7 @@ namespace CALSARIX.Webdav
             {
                 if (length == 0)
                 {
-                    length = GetHeader().Length;
+                    length = Encoding.UTF8.GetByteCount(GetHeader());
                     length += GetContentLength();
                     length += CRLF.Length;
                 }
@@ -70,7 +70,7 @@ namespace CALSARIX.Webdav
             }
             protected override int GetContentLength()
             {
-                return value.Length;
+                return Encoding.UTF8.GetByteCount(value);
             }
             protected override void SendContent(Stream st)
             {
@@ -295,8 +295,8 @@ namespace CALSARIX.Webdav
             AddHeader("content-range", "bytes */*");
             try
             {
-                return SendMethod(HTTPMethod.PUT, null, MimeTypes.GetFileMime(file), 
-                    new FileInfo(file).Length, null);
+                // the query carries no body
+                return SendMethod(HTTPMethod.PUT, null, MimeTypes.GetFileMime(file), 0, null);
             }
             finally
             {
@@ -320,7 +320,7 @@ namespace CALSARIX.Webdav
                 {
                     byte[] buf = new byte[32768];
                     int cb;
-                    int total = 0;
+                    long total = 0;
                     while ((cb = contentIn.Read(buf, 0, buf.Length)) > 0)
                     {
                         st.Write(buf, 0, cb);
@@ -355,7 +355,7 @@ namespace CALSARIX.Webdav
                 {
                     byte[] buf = new byte[32768];
                     int cb;
-                    int total = 0;
+                    long total = 0;
                     while ((cb = contentIn.Read(buf, 0, buf.Length)) > 0)
                     {
                         st.Write(buf, 0, cb);

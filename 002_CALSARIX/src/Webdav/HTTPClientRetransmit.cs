@@ -24,46 +24,66 @@ namespace CALSARIX.Webdav
 
         protected override HTTPResponse SendMethod(HTTPMethod method, Stream contentIn, long contentInLength, HTTPProgressDelegate listener)
         {
-            for (int i = 0; i < retransmitCount; i++)
+            // each attempt sends the body from its start: the base closes only the view it is given, the stream is closed here
+            long start = contentIn != null && contentIn.CanSeek ? contentIn.Position : 0;
+            using (contentIn)
             {
-                try
+                for (int i = 0; i < retransmitCount; i++)
                 {
-                    return base.SendMethod(method, contentIn, contentInLength, listener);
-                }
-                catch (IOException e)
-                {
-                    if (i == retransmitCount - 1)
+                    try
                     {
-                        throw e;
+                        if (i > 0 && contentIn != null)
+                        {
+                            contentIn.Position = start;
+                        }
+                        return base.SendMethod(method, contentIn != null ? new ContentLengthStream(contentIn, null, false, long.MaxValue) : null, contentInLength, listener);
                     }
+                    catch (IOException e)
+                    {
+                        if (i == retransmitCount - 1)
+                        {
+                            throw e;
+                        }
 
-                    Thread.Sleep(retransmitDelay);
+                        CloseConnection();
+                        Thread.Sleep(retransmitDelay);
+                    }
                 }
-            }
 
-            throw new IOException("Failed");
+                throw new IOException("Failed");
+            }
         }
 
         protected override HTTPResponse SendMethod(HTTPMethod method, Stream contentIn, String contentType, long contentLength, HTTPProgressDelegate listener)
         {
-            for (int i = 0; i < retransmitCount; i++)
+            // each attempt sends the body from its start: the base closes only the view it is given, the stream is closed here
+            long start = contentIn != null && contentIn.CanSeek ? contentIn.Position : 0;
+            using (contentIn)
             {
-                try
+                for (int i = 0; i < retransmitCount; i++)
                 {
-                    return base.SendMethod(method, contentIn, contentType, contentLength, listener);
-                }
-                catch (IOException e)
-                {
-                    if (i == retransmitCount - 1)
+                    try
                     {
-                        throw e;
+                        if (i > 0 && contentIn != null)
+                        {
+                            contentIn.Position = start;
+                        }
+                        return base.SendMethod(method, contentIn != null ? new ContentLengthStream(contentIn, null, false, long.MaxValue) : null, contentType, contentLength, listener);
                     }
+                    catch (IOException e)
+                    {
+                        if (i == retransmitCount - 1)
+                        {
+                            throw e;
+                        }
 
-                    Thread.Sleep(retransmitDelay);
+                        CloseConnection();
+                        Thread.Sleep(retransmitDelay);
+                    }
                 }
-            }
 
-            throw new IOException("Failed");
+                throw new IOException("Failed");
+            }
         }
 
         public override HTTPResponse POST(HTTPProgressDelegate listener)
@@ -81,6 +101,7 @@ namespace CALSARIX.Webdav
                         throw e;
                     }
 
+                    CloseConnection();
                     Thread.Sleep(retransmitDelay);
                 }
             }
@@ -103,6 +124,7 @@ namespace CALSARIX.Webdav
                         throw e;
                     }
 
+                    CloseConnection();
                     Thread.Sleep(retransmitDelay);
                 }
             }

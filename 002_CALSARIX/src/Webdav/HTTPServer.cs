@@ -88,6 +88,11 @@ public class HTTPServer {
 		clientsExecutor.Stop ();
 		Utils.SafeClose (serverSocket);
 		Utils.SafeStopThread (serverThread);
+		serverThread = null;
+		// the connections of the uploads in progress are cut: a later Start begins without them
+		lock (uploads) {
+			uploads.Clear ();
+		}
 		if (Stopped != null) {
 			Stopped ();
 		}
@@ -185,7 +190,7 @@ public class HTTPServer {
 		HTTPMethod method = HTTPMethod.Invalid;
 		Dictionary<string, string> headers;
 		Dictionary<string, string> parms = new Dictionary<string, string> (StringComparer.OrdinalIgnoreCase);
-		int contentLength = -1;
+		long contentLength = -1;
 		string connection = "close";
 		bool keepAlive = false;
 		try {
@@ -204,7 +209,7 @@ public class HTTPServer {
 				headers ["content-type"] = "application/octet-stream";
 			}
 			if (headers.ContainsKey ("content-length")) {
-				contentLength = Convert.ToInt32 (headers ["content-length"]);	
+				contentLength = Convert.ToInt64 (headers ["content-length"]);	
 			}
 			if (headers.ContainsKey ("connection")) {
 				connection = headers ["connection"];
@@ -351,14 +356,15 @@ public class HTTPServer {
 		}
 	}
 
-	public void ParseMultipartFormData(Uri uri, IPEndPoint remoteAddress, int contentLength, Stream st, string boundary, Dictionary<string, string> parms) {
+	public void ParseMultipartFormData(Uri uri, IPEndPoint remoteAddress, long contentLength, Stream st, string boundary, Dictionary<string, string> parms) {
 		int partLen = 0;
 		string name = null;
 		string value = null;
 		string contenttype = null;
 		string filename = null;
 		FileStream fileSt = null;
-		StreamSplitter splitter = new StreamSplitter(st, ENCODING);
+		// the body ends at Content-Length: what follows the closing boundary is read up to there, no further
+		StreamSplitter splitter = new StreamSplitter(contentLength != -1 ? new ContentLengthStream (st, null, false, contentLength) : st, ENCODING);
 		string line;
 		splitter.ReadUntil (CRLF, out line);
 		if (!line.Equals ("--" + boundary)) {
@@ -395,7 +401,9 @@ public class HTTPServer {
 			}
 		}
 
-		splitter.Read (4); // read CRLF--
+		if (contentLength != -1) {
+			splitter.ReadAll (); // CRLF or more after the closing boundary
+		}
 		if(parms.Count == 0) {
 			BadRequest();
 		}
@@ -455,6 +463,8 @@ public class HTTPServer {
 	// Upload represents single file uploaded to the server, the file is uploaded in several portions
 	private class Upload {
 		private Thread thread;
+		private ThreadStart work;
+		private bool running; // under writeOps lock: false once the thread has found no write left
 		private IUploadHandler uploadHandler;
 		private FileStream fileSt;
 
@@ -473,7 +483,7 @@ public class HTTPServer {
 		public Upload(IUploadHandler uploadHandler, FileStream fileSt) {
 			this.uploadHandler = uploadHandler;
 			this.fileSt = fileSt;
-			thread = new Thread (() => {
+			work = () => {
 				while(HasWriteOps()) {
 					WriteOp writeOp = null;
 					lock(writeOps) {
@@ -485,6 +495,10 @@ public class HTTPServer {
 							currentWriteOp = writeOp;
 						}
 						HandleWriteOp(writeOp);;
+					} catch (Exception e) {
+						// e.g. the file of a finished upload is closed: the write fails, the process goes on
+						uploadHandler.RequestError(writeOp.uploadRequest, e);
+						writeOp.status = HTTPStatus.INTERNAL_ERROR;
 					} finally {
 						lock(writeOpLock) {
 							currentWriteOp = null;
@@ -495,7 +509,8 @@ public class HTTPServer {
 					}
 
 				}
-			});
+			};
+			thread = new Thread (work);
 			thread.IsBackground = true;
 		}
 
@@ -518,7 +533,16 @@ public class HTTPServer {
 		}
 
 		private void StartWriteOp() {
-			if ((thread.ThreadState & ThreadState.Unstarted) != 0) {
+			lock (writeOps) {
+				if (running) {
+					return;
+				}
+				running = true;
+				if ((thread.ThreadState & ThreadState.Unstarted) == 0) {
+					// the thread has ended with the queue empty: a later write needs a new one
+					thread = new Thread (work);
+					thread.IsBackground = true;
+				}
 				thread.Start ();
 			}
 		}
@@ -536,7 +560,8 @@ public class HTTPServer {
 
 		private bool HasWriteOps() {
 			lock (writeOps) {
-				return writeOps.Count != 0;
+				running = writeOps.Count != 0;
+				return running;
 			}
 		}
 
@@ -664,7 +689,7 @@ public class HTTPServer {
 			if (range != null && range.FullSize == -1) {
 				// upload is in progress: return Range header with offset
 				long offset = upload.GetPosition ();
-				response.AddHeader ("range", "bytes=0-" + offset);
+				response.AddHeader ("range", "bytes=0-" + Math.Max (offset - 1, 0));
 				response.Write (HTTPStatus.PERMANENT_REDIRECT, null, null);
 				return true;
 			}
