@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using Microsoft.Win32;
 using Xunit;
 using BRINONOR;
@@ -65,6 +66,15 @@ namespace Tests
             Assert.Equal(PageMode.ThumbMode, again.GetModeSetting("Photos_Mode", PageMode.ListMode));
             Assert.Equal(PageMode.ListMode, again.GetModeSetting("Music_Mode", PageMode.ThumbMode));
             Assert.True(Directory.Exists(again.InboxDirectory));
+        }
+
+        [Fact]
+        public void FlagAbsentFromSavedConfigReadsAsFalse()
+        {
+            Start();
+            XmlDocument doc = new XmlDocument();
+            doc.Load(dir + "\\config.xml");
+            Assert.False(XMLUtils.LoadValueBool(doc.DocumentElement, "flag"));
         }
     }
 }

@@ -128,18 +128,23 @@ namespace Tests
                 string root = Path.Combine(two.Dir, "share");
                 string a = Photo(Path.Combine(root, "Photos"), "a.jpg", 40, 30, 1);
                 string b = Photo(Path.Combine(root, "Photos"), "b.jpg", 40, 30, 2);
+                string t = Photo(Path.Combine(root, "Photos", "Trip"), "t.jpg", 40, 30, 11);
                 string report = Write(Path.Combine(root, "Documents"), "report.pdf", "%PDF report", 3);
                 string old = Write(Path.Combine(root, "Documents"), "old.txt", "old", 4);
                 string plan = Write(Path.Combine(root, "Work"), "plan.txt", "the plan", 5);
                 Directory.CreateDirectory(Path.Combine(root, "Home"));
                 Share(two, root);
                 FileSystemAsync fs = new FileSystemAsync(two.Phone, two.PcOnPhone);
-                string photos = Assert.Single(Ls(fs, "/browse/photos")).RelativeUri;
+                FileItem[] folders = Ls(fs, "/browse/photos");
+                string photos = folders.Single(i => i.DisplayName == "Photos").RelativeUri, trip = folders.Single(i => i.DisplayName == "Trip").RelativeUri;
                 string bUri = Ls(fs, photos).Single(i => i.DisplayName == "b.jpg").RelativeUri;
                 AssertItems(Ls(fs, "/browse/documents"), report, old);
                 AssertItems(Ls(fs, "/browse/files"), plan);
 
                 File.Delete(a);
+                // a file the filter rejects (created, then changed) and a subfolder moved away
+                File.WriteAllText(Path.Combine(root, "Photos", "notes.txt"), "not a photo");
+                Directory.Move(Path.GetDirectoryName(t), Path.Combine(two.Dir, "Trip"));
                 string c = Photo(Path.Combine(root, "Photos"), "c.jpg", 50, 50, 6);
                 File.Delete(old);
                 Write(Path.Combine(root, "Documents"), "song.mp3", "not a document", 10);
@@ -148,6 +153,7 @@ namespace Tests
                 string added = Write(Path.Combine(root, "Home"), "added.txt", "added", 8);
 
                 AssertItems(LsUntil(fs, photos, b, c), b, c);
+                Assert.Empty(LsUntil(fs, trip));
                 AssertItems(LsUntil(fs, "/browse/documents", notes, report), notes, report);
                 AssertItems(Ls(fs, "/browse/files"), added);
 

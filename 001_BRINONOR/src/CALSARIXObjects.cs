@@ -74,7 +74,7 @@ namespace BRINONOR
             LocalDevice.DeviceDiscoveryProvider = UPnPDeviceDiscoveryProvider.Get();
             LocalDevice.PeerKeyStorage = new FilePeerKeyStorage(GetPeerKeyFile());
 
-            LocalDevice.DisableTls = true;
+            LocalDevice.DisableTls = false;
 
             LocalDevice.TransactionManager.RetainTransactionsInList = true;
             LocalDevice.EventsDispatcher = dispatcher;

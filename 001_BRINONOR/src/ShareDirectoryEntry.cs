@@ -4,8 +4,8 @@
  * the propstat tables, and FileSystemWatcher handlers then keep those tables current. BaseUri must
  * be set first, because the root entry and every written listing are built from it. ListEntries
  * answers listings from the tables, and GetFile turns a requested URI back into a disk path
- * through the paths map. Every table change runs under propstatsLock with the generating flag
- * raised, and ListEntries reads that flag to decide whether it must wait for the lock.
+ * through the paths map. Every table change and every table read runs under propstatsLock; table
+ * changes raise the generating flag, and while it is raised ListEntries also writes inside the lock.
  */
 using System;
 using System.Collections.Generic;
@@ -38,8 +38,8 @@ namespace BRINONOR
         private FileSystemWatcher fileSystemWatcher;
 
         /// <summary>
-        /// Set while the tables are being changed. ListEntries takes propstatsLock only while this
-        /// is true and reads the tables directly otherwise.
+        /// Set while the tables are being changed. ListEntries reads the tables under propstatsLock
+        /// either way, and while this is true also writes the listing inside the lock.
         /// </summary>
         private bool generating;
 
@@ -108,8 +108,8 @@ namespace BRINONOR
             // Normalizes the reported path so it matches the full paths stored in names and paths.
             string filePath = Path.GetFullPath(e.FullPath);
 
-            // Ignoring folders
-            if (Directory.Exists(filePath))
+            // Ignoring folders and files the filter rejects
+            if (Directory.Exists(filePath) || !AcceptFile(filePath))
                 return;
 
             // generating is raised before waiting for the lock, so a listing request that arrives
@@ -138,6 +138,11 @@ namespace BRINONOR
             {
 
                 RemovePropstat(filePath);
+                // A deleted folder comes as one event: the files listed under it go with it.
+                foreach (var listed in paths.KeysBackward.Where(p => p.StartsWith(filePath + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList())
+                {
+                    RemovePropstat(listed);
+                }
                 generating = false;
             }
 
@@ -147,8 +152,8 @@ namespace BRINONOR
         {
             string filePath = Path.GetFullPath(e.FullPath);
 
-            // Ignoring folders
-            if (Directory.Exists(filePath))
+            // Ignoring folders and files the filter rejects
+            if (Directory.Exists(filePath) || !AcceptFile(filePath))
                 return;
 
             generating = true;
@@ -182,9 +187,11 @@ namespace BRINONOR
             {
 
                 // Removal and re-adding share one lock, so a listing that waits for the lock sees
-                // the file only under its new name.
+                // the file only under its new name: once, even when it replaced a listed file, and
+                // not at all when the filter rejects the new name.
                 RemovePropstat(oldFilePath);
-                AddPropstat(newFilePath);
+                if (AcceptFile(newFilePath))
+                    ReplacePropstat(newFilePath);
 
                 generating = false;
             }
@@ -313,7 +320,10 @@ namespace BRINONOR
             }
             else
             {
-                props = DoListEntries(path);
+                lock (propstatsLock)
+                {
+                    props = DoListEntries(path);
+                }
                 if (props == null)
                 {
                     response.NotFound();
@@ -410,9 +420,12 @@ namespace BRINONOR
             //Trying to encode uri path
             path = HTTPUtils.EncodeUriPath(path);
 
-            if (!paths.ContainsForward(path))
-                return null;
-            return paths.GetForward(path);
+            lock (propstatsLock)
+            {
+                if (!paths.ContainsForward(path))
+                    return null;
+                return paths.GetForward(path);
+            }
         }
 
         private void DirectoryRenamed(string oldDir, string newDir)
@@ -426,6 +439,12 @@ namespace BRINONOR
 
                 var oldFilePaths = new List<string>();
                 var newFilePaths = new List<string>();
+                foreach (var filePath in paths.KeysBackward)
+                {
+                    if (!filePath.StartsWith(oldDir, StringComparison.Ordinal)) continue;
+                    oldFilePaths.Add(filePath);
+                    newFilePaths.Add(ChangeFilePath(filePath, oldDir, newDir));
+                }
 
                 foreach (var filePath in oldFilePaths)
                 {

@@ -16,7 +16,7 @@ namespace BRINONOR
 
         private const int DOWNLOAD_ATTEMPTS = 5;
 
-        private const String UPDATE_URL = "http://updates.example/update/update.xml";
+        private const String UPDATE_URL = "https://updates.example/update/update.xml";
         /// <summary>
         /// Address of update.xml; UPDATE_URL unless set otherwise (a test sets a local server).
         /// </summary>

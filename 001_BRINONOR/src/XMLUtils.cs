@@ -63,7 +63,7 @@ namespace BRINONOR
         public static bool LoadValueBool(XmlNode node, String name)
         {
             String value = LoadValue(node, name);
-            return value.Equals("true");
+            return "true".Equals(value);
         }
 
         public static T LoadValueEnum<T>(XmlNode node, String name, T defValue)

@@ -80,6 +80,11 @@ namespace BRINONOR.Storage {
 		}
 
 		internal bool Move(string oldDir, string newDir) {
+			// The same folder written another way ("C:\Data\", "c:\data"): nothing to move, and the
+			// copy onto itself would fail and the rollback below delete the originals.
+			if (string.Equals(Path.GetFullPath(oldDir).TrimEnd('\\'), Path.GetFullPath(newDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) {
+				return true;
+			}
 			if (!Directory.Exists(newDir)) {
 				Directory.CreateDirectory(newDir);
 			}
