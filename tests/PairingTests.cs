@@ -53,7 +53,8 @@ namespace Tests
         [Fact]
         public void SessionServiceRestartAndUnpair()
         {
-            using (TwoDevices two = new TwoDevices())
+            // Without TLS, so that a plain request shows the service token check.
+            using (TwoDevices two = new TwoDevices(tls: false))
             {
                 two.Pair(two.Pc);
                 two.Phone.AddLocalService(new BrowseDeviceService());

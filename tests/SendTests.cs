@@ -170,7 +170,7 @@ namespace Tests
         [Fact]
         public void SendsFilesIntoInbox_CancelledBatchStops()
         {
-            using (TwoDevices two = new TwoDevices())
+            using (TwoDevices two = new TwoDevices(tls: false))
             {
                 two.Pair(two.Pc);
                 Inbox inbox = new Inbox(two);
@@ -381,7 +381,7 @@ namespace Tests
         [Fact]
         public void SendsThroughPskTls()
         {
-            using (TwoDevices two = new TwoDevices(tls: true))
+            using (TwoDevices two = new TwoDevices())
             {
                 two.Pair(two.Pc);
                 Inbox inbox = new Inbox(two);

@@ -16,7 +16,7 @@ namespace Tests
 {
     /// <summary>
     /// Two started LocalDevices, Pc and Phone, each set up as CALSARIXObjects.Start sets up the
-    /// program's own (own id, DeviceList, peers file in a temp dir, DisableTls), with the
+    /// program's own (own id, DeviceList, peers file in a temp dir, PSK-TLS on), with the
     /// announce-nothing discovery provider. Each DeviceList holds the other at 127.0.0.1:its port.
     /// Each Pairing handler answers as CALSARIXObjects/PairingControl do: Wait while the prompt
     /// shows, the user allows with a 5-digit PIN given to SetDevicePairPassword, next answer Allow.
@@ -33,7 +33,7 @@ namespace Tests
         private readonly Dictionary<string, string> pins = new Dictionary<string, string>();
         private readonly HashSet<string> allowed = new HashSet<string>();
 
-        public TwoDevices(bool tls = false)
+        public TwoDevices(bool tls = true)
         {
             this.tls = tls;
             Directory.CreateDirectory(Dir);
