@@ -131,6 +131,7 @@ namespace Tests
                 string t = Photo(Path.Combine(root, "Photos", "Trip"), "t.jpg", 40, 30, 11);
                 string report = Write(Path.Combine(root, "Documents"), "report.pdf", "%PDF report", 3);
                 string old = Write(Path.Combine(root, "Documents"), "old.txt", "old", 4);
+                string memo = Write(Path.Combine(root, "Documents", "Memos"), "memo.txt", "memo", 12);
                 string plan = Write(Path.Combine(root, "Work"), "plan.txt", "the plan", 5);
                 Directory.CreateDirectory(Path.Combine(root, "Home"));
                 Share(two, root);
@@ -138,13 +139,14 @@ namespace Tests
                 FileItem[] folders = Ls(fs, "/browse/photos");
                 string photos = folders.Single(i => i.DisplayName == "Photos").RelativeUri, trip = folders.Single(i => i.DisplayName == "Trip").RelativeUri;
                 string bUri = Ls(fs, photos).Single(i => i.DisplayName == "b.jpg").RelativeUri;
-                AssertItems(Ls(fs, "/browse/documents"), report, old);
+                AssertItems(Ls(fs, "/browse/documents"), report, old, memo);
                 AssertItems(Ls(fs, "/browse/files"), plan);
 
                 File.Delete(a);
                 // a file the filter rejects (created, then changed) and a subfolder moved away
                 File.WriteAllText(Path.Combine(root, "Photos", "notes.txt"), "not a photo");
                 Directory.Move(Path.GetDirectoryName(t), Path.Combine(two.Dir, "Trip"));
+                Directory.Move(Path.GetDirectoryName(memo), Path.Combine(two.Dir, "Memos"));
                 string c = Photo(Path.Combine(root, "Photos"), "c.jpg", 50, 50, 6);
                 File.Delete(old);
                 Write(Path.Combine(root, "Documents"), "song.mp3", "not a document", 10);

@@ -91,6 +91,9 @@ namespace CALSARIX.Webdav.Content
             {
                 
                 RemovePropstat(path);
+                // a deleted folder comes as one event: the files listed under it go with it
+                foreach (string key in new List<string>(propstats.Keys))
+                    if (key.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.Ordinal)) RemovePropstat(key);
                 generating = false;
             }
         }
