@@ -387,6 +387,14 @@ namespace Tests
                 Inbox inbox = new Inbox(two);
                 SendsAndReceives(two, inbox);
 
+                // A send cut midway, then the same file again with another: the cut upload is not handed the new PUT.
+                CancelsMidway(two, inbox, "3", batch => batch.Cancel());
+                string[] files = { Path.Combine(two.Dir, "c", "big3"), MakeFile(Path.Combine(two.Dir, "c"), "small3b", 1000) };
+                string[] names = { "big3", "small3b" };
+                Finishes(Send(two, files, names));
+                for (int i = 0; i < files.Length; i++)
+                    Assert.Equal(File.ReadAllBytes(files[i]), File.ReadAllBytes(inbox[names[i]]));
+
                 // The inbox server speaks PSK-TLS only: a plain HTTP request gets no HTTP answer.
                 Assert.False(PlainHttpAnswered(two));
             }

@@ -696,10 +696,11 @@ public class HTTPServer {
 		}
 		HTTPStatus? writeStatus = upload.Write (request, uploadRequest);
 		if (writeStatus != null) {
-			response.Write (writeStatus.Value);
+			// the upload is left before its answer, which can't be written once the client has cut the connection
 			lock (uploads) {
 				uploads.Remove (uploadId);
 			}
+			response.Write (writeStatus.Value);
 			return true;
 		} else {
 			return false;
