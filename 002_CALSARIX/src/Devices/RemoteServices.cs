@@ -120,8 +120,7 @@ namespace CALSARIX.Devices
             {
                 try
                 {
-                    Service service = localDevice.FindOrOpenDeviceService(device, serviceId);
-                    return service;
+                    return localDevice.FindOrOpenDeviceService(device, serviceId);
                 }
                 catch (ServiceWaitException)
                 {
@@ -577,8 +576,8 @@ namespace CALSARIX.Devices
                     }
                 default:
                     {
-                        string e = response.ReadContent();
-                        String message = "invalid status: " + response.Status + " " + e;
+                        string content = response.ReadContent();
+                        String message = "invalid status: " + response.Status + " " + content;
                         logger.Error("CheckSendResponse: " + message);
                         throw new IOException(message);
                     }
@@ -661,9 +660,8 @@ namespace CALSARIX.Devices
         /// </summary>
         public static string GetServiceUri(Service service, string endPoint)
         {
-            string uri = "http://" + service.Session.Address.ToString() + ":" + service.PlaintextData
+            return "http://" + service.Session.Address.ToString() + ":" + service.PlaintextData
                 + (endPoint.StartsWith("/") ? endPoint : ("/" + endPoint));
-            return uri;
         }
 
         private HTTPClient CreateHTTPClient(HTTPClient client, string uri, Service service, bool keepAlive)

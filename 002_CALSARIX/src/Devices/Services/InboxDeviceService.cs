@@ -118,8 +118,8 @@ namespace CALSARIX.Devices.Services
                 return RequestAnswer.Deny;
             }
 
-            Device requiredConfiguration = LocalDevice.GetDeviceForService(localService);
-            if (requiredConfiguration == null)
+            Device remoteDevice = LocalDevice.GetDeviceForService(localService);
+            if (remoteDevice == null)
             {
                 logger.Warn("IncomingObject: no device for remote address " + uploadRequest.RemoteAddress.Address);
                 return RequestAnswer.Deny;
@@ -132,9 +132,9 @@ namespace CALSARIX.Devices.Services
                 return RequestAnswer.Deny;
             }
 
-            if (!t.HasDevice(requiredConfiguration))
+            if (!t.HasDevice(remoteDevice))
             {
-                logger.Warn("IncomingObject: transaction is already started for another device " + requiredConfiguration);
+                logger.Warn("IncomingObject: transaction is already started for another device " + remoteDevice);
                 return RequestAnswer.Deny;
             }
             t.SetState(TransactionState.Started);

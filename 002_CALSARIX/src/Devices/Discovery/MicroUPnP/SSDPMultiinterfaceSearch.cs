@@ -76,11 +76,9 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
         private static SSDPMultiinterfaceSearch Search(string st, SSDPSearchDelegate ssdpSearchListener)
         {
             SSDPMultiinterfaceSearch searcher = new SSDPMultiinterfaceSearch();
-            SSDPSearch search;
             foreach (IPAddress ip in InterfaceUtils.FindValidMulticastInterfacesAddresses())
             {
-                search = SSDPSearch.Search(ip, st, ssdpSearchListener);
-                searcher.searches.Add(search);
+                searcher.searches.Add(SSDPSearch.Search(ip, st, ssdpSearchListener));
             }
             return searcher;
         }

@@ -13,7 +13,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP {
 		private Dictionary<string, UPnPDevice> devices = new Dictionary<string, UPnPDevice>();
 		
 		/// <summary> Time interval (ms) to delay when sending out notification messages.</summary>
-		private int notifyDelay = 60000;
+		private int notifyDelay = SSDPServer.DEFAULT_NOTIFY_DELAY;
 		
 		internal event NotifyRootDeviceDelegate NotifyRootDevice;
 		internal event NotifyDeviceDelegate NotifyDevice;

@@ -93,7 +93,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                             ssdpSearchListener(item.Location, item.Updated);
                         }
 
-                        Thread.Sleep((int)msearchInterval);
+                        Thread.Sleep(msearchInterval);
                     }
 
                 }

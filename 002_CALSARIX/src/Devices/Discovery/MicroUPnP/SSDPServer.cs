@@ -271,8 +271,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                                 }
                                 catch (Exception e)
                                 {
-                                    string temp = Encoding.ASCII.GetString(packet);
-                                    logger.Debug("ServerThread: exception occurred when processing packet, data: " + temp, e);
+                                    logger.Debug("ServerThread: exception occurred when processing packet, data: " + Encoding.ASCII.GetString(packet), e);
                                 }
                             }, "request from " + remoteAddr);
 
@@ -550,10 +549,10 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
             {
                 DebugMessage("HandleNotify: device " + nt);
                 string uuid = nt.Substring("uuid:".Length);
-                string nullableLocationKey = location + " " + nt;
-                bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(nullableLocationKey, bootId, configId);
+                string locationAndNt = location + " " + nt;
+                bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(locationAndNt, bootId, configId);
                 // always update boot/config id
-                bootConfigIdMap.UpdateBootConfigId(nullableLocationKey, bootId, configId);
+                bootConfigIdMap.UpdateBootConfigId(locationAndNt, bootId, configId);
 
                 FireDeviceNotify(alive, updated, location, uuid);
             }
@@ -569,10 +568,10 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                 {
                     string domain = tokens[1];
                     string deviceType = tokens[3] + ":" + tokens[4];
-                    string usnAndLocation = location + " " + nt;
-                    bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(usnAndLocation, bootId, configId);
+                    string locationAndNt = location + " " + nt;
+                    bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(locationAndNt, bootId, configId);
                     // always update boot/config id
-                    bootConfigIdMap.UpdateBootConfigId(usnAndLocation, bootId, configId);
+                    bootConfigIdMap.UpdateBootConfigId(locationAndNt, bootId, configId);
 
                     FireDeviceNotify(alive, updated, location, domain, deviceType);
                 }
@@ -580,10 +579,10 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
                 {
                     string domain = tokens[1];
                     string serviceType = tokens[3] + ":" + tokens[4];
-                    string usnAndLocation = location + " " + nt;
-                    bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(usnAndLocation, bootId, configId);
+                    string locationAndNt = location + " " + nt;
+                    bool updated = !alive || this.bootConfigIdMap.IsNewBootAndConfigId(locationAndNt, bootId, configId);
                     // always update boot/config id
-                    bootConfigIdMap.UpdateBootConfigId(usnAndLocation, bootId, configId);
+                    bootConfigIdMap.UpdateBootConfigId(locationAndNt, bootId, configId);
 
                     FireServiceNotify(alive, updated, location, domain, serviceType);
                 }
@@ -831,8 +830,7 @@ namespace CALSARIX.Devices.Discovery.MicroUPnP
         private string GetDeviceLocation(UPnPDevice device)
         {
             Uri uri = new Uri(device.Location);
-            string location = "http://" + Address + ":" + uri.Port + uri.PathAndQuery;
-            return location;
+            return "http://" + Address + ":" + uri.Port + uri.PathAndQuery;
         }
 
         private void DebugMessage(string message)

@@ -541,8 +541,7 @@ namespace CALSARIX.Devices
                 throw new InvalidOperationException("local device is not started");
             }
 
-            PairTransaction pt = (PairTransaction)this.transactionManager.AddOutgoingTransaction(new PairTransaction(this, device));
-            return pt;
+            return (PairTransaction)this.transactionManager.AddOutgoingTransaction(new PairTransaction(this, device));
         }
 
         /// <summary>
