@@ -353,13 +353,12 @@ namespace CALSARIX.FileSystem
 					if (item.IsDirectory) {
 						CopyDirectory (item.RelativeUri, itemPath);
 					} else {
-						string outFile = itemPath;
 						if (State != TransactionState.Started) {
 							return;
 						}
 						fileRelativeUri = item.RelativeUri;
 						Message = item.DisplayName;
-						fileSystemAsync.fileSystem.GetFile (item.RelativeUri, outFile, (value, total) => {
+						fileSystemAsync.fileSystem.GetFile (item.RelativeUri, itemPath, (value, total) => {
 							FireProgress(progress + value, totalSize);
 						});
 						progress += item.Size;

@@ -173,23 +173,21 @@ namespace CALSARIX.FileSystem
 
         private HTTPClient CreateHTTPClient(string uri)
         {
-            var httpClient = new HTTPClient(uri)
+            return new HTTPClient(uri)
             {
                 RequestFilter = localPeer.GetHTTPRequestFilter(service),
                 SocketFilter = SocketFilter
             };
-            return httpClient;
         }
 
         private WebdavClient CreateWebdavClient()
         {
-            var webdavClient = new WebdavClient
+            return new WebdavClient
             {
                 Retransmit = true,
                 RequestFilter = localPeer.GetHTTPRequestFilter(service),
                 SocketFilter = SocketFilter,
             };
-            return webdavClient;
         }
 
         private FileItem[] FileitemsFromPropstats(string dirUri, Propstat[] propstats)

@@ -85,7 +85,7 @@ namespace CALSARIX.Security {
 		private static ContentEntry ParseContentEntry(XmlNode node, AccessRequest accessRequest) {
 			string location = null;
 			string contentType = null;
-			string contentLengthS = null;
+			string contentLengthText = null;
 			var nodes = node.ChildNodes;
 			for (int i = 0; i < nodes.Count; i++) {
 				XmlNode child = nodes[i];
@@ -98,22 +98,22 @@ namespace CALSARIX.Security {
 						XMLUtils.CheckDuplicate(contentType, CONTENT_TYPE);
 						contentType = child.InnerText;
 					} else if (name.Equals(CONTENT_LENGTH)) {
-						XMLUtils.CheckDuplicate(contentLengthS, CONTENT_LENGTH);
-						contentLengthS = child.InnerText;
+						XMLUtils.CheckDuplicate(contentLengthText, CONTENT_LENGTH);
+						contentLengthText = child.InnerText;
 					}
 				}
 			}
 			XMLUtils.CheckMissing(location, LOCATION);
 			XMLUtils.CheckMissing(contentType, CONTENT_TYPE);
-			if (contentLengthS == null) {
-				contentLengthS = "0";
+			if (contentLengthText == null) {
+				contentLengthText = "0";
 			}
 			long contentLength = 0;
 			try {
-				contentLength = Convert.ToInt64(contentLengthS);
+				contentLength = Convert.ToInt64(contentLengthText);
 			} catch (FormatException) {
-				logger.WarnFormat("ParseContentEntry: invalid ContentLength value {0}", contentLengthS);
-				throw new Exception("Invalid ContentLength value "+ contentLengthS);
+				logger.WarnFormat("ParseContentEntry: invalid ContentLength value {0}", contentLengthText);
+				throw new Exception("Invalid ContentLength value "+ contentLengthText);
 			}
 			return new ContentEntry(location, contentType, contentLength);
 		}

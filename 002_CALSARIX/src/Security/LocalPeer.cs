@@ -615,8 +615,8 @@ namespace CALSARIX.Security
         {
             logger.Debug("SendServiceRequest: " + service + " " + serviceRequest);
             string requestString = serviceRequest.Format();
-            string reqLineHash = Crypto.ComputeHash(service.Token + requestString);
-            string requestPayload = Crypto.Encrypt(service.Key, reqLineHash + "\r\n" + requestString);
+            string requestHash = Crypto.ComputeHash(service.Token + requestString);
+            string requestPayload = Crypto.Encrypt(service.Key, requestHash + "\r\n" + requestString);
             SecurityRequest request = new SecurityRequest(SecurityRequestType.ServiceRequest, service.Token, requestPayload);
             SecurityResponse response = SendRequest(request, service.Session.SocketAddress, true);
             if (response == null)
@@ -976,7 +976,7 @@ namespace CALSARIX.Security
             return peers[peerName];
         }
 
-        public Peer[] GetPeer()
+        public Peer[] GetPeers()
         {
             return peers.Values.ToArray();
         }

@@ -70,7 +70,7 @@ namespace CALSARIX.Security
 		/// Clear key information like session key if you do not need it anymore.
 		/// </summary>
 		public void Clear(){
-  			Arrays.Fill (key, (byte)0);
+  			Arrays.Fill (key, 0);
   			key = null;
 		}
 

@@ -6,11 +6,11 @@ namespace CALSARIX.Security
 {
     class SessionManager
     {
-        private Dictionary<int, Session> sessionIds = new Dictionary<int, Session>();
-        private Dictionary<string, Session> sessionPeerNames = new Dictionary<string, Session>();
+        private Dictionary<int, Session> sessionsById = new Dictionary<int, Session>();
+        private Dictionary<string, Session> sessionsByPeerName = new Dictionary<string, Session>();
         private List<Session> sessions = new List<Session>();
 
-        private int sessionId = 0;
+        private int nextSessionId = 0;
 
         internal Session SessionOpen(Peer peer, IPEndPoint socketAddress)
         {
@@ -18,9 +18,9 @@ namespace CALSARIX.Security
             {
                 throw new InvalidOperationException("Session is already open for peer " + peer.Name);
             }
-            int id = sessionId;
+            int id = nextSessionId;
 
-            sessionId++;
+            nextSessionId++;
 
             byte[] key = Crypto.GenerateKey();
             Session session = new Session(key, id, Crypto.GenerateToken(), peer, socketAddress);
@@ -31,8 +31,8 @@ namespace CALSARIX.Security
         internal void SessionClose(Session session)
         {
             sessions.Remove(session);
-            sessionIds.Remove(session.Id);
-            sessionPeerNames.Remove(session.Peer.Name);
+            sessionsById.Remove(session.Id);
+            sessionsByPeerName.Remove(session.Peer.Name);
         }
 
         internal void AddSession(Session session)
@@ -43,17 +43,17 @@ namespace CALSARIX.Security
         private void DoAddSession(Session session)
         {
             sessions.Add(session);
-            sessionIds[session.Id] = session;
-            sessionPeerNames[session.Peer.Name] = session;
+            sessionsById[session.Id] = session;
+            sessionsByPeerName[session.Peer.Name] = session;
         }
 
         internal Session GetSession(int id)
         {
-            if (!sessionIds.ContainsKey(id))
+            if (!sessionsById.ContainsKey(id))
             {
                 return null;
             }
-            return sessionIds[id];
+            return sessionsById[id];
         }
 
         internal Session GetSession(IPAddress address)
@@ -70,11 +70,11 @@ namespace CALSARIX.Security
 
         internal Session GetSession(string peerName)
         {
-            if (!sessionPeerNames.ContainsKey(peerName))
+            if (!sessionsByPeerName.ContainsKey(peerName))
             {
                 return null;
             }
-            return sessionPeerNames[peerName];
+            return sessionsByPeerName[peerName];
         }
 
         internal Session[] GetSessions()
@@ -84,14 +84,14 @@ namespace CALSARIX.Security
 
         internal void ClosePeerSession(string peerName)
         {
-            if (!sessionPeerNames.ContainsKey(peerName))
+            if (!sessionsByPeerName.ContainsKey(peerName))
             {
                 return;
             }
-            Session session = sessionPeerNames[peerName];
+            Session session = sessionsByPeerName[peerName];
             sessions.Remove(session);
-            sessionIds.Remove(session.Id);
-            sessionPeerNames.Remove(peerName);
+            sessionsById.Remove(session.Id);
+            sessionsByPeerName.Remove(peerName);
         }
 
         internal Service FindServiceByToken(string serviceToken)

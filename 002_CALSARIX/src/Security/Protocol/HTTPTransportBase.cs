@@ -250,7 +250,7 @@ namespace CALSARIX.Security.Protocol
             }
         }
 
-        private class PairConfirmOpenPacketHandler :
+        private class PairConfirmPacketHandler :
             PacketHandler
         {
             public override SecurityResponse Handle(Dictionary<string, string> parms, IPEndPoint socketAddress)
@@ -280,8 +280,8 @@ namespace CALSARIX.Security.Protocol
                     return new SecurityResponse(SecurityResponseResult.Denied);
                 }
 
-                string data2 = Crypto.Decrypt(peer.Key, message);
-                if (!peer.SessionOpeningToken.Equals(data2))
+                string sessionOpeningToken = Crypto.Decrypt(peer.Key, message);
+                if (!peer.SessionOpeningToken.Equals(sessionOpeningToken))
                 {
                     log.Error("PairConfirm: invalid session opening token: " + socketAddress);
                     return new SecurityResponse(SecurityResponseResult.Error);
@@ -291,7 +291,7 @@ namespace CALSARIX.Security.Protocol
                 return new SecurityResponse(SecurityResponseResult.Succeeded);
             }
 
-            public PairConfirmOpenPacketHandler(ITransportCallback transportCallback)
+            public PairConfirmPacketHandler(ITransportCallback transportCallback)
                 : base(transportCallback)
             {
             }
@@ -317,15 +317,15 @@ namespace CALSARIX.Security.Protocol
                     return new SecurityResponse(SecurityResponseResult.Error);
                 }
 
-                string tag = items[0];
+                string peerNameAndPort = items[0];
 
-                if (!tag.Contains(":"))
+                if (!peerNameAndPort.Contains(":"))
                 {
                     log.Warn("SessionOpen: invalid data " + data + " from " + socketAddress);
                     return new SecurityResponse(SecurityResponseResult.Error);
                 }
 
-                string[] parts = tag.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = peerNameAndPort.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length != 2)
                 {
                     log.Warn("SessionOpen: invalid data " + data + " from " + socketAddress);
@@ -353,8 +353,8 @@ namespace CALSARIX.Security.Protocol
                     return new SecurityResponse(SecurityResponseResult.Denied);
                 }
 
-                string data2 = Crypto.Decrypt(peer.Key, message);
-                if (!peer.SessionOpeningToken.Equals(data2))
+                string sessionOpeningToken = Crypto.Decrypt(peer.Key, message);
+                if (!peer.SessionOpeningToken.Equals(sessionOpeningToken))
                 {
                     log.Error("SessionOpen: invalid session opening token: " + socketAddress);
                     return new SecurityResponse(SecurityResponseResult.Error);
@@ -377,8 +377,7 @@ namespace CALSARIX.Security.Protocol
                 SessionPacketPayload payload = new SessionPacketPayload(SecurityRequestType.SessionOpen, session);
                 payload.SetKey(peer.Key);
                 payload.SetProtectedData(session.Key);
-                SecurityResponse response = new SecurityResponse(SecurityResponseResult.Succeeded, payload.Encrypt());
-                return response;
+                return new SecurityResponse(SecurityResponseResult.Succeeded, payload.Encrypt());
             }
 
             public SessionOpenPacketHandler(ITransportCallback transportCallback)
@@ -498,19 +497,19 @@ namespace CALSARIX.Security.Protocol
                     return new SecurityResponse(SecurityResponseResult.Error);
                 }
 
-                string data2 = Crypto.Decrypt(service.Key, data);
+                string decryptedData = Crypto.Decrypt(service.Key, data);
 
-                int pos = data2.IndexOf("\r\n");
+                int pos = decryptedData.IndexOf("\r\n");
                 if (pos < 0)
                 {
                     log.Debug("ServicePacketHandler: invalid data");
                     return new SecurityResponse(SecurityResponseResult.Error);
                 }
 
-                string hash = data2.Substring(0, pos);
-                string message = data2.Substring(pos + "\r\n".Length);
-                string hash2 = Crypto.ComputeHash(token + message);
-                if (!hash2.Equals(hash))
+                string hash = decryptedData.Substring(0, pos);
+                string message = decryptedData.Substring(pos + "\r\n".Length);
+                string expectedHash = Crypto.ComputeHash(token + message);
+                if (!expectedHash.Equals(hash))
                 {
                     log.Debug("ServicePacketHandler: message hash mismatch");
                     return new SecurityResponse(SecurityResponseResult.Error);
@@ -595,7 +594,7 @@ namespace CALSARIX.Security.Protocol
 
             packetHandlers[SecurityRequestType.Info] = new InfoPacketHandler(transportCallback);
             packetHandlers[SecurityRequestType.Pair] = new PairPacketHandler(transportCallback);
-            packetHandlers[SecurityRequestType.PairConfirm] = new PairConfirmOpenPacketHandler(transportCallback);
+            packetHandlers[SecurityRequestType.PairConfirm] = new PairConfirmPacketHandler(transportCallback);
             packetHandlers[SecurityRequestType.SessionOpen] = new SessionOpenPacketHandler(transportCallback);
             packetHandlers[SecurityRequestType.RemovePairing] = new RemovePairingPacketHandler(transportCallback);
             packetHandlers[SecurityRequestType.SessionClose] = new SessionClosePacketHandler(transportCallback);

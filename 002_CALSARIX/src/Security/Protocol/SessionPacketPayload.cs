@@ -191,46 +191,46 @@ namespace CALSARIX.Security.Protocol
 			// StringSplitOptions.None keeps empty fields, so an empty service id still occupies
 			// the second slot. Only the first three pieces are used, because the plaintext may
 			// itself contain separators; it is cut out by its declared length instead.
-			string[] tmp = data.Split(new string[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.None);
+			string[] fields = data.Split(new string[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.None);
 			try
 			{
-				int sessionId = Convert.ToInt32(tmp[0]);
+				int sessionId = Convert.ToInt32(fields[0]);
 
-				string serviceId = tmp[1];
+				string serviceId = fields[1];
 				if (serviceId.Length == 0)
 					serviceId = null;
 
-				int plaintextLength = Convert.ToInt32(tmp[2]);
+				int plaintextLength = Convert.ToInt32(fields[2]);
 
 				string plaintextData = null;
 				// Offset of the plaintext: the three header fields plus three separators. Example:
 				// fields 12, an empty string and 5 give 3 characters plus three separator lengths,
 				// and the plaintext is the next 5 characters.
-				int offset = tmp[0].Length + SecurityRequest.SEQ_CRLF.Length + tmp[1].Length + SecurityRequest.SEQ_CRLF.Length + tmp[2].Length + SecurityRequest.SEQ_CRLF.Length;
+				int offset = fields[0].Length + SecurityRequest.SEQ_CRLF.Length + fields[1].Length + SecurityRequest.SEQ_CRLF.Length + fields[2].Length + SecurityRequest.SEQ_CRLF.Length;
 				if (plaintextLength != 0)
 				{
 					plaintextData = data.Substring(offset, plaintextLength);
 				}
 
-				int offset2 = offset + plaintextLength;
+				int sectionOffset = offset + plaintextLength;
 				// Everything after the plaintext belongs to the encrypted section.
-				string encData = data.Substring(offset2);
+				string encData = data.Substring(sectionOffset);
 
 				string plaindata = Crypto.Decrypt(key, encData);
-				int secondCrlfPos = plaindata.IndexOf(SecurityRequest.SEQ_CRLF);
+				int hashEndPos = plaindata.IndexOf(SecurityRequest.SEQ_CRLF);
 				// In the decrypted text, the first separator ends the hash and the next one ends
 				// the token.
-				int crlfPos = plaindata.IndexOf(SecurityRequest.SEQ_CRLF, secondCrlfPos + SecurityRequest.SEQ_CRLF.Length);
+				int tokenEndPos = plaindata.IndexOf(SecurityRequest.SEQ_CRLF, hashEndPos + SecurityRequest.SEQ_CRLF.Length);
 
-				string hash = plaindata.Substring(0, secondCrlfPos);
-				string sessionToken = plaindata.Substring(secondCrlfPos + SecurityRequest.SEQ_CRLF.Length, crlfPos - secondCrlfPos - SecurityRequest.SEQ_CRLF.Length);
+				string hash = plaindata.Substring(0, hashEndPos);
+				string sessionToken = plaindata.Substring(hashEndPos + SecurityRequest.SEQ_CRLF.Length, tokenEndPos - hashEndPos - SecurityRequest.SEQ_CRLF.Length);
 
 				string protectedData = null;
 				// has protected data
-				if (crlfPos < plaindata.Length - SecurityRequest.SEQ_CRLF.Length)
+				if (tokenEndPos < plaindata.Length - SecurityRequest.SEQ_CRLF.Length)
 				{
 					// Protected data exists only when text follows the separator after the token.
-					protectedData = plaindata.Substring(crlfPos + SecurityRequest.SEQ_CRLF.Length);
+					protectedData = plaindata.Substring(tokenEndPos + SecurityRequest.SEQ_CRLF.Length);
 				}
 
 				return new SessionPacketPayload(sessionId, serviceId, hash, sessionToken, plaintextData, protectedData);
@@ -252,36 +252,36 @@ namespace CALSARIX.Security.Protocol
 		{
 			// Reads a payload whose hash and token are in the clear, as written by Format;
 			// protected data is not read.
-			string[] vec = data.Split(new String[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.None);
-			if (vec.Length < 3)
+			string[] fields = data.Split(new String[] { SecurityRequest.SEQ_CRLF }, StringSplitOptions.None);
+			if (fields.Length < 3)
 				throw new SecureCommException("Invalid session packet payload: " + data);
 
 			try
 			{
-				int sessionId = Convert.ToInt32(vec[0]);
+				int sessionId = Convert.ToInt32(fields[0]);
 
-				string serviceId = vec[1];
+				string serviceId = fields[1];
 				if (serviceId.Length == 0)
 					serviceId = null;
 
-				int plaintextLength = Convert.ToInt32(vec[2]);
+				int plaintextLength = Convert.ToInt32(fields[2]);
 
 				string plaintextData = null;
 
-				int offset = vec[0].Length + SecurityRequest.SEQ_CRLF.Length + vec[1].Length + SecurityRequest.SEQ_CRLF.Length + vec[2].Length + SecurityRequest.SEQ_CRLF.Length;
+				int offset = fields[0].Length + SecurityRequest.SEQ_CRLF.Length + fields[1].Length + SecurityRequest.SEQ_CRLF.Length + fields[2].Length + SecurityRequest.SEQ_CRLF.Length;
 				if (plaintextLength != 0)
 				{
 					plaintextData = data.Substring(offset, plaintextLength);
 				}
 
-				int offset2 = offset + plaintextLength;
+				int sectionOffset = offset + plaintextLength;
 
-				string encData = data.Substring(offset2);
-				int secondCrlfPos = encData.IndexOf(SecurityRequest.SEQ_CRLF);
-				int crlfPos = encData.IndexOf(SecurityRequest.SEQ_CRLF, secondCrlfPos + SecurityRequest.SEQ_CRLF.Length);
+				string clearSection = data.Substring(sectionOffset);
+				int hashEndPos = clearSection.IndexOf(SecurityRequest.SEQ_CRLF);
+				int tokenEndPos = clearSection.IndexOf(SecurityRequest.SEQ_CRLF, hashEndPos + SecurityRequest.SEQ_CRLF.Length);
 
-				string hash = encData.Substring(0, secondCrlfPos);
-				string sessionToken = encData.Substring(secondCrlfPos + SecurityRequest.SEQ_CRLF.Length, crlfPos - secondCrlfPos - SecurityRequest.SEQ_CRLF.Length);
+				string hash = clearSection.Substring(0, hashEndPos);
+				string sessionToken = clearSection.Substring(hashEndPos + SecurityRequest.SEQ_CRLF.Length, tokenEndPos - hashEndPos - SecurityRequest.SEQ_CRLF.Length);
 
 				return new SessionPacketPayload(sessionId, serviceId, hash, sessionToken, plaintextData, null);
 			}
