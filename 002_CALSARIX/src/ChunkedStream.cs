@@ -272,15 +272,15 @@ namespace CALSARIX
             builder.Append(chunkHeader);
 
             builder.Append("\r\n");
-            byte[] buf = System.Text.Encoding.ASCII.GetBytes(builder.ToString());
-            stream.Write(buf, 0, buf.Length);
+            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(builder.ToString());
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         private void WriteTrailer ()
         {
             WriteChunkHeader(0);
-            byte[] buf = HTTPServer.ENCODING.GetBytes("\r\n");
-            stream.Write(buf, 0, buf.Length);
+            byte[] bytes = HTTPServer.ENCODING.GetBytes("\r\n");
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         public void WriteLastChunk()

@@ -21,26 +21,26 @@ namespace CALSARIX {
 			for (int i = offset; i < offset + len; i++) {
 				byte b = bytes[i];
 				
-				buffer.Append(ToString(b));
+				buffer.Append(ToHexString(b));
 			}
 			return buffer.ToString();
 		}
 
-		public static string ToString(byte b) {
+		public static string ToHexString(byte b) {
 			string[] map = { "0", "1", "2", "3", "4", "5", "6",
 				"7", "8", "9", "a", "b", "c", "d", "e", "f" };
 
 			return map[(b >> 4) & 0xf] + map[b & 0xf];
 		}
 
-		public static object ToString(char ch) {
+		public static object ToHexString(char ch) {
 			short s = (short)ch;
 			byte b = (byte)(s >> 8);
 			byte lb = (byte)(s & 0xff);
 			if (b == 0) {
-				return ToString(lb);
+				return ToHexString(lb);
 			} else {
-				return 'u' + ToString(b) + ToString(lb);
+				return 'u' + ToHexString(b) + ToHexString(lb);
 			}
 		}
 
@@ -130,8 +130,8 @@ namespace CALSARIX {
 
 		public static string ComputeHash(string fileName) {
 			FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			HashAlgorithm md5 = SHA256.Create();
-			byte[] hash = md5.ComputeHash(stream);
+			HashAlgorithm sha256 = SHA256.Create();
+			byte[] hash = sha256.ComputeHash(stream);
 			stream.Close();
 			StringBuilder st = new StringBuilder();
 			for (int i = 0; i < hash.Length; i++) {

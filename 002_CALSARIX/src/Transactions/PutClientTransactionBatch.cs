@@ -18,13 +18,11 @@ namespace CALSARIX.Transactions
 		protected override void PreAction()
 		{
 			AccessRequest request = new AccessRequest();
-			OutgoingTransaction t;
 			PutClientTransaction put;
 			string file;
 			foreach (Transaction rawTransaction in Transactions)
 			{
-				t = (OutgoingTransaction)rawTransaction;
-				put = (PutClientTransaction)t;
+				put = (PutClientTransaction)rawTransaction;
 				file = put.File;
 				request.AddContent(put.RemoteName, MimeTypes.GetFileMime(file), new FileInfo(file).Length);
 			}

@@ -317,8 +317,7 @@ namespace CALSARIX.Transactions
                 {
                     long current = DateTime.Now.Ticks / 10000;
                     long delta = current - this.lastProgressTime;
-                    double speed = (double)value / (double)delta;
-                    this.Speed = speed;
+                    this.Speed = (double)value / (double)delta;
                 }
                 else
                 {

@@ -247,8 +247,7 @@ namespace CALSARIX.Transactions
 
 			// Put transactions to list first
 			foreach(Transaction transaction in transactionBatch.Transactions) {
-				OutgoingTransaction outT = (OutgoingTransaction)transaction;
-				AddOutgoingTransaction(outT);
+				AddOutgoingTransaction((OutgoingTransaction)transaction);
 			}
 
 			lock (startedOutgoingTransactionBatchTasksLock) {

@@ -111,18 +111,18 @@ namespace CALSARIX.Webdav
             {
                 byte[] buf = new byte[256 * 1024];
                 int cb;
-                FileStream fis = new FileStream(file, FileMode.Open, FileAccess.Read);
+                FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
                 try
                 {
                     st.Flush();
-                    while ((cb = fis.Read(buf, 0, buf.Length)) > 0)
+                    while ((cb = fileStream.Read(buf, 0, buf.Length)) > 0)
                     {
                         st.Write(buf, 0, cb);
                     }
                 }
                 finally
                 {
-                    fis.Close();
+                    fileStream.Close();
                 }
             }
         }
@@ -252,21 +252,20 @@ namespace CALSARIX.Webdav
 
         public HTTPResponse SendMethod(HTTPMethod method, string contentType, string content)
         {
-            MemoryStream mbIn = new MemoryStream(Encoding.UTF8.GetBytes(content));
+            MemoryStream contentIn = new MemoryStream(Encoding.UTF8.GetBytes(content));
             try
             {
-                return SendMethod(method, mbIn, contentType, mbIn.Length, null);
+                return SendMethod(method, contentIn, contentType, contentIn.Length, null);
             }
             finally
             {
-                Utils.SafeClose(mbIn);
+                Utils.SafeClose(contentIn);
             }
         }
 
         public HTTPResponse SendMethod(HTTPMethod method)
         {
-            HTTPResponse response = SendReceive(FormatMethodHeaders(HTTPMethodUtils.GetMethodName(method)));
-            return response;
+            return SendReceive(FormatMethodHeaders(HTTPMethodUtils.GetMethodName(method)));
         }
 
 
@@ -334,8 +333,7 @@ namespace CALSARIX.Webdav
                     logger.Debug("SendMethod: sent " + total + " bytes.");
                 }
 
-                HTTPResponse response = new HTTPResponse(this, ReceiveHeaders(st), st, KeepAlive);
-                return response;
+                return new HTTPResponse(this, ReceiveHeaders(st), st, KeepAlive);
             }
             finally
             {
@@ -368,8 +366,7 @@ namespace CALSARIX.Webdav
                     }
                 }
 
-                HTTPResponse response = new HTTPResponse(this, ReceiveHeaders(connection.Stream), connection.Stream, KeepAlive);
-                return response;
+                return new HTTPResponse(this, ReceiveHeaders(connection.Stream), connection.Stream, KeepAlive);
             }
             finally
             {
@@ -410,17 +407,15 @@ namespace CALSARIX.Webdav
             WriteString(st, FormatEpilog());
             st.Flush();
 
-            HTTPResponse response = new HTTPResponse(this, ReceiveHeaders(st), st, KeepAlive);
-            return response;
+            return new HTTPResponse(this, ReceiveHeaders(st), st, KeepAlive);
         }
 
         protected virtual HTTPResponse SendReceive(string raw)
         {
             OpenConnection();
-            Stream ist = connection.Stream;
-            WriteString(ist, raw);
-            HTTPResponse response = new HTTPResponse(this, ReceiveHeaders(ist), ist, KeepAlive);
-            return response;
+            Stream stream = connection.Stream;
+            WriteString(stream, raw);
+            return new HTTPResponse(this, ReceiveHeaders(stream), stream, KeepAlive);
         }
 
         private ISocketConnection connection;
@@ -581,13 +576,13 @@ namespace CALSARIX.Webdav
         private class ProgressStream : Stream
         {
             private HTTPProgressDelegate progressDelegate;
-            private Stream os;
+            private Stream innerStream;
             private long total;
             bool closeUnderlayingStream;
 
-			public ProgressStream(HTTPProgressDelegate progressDelegate, Stream os, long total, bool closeUnderlayingStream)
+			public ProgressStream(HTTPProgressDelegate progressDelegate, Stream innerStream, long total, bool closeUnderlayingStream)
             {
-                this.os = os;
+                this.innerStream = innerStream;
                 this.total = total;
                 this.progressDelegate = progressDelegate;
                 this.closeUnderlayingStream = closeUnderlayingStream;
@@ -599,8 +594,8 @@ namespace CALSARIX.Webdav
 
             public override void Write(byte[] buf, int offset, int count)
             {
-                os.Write(buf, offset, count);
-                sent += (long)count;
+                innerStream.Write(buf, offset, count);
+                sent += count;
                 if (sent > total)
                 {
                     sent = total; // just in case
@@ -616,10 +611,10 @@ namespace CALSARIX.Webdav
             }
             public override int Read(byte[] buffer, int offset, int count)
             {
-                int cb = os.Read(buffer, offset, count);
+                int cb = innerStream.Read(buffer, offset, count);
                 if (cb > 0)
                 {
-                    read += (long)cb;
+                    read += cb;
                     if (read > total)
                     {
                         read = total; //just in case
@@ -637,49 +632,49 @@ namespace CALSARIX.Webdav
             }
             public override bool CanRead
             {
-                get { return os.CanRead; }
+                get { return innerStream.CanRead; }
             }
 
             public override bool CanSeek
             {
-                get { return os.CanSeek; }
+                get { return innerStream.CanSeek; }
             }
 
             public override bool CanWrite
             {
-                get { return os.CanWrite; }
+                get { return innerStream.CanWrite; }
             }
 
             public override long Position
             {
                 get
                 {
-                    return os.Position;
+                    return innerStream.Position;
                 }
                 set
                 {
-                    os.Position = value;
+                    innerStream.Position = value;
                 }
             }
 
             public override long Length
             {
-                get { return os.Length; }
+                get { return innerStream.Length; }
             }
 
             public override long Seek(long offset, SeekOrigin origin)
             {
-                return os.Seek(offset, origin);
+                return innerStream.Seek(offset, origin);
             }
 
             public override void SetLength(long value)
             {
-                os.SetLength(value);
+                innerStream.SetLength(value);
             }
 
             public override void Flush()
             {
-                os.Flush();
+                innerStream.Flush();
             }
 
             public override void Close()
@@ -687,7 +682,7 @@ namespace CALSARIX.Webdav
                 base.Close();
                 if (closeUnderlayingStream)
                 {
-                    os.Close();
+                    innerStream.Close();
                 }
             }
         }
@@ -695,14 +690,14 @@ namespace CALSARIX.Webdav
         /// <summary>
         /// To read the headers in a http response.
         /// </summary>
-        /// <param name="ist">Stream to read from</param>
+        /// <param name="stream">Stream to read from</param>
         /// <returns>string containing http headers separated by \r\n</returns>
         /// <exception cref="IOException">if IO fails</exception>
-        private string ReceiveHeaders(Stream ist)
+        private string ReceiveHeaders(Stream stream)
         {
-            StreamSplitter ss = new StreamSplitter(ist, HTTPServer.ENCODING);
+            StreamSplitter splitter = new StreamSplitter(stream, HTTPServer.ENCODING);
             string headers = null;
-            if (!ss.ReadUntil("\r\n\r\n", out headers))
+            if (!splitter.ReadUntil("\r\n\r\n", out headers))
             {
                 throw new IOException("Headers are truncated");
             }

@@ -387,16 +387,16 @@ public class HTTPServer {
 				splitter.ReadUntil (CRLF + "--" + boundary, out value);
 				parms [name] = value;
 			}
-			string x = splitter.Read (2);
-			if (x == null) {
+			string afterBoundary = splitter.Read (2);
+			if (afterBoundary == null) {
 				logger.Error ("ParseMultipartFormData: truncated data, -- is not found");
 				BadRequest();
 			}
-			if (x.Equals ("--")) { // end boundary?
+			if (afterBoundary.Equals ("--")) { // end boundary?
 				break;
 			}
-			if (!x.Equals (CRLF)) {
-				logger.Error ("ParseMultipartFormData: invalid data after boundary: " + x);
+			if (!afterBoundary.Equals (CRLF)) {
+				logger.Error ("ParseMultipartFormData: invalid data after boundary: " + afterBoundary);
 				BadRequest();
 			}
 		}
@@ -515,17 +515,17 @@ public class HTTPServer {
 		}
 
 		public HTTPStatus? Write(HTTPServerRequest request, UploadRequest uploadRequest) {
-			WriteOp wop = new WriteOp () { request = request, uploadRequest = uploadRequest };
+			WriteOp writeOp = new WriteOp () { request = request, uploadRequest = uploadRequest };
 			// held from the start, so that the write thread's Pulse can't come before the Wait
-			lock(wop) {
+			lock(writeOp) {
 				lock (writeOps) {
-					writeOps.Add (wop);
+					writeOps.Add (writeOp);
 				}
 				CancelCurrentWriteOp ();
 				StartWriteOp ();
-				Monitor.Wait(wop);
+				Monitor.Wait(writeOp);
 			}
-			return wop.status;
+			return writeOp.status;
 		}
 
 		public long GetPosition() {

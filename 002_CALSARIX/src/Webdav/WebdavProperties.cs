@@ -504,9 +504,9 @@ namespace CALSARIX.Webdav
 		}
 
 		[Obsolete()]
-		private static void ParseProps(Dictionary<string, string> props, XmlNode childPropstat)
+		private static void ParseProps(Dictionary<string, string> props, XmlNode propNode)
 		{
-			XmlNodeList children = childPropstat.ChildNodes;
+			XmlNodeList children = propNode.ChildNodes;
 			for (int i = 0; i < children.Count; i++)
 			{
 				XmlNode child = children[i];
@@ -560,17 +560,17 @@ namespace CALSARIX.Webdav
 
 		public void AddPropstat(Propstat propstat)
 		{
-			List<Propstat> props = null;
+			List<Propstat> hrefPropstats = null;
 			// The first propstat for an href creates its list; later propstats for the same href
 			// are appended to it.
 			if (propstatsMap.ContainsKey(propstat.Href))
-				props = propstatsMap[propstat.Href];
+				hrefPropstats = propstatsMap[propstat.Href];
 			else
 			{
-				props = new List<Propstat>();
-				propstatsMap[propstat.Href] = props;
+				hrefPropstats = new List<Propstat>();
+				propstatsMap[propstat.Href] = hrefPropstats;
 			}
-			props.Add(propstat);
+			hrefPropstats.Add(propstat);
 			allpropstats.Add(propstat);
 		}
 

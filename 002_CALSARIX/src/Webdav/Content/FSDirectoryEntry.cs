@@ -65,13 +65,8 @@ namespace CALSARIX.Webdav.Content
             response.WriteStart();
             foreach (string directory in directories)
             {
-                var _baseUri = baseUri;
-                var _baseDirectory = BaseDirectoryForDirectory(directory);
-                var _directory = directory;
-                var _acceptFileDelegate = acceptFileDelegate;
-                var _filePropstatDelegate = filePropstatDelegate;
-                FileContentHandler.PropstatsForDirectory(_baseUri, _baseDirectory,
-                    _directory, _acceptFileDelegate, _filePropstatDelegate,
+                FileContentHandler.PropstatsForDirectory(baseUri, BaseDirectoryForDirectory(directory),
+                    directory, acceptFileDelegate, filePropstatDelegate,
                     propstat =>
                     {
                         if (directories.Length == 1)
@@ -154,24 +149,24 @@ namespace CALSARIX.Webdav.Content
             }
             foreach (string baseDirectory in BaseDirectories)
             {
-                string dd = baseDirectory;
-                if (!dd.EndsWith("\\")) dd += "\\";
-                string sp = dd + commonSubPath;
-                if (path.Length != 0 && !Directory.Exists(sp) && File.Exists(sp) && IsInsideDirectory(dd, sp))
+                string baseDir = baseDirectory;
+                if (!baseDir.EndsWith("\\")) baseDir += "\\";
+                string fullPath = baseDir + commonSubPath;
+                if (path.Length != 0 && !Directory.Exists(fullPath) && File.Exists(fullPath) && IsInsideDirectory(baseDir, fullPath))
                 {
-                    matchingBaseDirectories.Add(dd);
+                    matchingBaseDirectories.Add(baseDir);
                 }
             }
             if (matchingBaseDirectories.Count == 0)
             {
-                string dd = BaseDirectories[0];
-                if (!dd.EndsWith("\\")) dd += "\\";
-                string sp = dd + commonSubPath;
-                if (!IsInsideDirectory(dd, sp) || (acceptFileDelegate != null && !acceptFileDelegate(sp)))
+                string baseDir = BaseDirectories[0];
+                if (!baseDir.EndsWith("\\")) baseDir += "\\";
+                string fullPath = baseDir + commonSubPath;
+                if (!IsInsideDirectory(baseDir, fullPath) || (acceptFileDelegate != null && !acceptFileDelegate(fullPath)))
                 {
                     return null;
                 }
-                return sp;
+                return fullPath;
 
             }
             if (numberSuffix != -1)
@@ -207,17 +202,17 @@ namespace CALSARIX.Webdav.Content
             var result = new List<string>();
             foreach (string baseDirectory in BaseDirectories)
             {
-                var dd = baseDirectory;
-                if (!dd.EndsWith("\\")) dd += "\\";
+                var baseDir = baseDirectory;
+                if (!baseDir.EndsWith("\\")) baseDir += "\\";
                 var commonSubPath = FileContentHandler.UriPathToFSPath(path);
                 if (commonSubPath.EndsWith("\\"))
                 {
                     commonSubPath = commonSubPath.Substring(1);
                 }
-                var sp = dd + commonSubPath;
-                if (Directory.Exists(sp) && IsInsideDirectory(dd, sp))
+                var fullPath = baseDir + commonSubPath;
+                if (Directory.Exists(fullPath) && IsInsideDirectory(baseDir, fullPath))
                 {
-                    result.Add(sp);
+                    result.Add(fullPath);
                 }
             }
             if (result.Count == 0) return null;
@@ -232,11 +227,11 @@ namespace CALSARIX.Webdav.Content
             }
             foreach (var baseDirectory in BaseDirectories)
             {
-                var dd = baseDirectory;
-                if (!dd.EndsWith("\\")) dd += "\\";
-                if (directory.StartsWith(dd))
+                var baseDir = baseDirectory;
+                if (!baseDir.EndsWith("\\")) baseDir += "\\";
+                if (directory.StartsWith(baseDir))
                 {
-                    return dd;
+                    return baseDir;
                 }
             }
             return null;

@@ -36,7 +36,7 @@ namespace CALSARIX.Webdav.Content
         }
 
 
-        internal string MapUriToFile(string path, IDirectoryEntry _directoryEntry, bool endpointRemoved)
+        internal string MapUriToFile(string path, IDirectoryEntry directoryEntry, bool endpointRemoved)
         {
             path = HTTPUtils.DecodeUriPath(path);
             if (!path.StartsWith("/")) return null;
@@ -64,8 +64,7 @@ namespace CALSARIX.Webdav.Content
             if (!directories.ContainsForward(dirName)) return null;
             IDirectoryEntry dirEntry = directories.GetForward(dirName);
             if (dirEntry == null) return null;
-            string file = dirEntry.MapPathToFile(restOfPath);
-            return file;
+            return dirEntry.MapPathToFile(restOfPath);
         }
 
 
@@ -92,8 +91,7 @@ namespace CALSARIX.Webdav.Content
             }
 
             if (!directories.ContainsForward(dirName)) return null;
-            IDirectoryEntry dirEntry = directories.GetForward(dirName);
-            return dirEntry;
+            return directories.GetForward(dirName);
         }
 
 
@@ -316,19 +314,19 @@ namespace CALSARIX.Webdav.Content
             }
             string href = baseUri + MapFileToUri(baseDir, dir);
             propstatAddDelegate(PropstatForFile(href, dir, filePropstatDelegate));
-            IEnumerable<string> subdirs = null;
+            IEnumerable<string> entries = null;
             try
             {
-                subdirs = Directory.EnumerateFileSystemEntries(dir);
+                entries = Directory.EnumerateFileSystemEntries(dir);
             }
              catch (System.Security.SecurityException) {
-                subdirs = new string[0];
+                entries = new string[0];
             }
             catch (Exception)
             {
                 return false;
             }
-            foreach (string file in subdirs)
+            foreach (string file in entries)
             {
                 try
                 {

@@ -156,16 +156,16 @@ namespace CALSARIX.Webdav.Content
 
         private void List(string dir)
         {
-            IEnumerable<string> subdirs = null;
+            IEnumerable<string> entries = null;
             try
             {
-                subdirs = Directory.EnumerateFileSystemEntries(dir);
+                entries = Directory.EnumerateFileSystemEntries(dir);
             }
             catch (Exception)
             {
                 return;
             }
-            foreach (string file in subdirs)
+            foreach (string file in entries)
             {
                 try
                 {
@@ -354,8 +354,7 @@ namespace CALSARIX.Webdav.Content
             if (!newDir.EndsWith("\\")) newDir = newDir + "\\";
             string relativePath = filePath.Substring(oldDir.Length);
             if (relativePath.StartsWith("\\")) relativePath = relativePath.Substring(1);
-            string newfilePath = newDir + relativePath;
-            return newfilePath;
+            return newDir + relativePath;
         }
     }
 

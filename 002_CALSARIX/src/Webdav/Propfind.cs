@@ -34,9 +34,9 @@ namespace CALSARIX.Webdav
             {
                 doc.LoadXml(content);
             }
-            catch (Exception xre)
+            catch (Exception e)
             {
-                throw new WebdavException(xre.Message);
+                throw new WebdavException(e.Message);
             }
             XmlElement root = doc.DocumentElement;
             if (!XMLUtils.GetNodeName(root).Equals("propfind"))

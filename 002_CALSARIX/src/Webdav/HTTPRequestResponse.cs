@@ -144,8 +144,8 @@ namespace CALSARIX
             {
                 get 
                 {
-                    string c = GetHeader("connection");
-                    return (c != null) && HTTPHeaders.HeaderEquals(c, "keep-alive");
+                    string connection = GetHeader("connection");
+                    return (connection != null) && HTTPHeaders.HeaderEquals(connection, "keep-alive");
                 }
             }
 
@@ -236,8 +236,8 @@ namespace CALSARIX
                     logger.Warn("HTTPResponse: empty HTTP response");
                     throw new IOException("empty HTTP response");
                 }
-                string[] t = headers.Split(new String[]{ "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                if (t.Length < 1)
+                string[] lines = headers.Split(new String[]{ "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                if (lines.Length < 1)
                 {
                     logger.Warn("HTTPResponse: invalid HTTP response : " + headers);
                     throw new IOException("invalid HTTP response: " + headers);
@@ -245,17 +245,17 @@ namespace CALSARIX
                 this.httpClient = httpClient;
                 this.clientKeepAlive = clientKeepAlive;
 
-                this.Status = GetStatusFromStatusLine(t[0]);
-                for (int i = 1; i < t.Length; i++)
+                this.Status = GetStatusFromStatusLine(lines[0]);
+                for (int i = 1; i < lines.Length; i++)
                 {
-                    int colonPos = t[i].IndexOf(":");
+                    int colonPos = lines[i].IndexOf(":");
                     if (colonPos >= 0)
                     {
-                        string headerName = t[i].Substring(0, colonPos).Trim();
+                        string headerName = lines[i].Substring(0, colonPos).Trim();
                         string headerValue = "";
-                        if (colonPos < (t[i].Length - 1))
+                        if (colonPos < (lines[i].Length - 1))
                         {
-                            headerValue = t[i].Substring(colonPos + 1).Trim();
+                            headerValue = lines[i].Substring(colonPos + 1).Trim();
                         }
                         this.headers[headerName] = headerValue;
                     }
@@ -375,8 +375,8 @@ namespace CALSARIX
             {
                 get 
                 {
-                    string c = GetHeader("connection");
-                    return (c != null) && HTTPHeaders.HeaderEquals(c, "keep-alive");
+                    string connection = GetHeader("connection");
+                    return (connection != null) && HTTPHeaders.HeaderEquals(connection, "keep-alive");
                 }
             }
 
@@ -454,7 +454,7 @@ namespace CALSARIX
                 using (FileStream outStr = new FileStream(outFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write))
                 {
                     byte[] buf = new byte[1024 * 32]; // 32k should be enough
-                    int c;
+                    int read;
                     ReceivedCount = 0;
                     // if content was partially received from server (206) - do not lose
                     // content range that was downloaded
@@ -468,10 +468,10 @@ namespace CALSARIX
                         outStr.SetLength(0);
                     }
 
-                    while ((c = stream.Read(buf, 0, buf.Length)) > 0)
+                    while ((read = stream.Read(buf, 0, buf.Length)) > 0)
                     {
-                        outStr.Write(buf, 0, c);
-                        ReceivedCount += c;
+                        outStr.Write(buf, 0, read);
+                        ReceivedCount += read;
                         if (progressListener != null)
                         {
                             progressListener(ReceivedCount, ContentLength);
@@ -498,12 +498,12 @@ namespace CALSARIX
 
             public static HTTPStatus GetStatusFromStatusLine(string statusLine)
             {
-                string[] line = statusLine.Trim().Split(new char[] { ' ' });
-                if (line.Length < 2)
+                string[] parts = statusLine.Trim().Split(new char[] { ' ' });
+                if (parts.Length < 2)
                 {
                     throw new IOException("invalid status line: " + statusLine);
                 }
-                int statusCode = Convert.ToInt32(line[1]);
+                int statusCode = Convert.ToInt32(parts[1]);
                 return GetStatusCodeByInt(statusCode);
             }
 
