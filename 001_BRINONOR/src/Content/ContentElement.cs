@@ -321,9 +321,7 @@ namespace BRINONOR.Content
 		}
 
 		public OutgoingTransactionBatch NewFetchElementsBatch() {
-			OutgoingTransactionBatch transactionBatch =
-				fileSystemAsync.NewGetFileTransactionBatch();
-			return transactionBatch;
+			return fileSystemAsync.NewGetFileTransactionBatch();
 		}
 
 		public void FetchElement(ContentElement contentElement, string outFile, OutgoingTransactionBatch transactionBatch) {

@@ -48,8 +48,8 @@ namespace BRINONOR.Controls
             progress.Maximum = total;
             progress.Value = done;
 
-            double d = total == 0 ? 100 : 100.0 * done / total;
-            labelPercent.Content = "" + Math.Round(d) + "%";
+            double percent = total == 0 ? 100 : 100.0 * done / total;
+            labelPercent.Content = "" + Math.Round(percent) + "%";
             labelSize.Content = SizeUtils.AddSpaces(SizeUtils.PrintSize(done, total), 19);
             labelSpeed.Content = Utils.PrintSpeed(transaction.Speed, 2);
         }

@@ -27,7 +27,7 @@ namespace BRINONOR.Controls
         /// and rebuilds the animation, which also covers values set by binding or SetValue that
         /// never pass through the CLR setter.
         /// </summary>
-        static readonly DependencyProperty contentProperty = DependencyProperty.Register(
+        static readonly DependencyProperty textProperty = DependencyProperty.Register(
             "Text", typeof(string), typeof(Marque),
             new PropertyMetadata(Marque.TextChanged));
 
@@ -35,7 +35,7 @@ namespace BRINONOR.Controls
         /// Gap in pixels kept between the label's edge and the canvas edge at each end of the
         /// scroll.
         /// </summary>
-        private const int EMPTY = 25;
+        private const int EDGE_GAP = 25;
         /// <summary>
         /// Length of one pass in either direction; with auto-reverse, a full cycle takes twice
         /// this.
@@ -60,12 +60,12 @@ namespace BRINONOR.Controls
         {
             get
             {
-                return (string)GetValue(contentProperty);
+                return (string)GetValue(textProperty);
             }
             set
             {
                 tbmarquee.Content = value;
-                SetValue(contentProperty, value);
+                SetValue(textProperty, value);
             }
         }
 
@@ -92,7 +92,7 @@ namespace BRINONOR.Controls
             // -125, which puts the label's left edge 25 px inside the canvas with its tail hidden
             // on the right. To is 25, which puts the right edge 25 px inside with the head hidden
             // on the left.
-            double to = -tbmarquee.ActualWidth + canMain.ActualWidth - EMPTY;
+            double from = -tbmarquee.ActualWidth + canMain.ActualWidth - EDGE_GAP;
 
             //Center content
             double h = this.canMain.ActualHeight - this.tbmarquee.ActualHeight;
@@ -100,8 +100,8 @@ namespace BRINONOR.Controls
             // on this scrolling path.
             this.tbmarquee.Margin = new Thickness(0, h / 2, 0, 0);
             System.Windows.Media.Animation.DoubleAnimation doubleAnimation = new System.Windows.Media.Animation.DoubleAnimation();
-            doubleAnimation.From = to;
-            doubleAnimation.To = EMPTY;
+            doubleAnimation.From = from;
+            doubleAnimation.To = EDGE_GAP;
             // The animation runs forever and auto-reverses, so the text slides one way in five
             // seconds and back in the next five.
             doubleAnimation.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
@@ -112,10 +112,9 @@ namespace BRINONOR.Controls
 
         private System.Windows.Media.FormattedText GetFormattedText()
         {
-            System.Windows.Media.FormattedText f = new System.Windows.Media.FormattedText(Content.ToString(), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            return new System.Windows.Media.FormattedText(Content.ToString(), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             new System.Windows.Media.Typeface(tbmarquee.FontFamily, tbmarquee.FontStyle, tbmarquee.FontWeight, tbmarquee.FontStretch, tbmarquee.FontFamily),
             tbmarquee.FontSize, tbmarquee.Foreground);
-            return f;
 
         }
 

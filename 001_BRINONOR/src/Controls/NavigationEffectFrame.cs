@@ -19,7 +19,7 @@ namespace BRINONOR.Controls
     {
         protected ContentPresenter ContentPresenter { get; private set; }
 
-        private readonly HashSet<Uri> navigationEvents = new HashSet<Uri>();
+        private readonly HashSet<Uri> allowedUris = new HashSet<Uri>();
         private readonly Queue<NavigatingCancelEventArgs> navArgs = new Queue<NavigatingCancelEventArgs>();
 
         public NavigationEffectFrame()
@@ -45,7 +45,7 @@ namespace BRINONOR.Controls
                 return;
             }
 
-            if (!navigationEvents.Contains(e.Uri))
+            if (!allowedUris.Contains(e.Uri))
             {
                 e.Cancel = true;
                 navArgs.Enqueue(e);
@@ -54,7 +54,7 @@ namespace BRINONOR.Controls
             }
             else
             {
-                navigationEvents.Remove(e.Uri);
+                allowedUris.Remove(e.Uri);
             }
         }
 
@@ -83,7 +83,7 @@ namespace BRINONOR.Controls
 
             IsHitTestVisible = ContentPresenter.IsHitTestVisible = true;
             var nav = navArgs.Dequeue();
-            navigationEvents.Add(nav.Uri);
+            allowedUris.Add(nav.Uri);
             AnimationOutComplete(nav);
         }
     }

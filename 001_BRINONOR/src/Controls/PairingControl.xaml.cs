@@ -36,7 +36,7 @@ namespace BRINONOR.Controls
                 device = value;
 
                 imageDevice.Source = DevicePresentation.GetTypeIcon(device.DeviceInfo.DeviceType);
-                labelMessage.Text = labelMessage.Text.ToString().Replace("%device%", device.Name);
+                labelMessage.Text = labelMessage.Text.Replace("%device%", device.Name);
             }
         }
 

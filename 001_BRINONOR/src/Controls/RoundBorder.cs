@@ -38,8 +38,8 @@ namespace BRINONOR.Controls
 			}
 			this.Style = null;
 			this.ColorEffects = true;
-			this.MouseEnter += new MouseEventHandler(RoundButton_MouseEnter);
-			this.MouseLeave += new MouseEventHandler(RoundButton_MouseLeave);
+			this.MouseEnter += new MouseEventHandler(RoundBorder_MouseEnter);
+			this.MouseLeave += new MouseEventHandler(RoundBorder_MouseLeave);
 		}
 
 		private static void PressedChanged(System.Windows.DependencyObject o, System.Windows.DependencyPropertyChangedEventArgs e) {
@@ -75,11 +75,11 @@ namespace BRINONOR.Controls
 			}
 		}
 
-		private void RoundButton_MouseLeave(object sender, MouseEventArgs e) {
+		private void RoundBorder_MouseLeave(object sender, MouseEventArgs e) {
 			this.InvalidateVisual();
 		}
 
-		private void RoundButton_MouseEnter(object sender, MouseEventArgs e) {
+		private void RoundBorder_MouseEnter(object sender, MouseEventArgs e) {
 			this.InvalidateVisual();
 		}
 
@@ -169,8 +169,8 @@ namespace BRINONOR.Controls
 		}
 
 		private static int MaxIncr(int c, int i) {
-			int nwa = c + i;
-			if(nwa > 255) {
+			int sum = c + i;
+			if(sum > 255) {
 				return 255 - c;
 			}
 			return i;

@@ -26,20 +26,20 @@ namespace BRINONOR.Controls
 
 		/// <see cref="BRINONOR.Controls.NavigationEffectFrame.AnimationOut"/>
 		protected override void AnimationOut(NavigatingCancelEventArgs e) {
-			double to = 0;
+			double startX = 0;
 			EasingMode easingMode = EasingMode.EaseInOut;
 			switch(e.NavigationMode) {
 				case NavigationMode.New:
 				case NavigationMode.Forward:
-					to = ActualWidth;
+					startX = ActualWidth;
 					easingMode = EasingMode.EaseOut;
 					break;
 				case NavigationMode.Back:
-					to = -ActualWidth;
+					startX = -ActualWidth;
 					easingMode = EasingMode.EaseOut;
 					break;
 			}
-			TranslateTransform translate = new TranslateTransform(to, 0);
+			TranslateTransform translate = new TranslateTransform(startX, 0);
 			ContentPresenter.RenderTransform = translate;
 			DoubleAnimation xAnimation = new DoubleAnimation(0.0, Duration);
 			// Set the easing function

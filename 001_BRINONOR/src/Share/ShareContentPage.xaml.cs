@@ -146,12 +146,12 @@ namespace BRINONOR.Share
 				// when the scan thread finishes.
 				this.NegativeButtonVisible = false;
 				this.PositiveButtonVisible = false;
-				this.IsVisibleChanged += MoveFolderWindow_IsVisibleChanged;
+				this.IsVisibleChanged += AddDirectoriesWindow_IsVisibleChanged;
 			}
 			#endregion
 
 			#region Event Handlers
-			void MoveFolderWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+			void AddDirectoriesWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
 			{
 				// The handler also fires when the window hides, so it returns early then; the scan
 				// starts only when the window becomes visible.

@@ -198,9 +198,9 @@ namespace BRINONOR.Share
 
             // Shared directories: Virtual directories that can be browsed on the remote device
 
-            var balloonDirEntry = new ShareDirectoryEntry(@file => Accept(@file), directories.ToArray());
-            balloonDirEntry.GenerateListing();
-            browseDeviceService.AddDirectory(this.Path, balloonDirEntry);
+            var shareDirectoryEntry = new ShareDirectoryEntry(@file => Accept(@file), directories.ToArray());
+            shareDirectoryEntry.GenerateListing();
+            browseDeviceService.AddDirectory(this.Path, shareDirectoryEntry);
         }
     }
 
@@ -272,8 +272,7 @@ namespace BRINONOR.Share
 
         private string GetMetadata(MetadataExtractor metadataExtractor, string key)
         {
-            var value = metadataExtractor.Metadata.Value(key);
-            return value;
+            return metadataExtractor.Metadata.Value(key);
         }
     }
 

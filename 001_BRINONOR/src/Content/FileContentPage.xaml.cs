@@ -634,25 +634,25 @@ namespace BRINONOR.Content
                 return;
             }
 
-            bool? DialogResult = MessageWindow.ShowQuestion(MainWindow.Get(),
+            bool? result = MessageWindow.ShowQuestion(MainWindow.Get(),
                 BMEXI18N.remove,
                 listView.SelectedItems.Count == 1 ? BMEXI18N.are_you_sure_remove_element : BMEXI18N.are_you_sure_remove_elements);
 
-            if (DialogResult != true)
+            if (result != true)
             {
                 return;
             }
 
             // Copies the selection first, so that removals which change the bound collection, and
             // with it SelectedItems, do not disturb the enumeration.
-            List<ContentElement> selectedPaths = new List<ContentElement>();
+            List<ContentElement> selectedElements = new List<ContentElement>();
 
             foreach (ContentElement contentElement in listView.SelectedItems)
             {
-                selectedPaths.Add(contentElement);
+                selectedElements.Add(contentElement);
             }
 
-            foreach (ContentElement contentElement in selectedPaths)
+            foreach (ContentElement contentElement in selectedElements)
             {
                 contentSource.RemoveElement(contentElement);
             }
