@@ -86,11 +86,11 @@ namespace BRINONOR
         /// </summary>
         private BackupList()
         {
-            Invoke((Action)(() => 
+            Invoke(() => 
             {
                 backups = new ObservableCollection<Backup>();
                 backupsInProgress = new ObservableCollection<Backup>();
-            }));
+            });
         }
 
 
@@ -153,7 +153,7 @@ namespace BRINONOR
 
                     string[] objectKinds = 
                         ReadBackupsObjectKinds(backupDir);
-                    Invoke((Action)(() =>
+                    Invoke(() =>
                     {
                         var backup = Backup.NewFinishedBackup(device, backupId, backupDir);
                         backup.ObjectKinds = objectKinds;
@@ -165,7 +165,7 @@ namespace BRINONOR
                         backup.Size = size;
 
                         lock (backups) backups.Add(backup);
-                    }));
+                    });
                 }
             }
         }
@@ -229,8 +229,8 @@ namespace BRINONOR
             string backupDir = GetDeviceBackupsDirectory(device) + "\\" + backupId;
 
             Backup backup = Backup.NewUnfinishedBackup(device, backupId, backupDir, reservedSize);
-            BeginInvoke((Action)
-                (() => { lock (backupsInProgress) backupsInProgress.Add(backup); }));
+            BeginInvoke(
+                () => { lock (backupsInProgress) backupsInProgress.Add(backup); });
 
             return backup;
         }
@@ -254,11 +254,11 @@ namespace BRINONOR
                 UploadRequest.EncodeMetadata(metadata));
 
             backup.Finish();
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 lock (backupsInProgress) backupsInProgress.Remove(backup);
                 lock (backups) backups.Add(backup);
-            }));
+            });
         }
 
 
@@ -281,7 +281,7 @@ namespace BRINONOR
         /// <param name="backup">Backup instance.</param>
         internal void RemoveBackup(Backup backup)
         {
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 if (backup.Finished)
                 {
@@ -291,7 +291,7 @@ namespace BRINONOR
                 {
                     lock (backupsInProgress) backupsInProgress.Remove(backup);
                 }
-            }));
+            });
 
             try
             {
@@ -309,7 +309,7 @@ namespace BRINONOR
         /// </summary>
         internal void RemoveBackupsInProgress()
         {
-            Invoke((Action)(() => 
+            Invoke(() => 
             { 
                 lock (backupsInProgress)
                 {
@@ -326,7 +326,7 @@ namespace BRINONOR
                     }
                     backupsInProgress.Clear();
                 }
-            }));
+            });
         }
 
 

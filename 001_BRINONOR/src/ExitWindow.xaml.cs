@@ -12,13 +12,13 @@ namespace BRINONOR
     /// </summary>
     public partial class ExitWindow : Window
     {
-        Action initAction;
+        Action exitAction;
         System.Threading.Thread thread;
 
-        public ExitWindow(Action initAction)
+        public ExitWindow(Action exitAction)
         {
             InitializeComponent();
-            this.initAction = initAction;
+            this.exitAction = exitAction;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -30,7 +30,7 @@ namespace BRINONOR
             thread = new System.Threading.Thread(() => {
                 try
                 {
-                    initAction.Invoke();
+                    exitAction.Invoke();
                 }
                 catch (Exception) { }
                 finally

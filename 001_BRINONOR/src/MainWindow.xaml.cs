@@ -524,17 +524,16 @@ namespace BRINONOR
 
         private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Despite the names, from holds the new visibility and to holds the old one; the fade
-            // runs only on a real change.
-            bool from = (bool)e.NewValue;
-            bool to = (bool)e.OldValue;
-            if (from == to) return;
+            // The fade runs only on a real change.
+            bool show = (bool)e.NewValue;
+            bool oldShow = (bool)e.OldValue;
+            if (show == oldShow) return;
             DoubleAnimation animation = new DoubleAnimation();
             animation.Duration = new Duration(new TimeSpan(0, 0, 0, 2));
             // All two seconds are spent accelerating, so the fade starts slowly and ends fast.
             // Showing animates Opacity up from 0, and hiding animates it down to 0.
             animation.AccelerationRatio = 1.0;
-            if (from)
+            if (show)
             {
                 animation.From = 0;
                 animation.To = 100;

@@ -195,8 +195,7 @@ namespace BRINONOR
 				// A shorter window fits the question because the progress and details rows are
 				// collapsed.
 				window.Height=150;
-				bool? result = window.ShowDialog();
-				return result;
+				return window.ShowDialog();
 			}
 			catch (Exception)
 			{

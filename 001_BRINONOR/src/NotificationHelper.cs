@@ -34,8 +34,7 @@ namespace BRINONOR
         {
             if (!answers.ContainsKey(obj))
                 return RequestAnswer.Allow;
-            var answer = answers[obj];
-            return answer;
+            return answers[obj];
         }
 
         internal void RemoveAnswer(object obj)

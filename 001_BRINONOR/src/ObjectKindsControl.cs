@@ -63,9 +63,7 @@ namespace BRINONOR
                 return;
             }
 
-            String delimStr = ",";
-            char[] delimiter = delimStr.ToCharArray();
-            String[] kinds = ObjectKinds.Split(delimiter);
+            String[] kinds = ObjectKinds.Split(',');
 
             foreach (String kind in kinds)
             {

@@ -155,8 +155,7 @@ namespace BRINONOR
         {
             for (int i = 0; i < ellipses.Count; i++)
             {
-                int n = i + 1;
-                SetEllipse(i, n, Math.PI, 0.4 * Math.PI / 2.0);
+                SetEllipse(i, i + 1, Math.PI, 0.4 * Math.PI / 2.0);
             }
         }
 

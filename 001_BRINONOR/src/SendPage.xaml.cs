@@ -110,12 +110,12 @@ namespace BRINONOR
             int i = 1;
             while (remoteNames.ContainsBackward(remoteName))
             {
-                int point = remoteName.IndexOf('.');
-                if (point >= 0)
+                int dotIndex = remoteName.IndexOf('.');
+                if (dotIndex >= 0)
                 {
-                    string firstName = remoteName.Substring(0, point);
-                    string secondName = remoteName.Substring(point + 1);
-                    remoteName = firstName + "-" + i + "." + secondName;
+                    string beforeDot = remoteName.Substring(0, dotIndex);
+                    string afterDot = remoteName.Substring(dotIndex + 1);
+                    remoteName = beforeDot + "-" + i + "." + afterDot;
                 }
                 else
                 {

@@ -54,7 +54,7 @@ namespace BRINONOR
 		/// Page-mode entries by name, holding the strings ThumbMode or ListMode; they stay in
 		/// memory until Save writes them out.
 		/// </summary>
-		private Dictionary<string, string> settings = new Dictionary<string,string>();
+		private Dictionary<string, string> modeSettings = new Dictionary<string,string>();
 
 		/// <summary>
 		/// Defaults come first so that a missing or unreadable config.xml still leaves usable
@@ -78,9 +78,9 @@ namespace BRINONOR
 		/// </summary>
 		public PageMode GetModeSetting(String name, PageMode defValue)
 		{
-			if (!settings.ContainsKey(name))
+			if (!modeSettings.ContainsKey(name))
 				return defValue;
-			String value = settings[name];
+			String value = modeSettings[name];
 			if (value.Equals(THUMB_MODE))
 				return PageMode.ThumbMode;
 			else if (value.Equals(LIST_MODE))
@@ -95,9 +95,9 @@ namespace BRINONOR
 		public void SetModeSetting(String name, PageMode value)
 		{
 			if (value == PageMode.ThumbMode)
-				settings[name] = THUMB_MODE;
+				modeSettings[name] = THUMB_MODE;
 			else if (value == PageMode.ListMode)
-				settings[name] = LIST_MODE;
+				modeSettings[name] = LIST_MODE;
 		}
 
 		private void InitDefault()
@@ -122,7 +122,7 @@ namespace BRINONOR
 				// and the current dictionary stay. An exception further on can leave some fields
 				// loaded and others not.
 				doc.Load(CONFIG_XML_PATH);
-				settings.Clear();
+				modeSettings.Clear();
 				DeviceName = XMLUtils.LoadValue(doc.DocumentElement, DEVICE_NAME);
 				DeviceId = XMLUtils.LoadValue(doc.DocumentElement, DEVICE_ID);
 				BackupsDirectory = XMLUtils.LoadValue(doc.DocumentElement, BACKUPS_DIRECTORY);
@@ -138,7 +138,7 @@ namespace BRINONOR
 						// Only element children count, so whitespace and comments are skipped; a
 						// repeated name keeps its last value.
 						if (node.NodeType == XmlNodeType.Element)
-							settings[node.Name] = node.InnerText;
+							modeSettings[node.Name] = node.InnerText;
 					}
 				}
 				// Read only after the file loads, so with no config.xml StartOnBoot stays false
@@ -166,8 +166,8 @@ namespace BRINONOR
 			XMLUtils.SaveValue(doc, docElem, INBOX_DIRECTORY, InboxDirectory);
 			XMLUtils.SaveValue(doc, docElem, MOBILE_STORAGE_DIRECTORY, MobileStorageDirectory);
 			XmlElement settingsNode = doc.CreateElement(SETTINGS);
-			foreach (string key in settings.Keys)
-				XMLUtils.SaveValue(doc, settingsNode, key, settings[key]);
+			foreach (string key in modeSettings.Keys)
+				XMLUtils.SaveValue(doc, settingsNode, key, modeSettings[key]);
 			docElem.AppendChild(settingsNode);
 			doc.Save(CONFIG_XML_PATH);
 

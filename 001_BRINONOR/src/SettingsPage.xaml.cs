@@ -65,8 +65,8 @@ namespace BRINONOR
 				// just records the new path.
 				if (res.GetValueOrDefault() && res.HasValue)
 				{
-					var w = new MoveFolderWindow(Settings.Get().MobileStorageDirectory, textMobileStorageDir.Text);
-					w.ShowDialog();
+					var moveWindow = new MoveFolderWindow(Settings.Get().MobileStorageDirectory, textMobileStorageDir.Text);
+					moveWindow.ShowDialog();
 				}
 				else
 					Settings.Get().MobileStorageDirectory = textMobileStorageDir.Text;

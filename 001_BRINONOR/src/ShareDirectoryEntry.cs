@@ -63,11 +63,11 @@ namespace BRINONOR
         public ShareDirectoryEntry(AcceptFileDelegate acceptFileDelegate, FilePropstatDelegate filePropstatDelegate, params string[] baseDirectories)
         {
             var dirs = new HashSet<string>();
-            foreach (var br in baseDirectories)
+            foreach (var directory in baseDirectories)
             {
-                if (!dirs.Add(br))
+                if (!dirs.Add(directory))
                 {
-                    throw new ArgumentException("Duplicate directory " + br);
+                    throw new ArgumentException("Duplicate directory " + directory);
                 }
             }
 
@@ -309,9 +309,9 @@ namespace BRINONOR
                         return;
                     }
                     response.WriteStart();
-                    foreach (var e in props)
+                    foreach (var propstat in props)
                     {
-                        response.WritePropstat(baseUri, e);
+                        response.WritePropstat(baseUri, propstat);
                     }
                     response.WriteEnd();
 
@@ -330,9 +330,9 @@ namespace BRINONOR
                     return;
                 }
                 response.WriteStart();
-                foreach (var e in props)
+                foreach (var propstat in props)
                 {
-                    response.WritePropstat(baseUri, e);
+                    response.WritePropstat(baseUri, propstat);
                 }
                 response.WriteEnd();
 

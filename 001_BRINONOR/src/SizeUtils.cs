@@ -69,7 +69,7 @@ namespace BRINONOR
 		{
 			double s = (double)size;
 			int i=0;
-			foreach (string SIZE in SIZES)
+			foreach (string unit in SIZES)
 			{
 				if (s<1024)
 					break;

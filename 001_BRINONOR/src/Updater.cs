@@ -114,8 +114,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
                     return false;
                 }
 
-                DateTime lastModified = res.LastModified;
-                return lastModified.CompareTo(lastUpdate) > 0;
+                return res.LastModified.CompareTo(lastUpdate) > 0;
             }
             catch (Exception)
             {
@@ -262,8 +261,7 @@ private static readonly TimeSpan CHECK_INTERVAL = new TimeSpan(2, 0, 0);
         private String GetUpdateFile(String url)
         {
             String filename = url.Substring(url.LastIndexOf('/') + 1);
-            String tempFile = Path.GetTempPath() + "\\" + filename;
-            return tempFile;
+            return Path.GetTempPath() + "\\" + filename;
         }
 
         private String DownloadUpdate(string url)

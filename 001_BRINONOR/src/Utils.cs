@@ -345,8 +345,7 @@ namespace BRINONOR
 
         public static int Random(int min, int max)
         {
-            int rnd = min + random.Next(max - min);
-            return rnd; 
+            return min + random.Next(max - min);
         }
 
 
